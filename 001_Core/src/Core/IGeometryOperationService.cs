@@ -1,0 +1,17 @@
+using Rhino;
+using Rhino.Geometry;
+
+namespace BlockBuilder
+{
+    /// <summary>
+    /// Interface for geometry operation services (BB-06-COMMANDS-02 extraction).
+    /// </summary>
+    public interface IGeometryOperationService
+    {
+        Brep CreatePlanarSurface(Curve curve);
+        Brep CreateRevolvedSurface(Curve curve, Line axis);
+        Brep CapBrep(Brep brep);
+        GeometryBase MirrorGeometry(GeometryBase geometry, Plane mirrorPlane);
+        GeometryBase RotateGeometry(GeometryBase geometry, double angle, Line axis);
+    }
+}

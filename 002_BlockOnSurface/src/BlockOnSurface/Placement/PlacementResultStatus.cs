@@ -1,0 +1,15 @@
+namespace BlockOnSurface
+{
+    /// <summary>
+    /// Outcome of a placement operation.
+    /// </summary>
+    public enum PlacementResultStatus
+    {
+        Success,
+        ValidationFailed,
+        TransformFailed,
+        PlacementFailed,
+        Cancelled,
+        Error
+    }
+}
