@@ -1,0 +1,14 @@
+// Part of the stand-in for Rhino's RhinoCommon API, written from this project's callers (see README).
+using System;
+
+namespace Rhino
+{
+    public static class RhinoMath
+    {
+        public const double ZeroTolerance = 1.0e-12;
+        public const double UnsetValue = -1.23432101234321e+308;
+        public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
+        public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
+        public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
+    }
+}
