@@ -89,7 +89,7 @@ namespace Rhino.Geometry
         {
             circle = new Circle(Plane.Unset, 0);
             if (this is ArcCurve ac && ac.Arc.IsCircle) { circle = new Circle(ac.Arc.Plane, ac.Arc.Radius); return true; }
-            if (!IsClosed) return false;
+            if (!IsClosed || Degree == 1) return false;
             var pts = FineParams(4).Select(PointAt).ToList();
             if (pts.Count < 4 || !FitPlane(pts, out var plane)) return false;
             Point3d p0 = pts[0], p1 = pts[pts.Count / 3], p2 = pts[2 * pts.Count / 3];

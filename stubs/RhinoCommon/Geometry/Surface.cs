@@ -23,12 +23,18 @@ namespace Rhino.Geometry
 
         public override bool IsValid => U1 > U0 && V1 > V0;
 
-        internal void Derivatives(double u, double v, out Vector3d su, out Vector3d sv)
+        // Second-order differences taken inside [ulo,uhi] x [vlo,vhi] (the domain, or a grid cell so as not to straddle a kink).
+        internal void Derivatives(double u, double v, out Vector3d su, out Vector3d sv, double ulo = double.MinValue, double uhi = double.MaxValue, double vlo = double.MinValue, double vhi = double.MaxValue)
         {
-            double hu = (U1 - U0) * 1e-6, hv = (V1 - V0) * 1e-6;
-            double ua = Math.Max(U0, u - hu), ub = Math.Min(U1, u + hu), va = Math.Max(V0, v - hv), vb = Math.Min(V1, v + hv);
-            su = (PointAt(ub, v) - PointAt(ua, v)) / (ub - ua);
-            sv = (PointAt(u, vb) - PointAt(u, va)) / (vb - va);
+            su = Diff(x => PointAt(x, v), u, (U1 - U0) * 1e-6, Math.Max(U0, ulo), Math.Min(U1, uhi));
+            sv = Diff(x => PointAt(u, x), v, (V1 - V0) * 1e-6, Math.Max(V0, vlo), Math.Min(V1, vhi));
+        }
+
+        static Vector3d Diff(Func<double, Point3d> f, double x, double h, double lo, double hi)
+        {
+            if (x - h < lo && x + 2 * h <= hi) return ((f(x + h) - f(x)) * 4 - (f(x + 2 * h) - f(x))) / (2 * h);
+            if (x + h > hi && x - 2 * h >= lo) return ((f(x - h) - f(x)) * 4 - (f(x - 2 * h) - f(x))) / (-2 * h);
+            return (f(x + h) - f(x - h)) / (2 * h);
         }
 
         public virtual Vector3d NormalAt(double u, double v)
@@ -45,31 +51,63 @@ namespace Rhino.Geometry
             return n.Unit;
         }
 
+        // The nearest grid triangles give candidate cells; in each, Gauss-Newton steps on |S(u,v) - P|^2 kept inside the cell.
         public virtual bool ClosestPoint(Point3d testPoint, out double u, out double v)
         {
+            var candidates = Triangles().Select(tri =>
+            {
+                var q = TriangleClosest(testPoint, PointAt(tri[0].u, tri[0].v), PointAt(tri[1].u, tri[1].v), PointAt(tri[2].u, tri[2].v), out var bu, out var bv);
+                return (d: q.DistanceTo(testPoint), tri, bu, bv);
+            }).Where(c => !double.IsNaN(c.d)).OrderBy(c => c.d).Take(6);
             u = U0; v = V0;
             double best = double.MaxValue;
-            foreach (var gu in UGrid())
-                foreach (var gv in VGrid())
-                {
-                    double d = PointAt(gu, gv).DistanceTo(testPoint);
-                    if (d < best) { best = d; u = gu; v = gv; }
-                }
-            // Gauss-Newton steps on |S(u,v) - P|^2, kept inside the domain.
-            for (int i = 0; i < 30; i++)
+            foreach (var (_, tri, bu, bv) in candidates)
             {
-                Derivatives(u, v, out var su, out var sv);
-                var r = testPoint - PointAt(u, v);
-                double a = su * su, b = su * sv, c = sv * sv, det = a * c - b * b;
-                if (Math.Abs(det) < 1e-30) break;
-                double du = (c * (su * r) - b * (sv * r)) / det, dv = (a * (sv * r) - b * (su * r)) / det;
-                double nu = Math.Max(U0, Math.Min(U1, u + du)), nv = Math.Max(V0, Math.Min(V1, v + dv));
-                if (PointAt(nu, nv).DistanceTo(testPoint) > PointAt(u, v).DistanceTo(testPoint)) break;
-                bool done = Math.Abs(nu - u) < 1e-13 * (U1 - U0) && Math.Abs(nv - v) < 1e-13 * (V1 - V0);
-                u = nu; v = nv;
-                if (done) break;
+                double cu = tri[0].u + bu * (tri[1].u - tri[0].u) + bv * (tri[2].u - tri[0].u);
+                double cv = tri[0].v + bu * (tri[1].v - tri[0].v) + bv * (tri[2].v - tri[0].v);
+                double ulo = tri.Min(t => t.u), uhi = tri.Max(t => t.u), vlo = tri.Min(t => t.v), vhi = tri.Max(t => t.v);
+                for (int i = 0; i < 30; i++)
+                {
+                    Derivatives(cu, cv, out var su, out var sv, ulo, uhi, vlo, vhi);
+                    var r = testPoint - PointAt(cu, cv);
+                    double a = su * su, b = su * sv, c = sv * sv, det = a * c - b * b;
+                    if (Math.Abs(det) < 1e-30) break;
+                    double du = (c * (su * r) - b * (sv * r)) / det, dv = (a * (sv * r) - b * (su * r)) / det, nu = cu, nv = cv;
+                    // Halve the step until it brings the point closer (the step overshoots where the surface bends away).
+                    for (double f = 1; f > 1e-3 && PointAt(nu, nv).DistanceTo(testPoint) >= r.Length; f /= 2)
+                    {
+                        nu = Math.Max(ulo, Math.Min(uhi, cu + du * f));
+                        nv = Math.Max(vlo, Math.Min(vhi, cv + dv * f));
+                    }
+                    if (PointAt(nu, nv).DistanceTo(testPoint) >= r.Length) break;
+                    cu = nu; cv = nv;
+                }
+                double d = PointAt(cu, cv).DistanceTo(testPoint);
+                if (d < best) { best = d; u = cu; v = cv; }
             }
             return true;
+        }
+
+        // Closest point of triangle abc to p, with its barycentric weights of b and c.
+        static Point3d TriangleClosest(Point3d p, Point3d a, Point3d b, Point3d c, out double wb, out double wc)
+        {
+            Vector3d ab = b - a, ac = c - a, ap = p - a;
+            double d1 = ab * ap, d2 = ac * ap;
+            wb = wc = 0;
+            if (d1 <= 0 && d2 <= 0) return a;
+            Vector3d bp = p - b; double d3 = ab * bp, d4 = ac * bp;
+            if (d3 >= 0 && d4 <= d3) { wb = 1; return b; }
+            double vc = d1 * d4 - d3 * d2;
+            if (vc <= 0 && d1 >= 0 && d3 <= 0) { wb = d1 / (d1 - d3); return a + ab * wb; }
+            Vector3d cp = p - c; double d5 = ab * cp, d6 = ac * cp;
+            if (d6 >= 0 && d5 <= d6) { wc = 1; return c; }
+            double vb = d5 * d2 - d1 * d6;
+            if (vb <= 0 && d2 >= 0 && d6 <= 0) { wc = d2 / (d2 - d6); return a + ac * wc; }
+            double va = d3 * d6 - d5 * d4;
+            if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0) { wc = (d4 - d3) / ((d4 - d3) + (d5 - d6)); wb = 1 - wc; return b + (c - b) * wc; }
+            double den = 1 / (va + vb + vc);
+            wb = vb * den; wc = vc * den;
+            return a + ab * wb + ac * wc;
         }
 
         public bool IsPlanar()
