@@ -96,6 +96,26 @@ namespace Rhino.Geometry.Intersect
             intersectionPoints = pts.ToArray();
             return true;
         }
+
+        // The ray's first hit on the breps and surfaces, then each reflection about the hit face's normal.
+        public static Point3d[] RayShoot(Ray3d ray, IEnumerable<GeometryBase> geometry, int maxReflections)
+        {
+            var breps = geometry.Select(g => g is Brep b ? b : (g as Surface)?.ToBrep()).Where(b => b != null).ToList();
+            var pts = new List<Point3d>();
+            Point3d from = ray.Position;
+            var dir = ray.Direction.Unit;
+            for (int k = 0; k < maxReflections; k++)
+            {
+                double size = Math.Max(1, from.DistanceTo(Point3d.Origin));
+                var hit = breps.SelectMany(b => b.RayHits(from, dir).Select(h => (b, h))).Where(x => x.h.t > 1e-9 * size).OrderBy(x => x.h.t).FirstOrDefault();
+                if (hit.b == null) break;
+                from += dir * hit.h.t;
+                pts.Add(from);
+                var n = hit.b.Faces[hit.h.face].NormalAt(hit.h.u, hit.h.v);
+                dir = dir - n * (2 * (dir * n));
+            }
+            return pts.ToArray();
+        }
     }
 
     public partial class CurveIntersections : IEnumerable<IntersectionEvent>
