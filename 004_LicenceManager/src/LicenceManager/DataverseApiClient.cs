@@ -372,7 +372,7 @@ namespace LicenceManager
             }
 
             // ★ Build OAuth token request
-            string tokenEndpoint = $"https://login.microsoftonline.com/{_tenantId}/oauth2/v2.0/token";
+            string tokenEndpoint = $"{LicenceSettings.TokenAuthority("https://login.microsoftonline.com")}/{_tenantId}/oauth2/v2.0/token";
             var formData = new System.Collections.Generic.Dictionary<string, string>
             {
                 ["grant_type"] = "client_credentials",

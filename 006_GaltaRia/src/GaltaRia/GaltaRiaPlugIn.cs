@@ -475,8 +475,8 @@ namespace GaltaRia
                     credentials.TenantId,
                     credentials.ClientId,
                     credentials.ClientSecret,
-                    heartbeatEnabled: true,
-                    offlineCacheEnabled: true);
+                    enableHeartbeat: true);
+                    // offlineCacheEnabled: true);  (no such option: every manager keeps an offline cache)
 
                 _multiProductManager.LicenseStatusChanged += OnProductLicenseStatusChanged;
 
@@ -494,9 +494,9 @@ namespace GaltaRia
                     credentials.ClientSecret,
                     AcceptedKeyPrefixes,
                     TrialDays,
-                    heartbeatEnabled: true,
-                    offlineCacheEnabled: false,
-                    storeCredentials: false);
+                    enableHeartbeat: true);
+                    // offlineCacheEnabled: false,  (no such option: the manager always keeps an offline cache)
+                    // storeCredentials: false);    (no such option: the manager never stores credentials)
 
                 if (_securityGuard != null && _licenceManager != null && _secureStorage != null)
                 {

@@ -518,7 +518,7 @@ namespace GaltaRia.Commands
 
             RhinoApp.WriteLine("Creating transfer file...");
 
-            var exportResult = plugin.LicenceManager.ExportLicense(passphrase);
+            (bool Success, string FileContent, string Message) exportResult = plugin.LicenceManager.ExportLicense(passphrase);
             
             if (!exportResult.Success || string.IsNullOrEmpty(exportResult.FileContent))
             {
@@ -814,7 +814,7 @@ namespace GaltaRia.Commands
 
                 using (var ping = new System.Net.NetworkInformation.Ping())
                 {
-                    string[] hostsToTry = new[] { "8.8.8.8", "1.1.1.1", "208.67.222.222" };
+                    string[] hostsToTry = LicenceSettings.PingHosts("8.8.8.8", "1.1.1.1", "208.67.222.222");
 
                     foreach (var host in hostsToTry)
                     {

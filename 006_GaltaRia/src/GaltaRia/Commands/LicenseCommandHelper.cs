@@ -38,7 +38,7 @@ namespace GaltaRia.Commands
                     return false;
 
                 using var ping = new System.Net.NetworkInformation.Ping();
-                var hosts = new[] { "8.8.8.8", "1.1.1.1", "208.67.222.222" };
+                var hosts = global::LicenceManager.LicenceSettings.PingHosts("8.8.8.8", "1.1.1.1", "208.67.222.222");
                 foreach (var host in hosts)
                 {
                     try
