@@ -10,16 +10,14 @@ using Xunit;
 namespace GaltaRia.Tests
 {
     // Every address licensing calls points at this machine (closed ports), so every server call is refused.
+    // The credentials are passed directly: the credential variables are left to the plug-in's own runs.
     public class LicenceTests : IDisposable
     {
+        private const string Server = "https://127.0.0.1:1";
         private static readonly string[] TestProducts = { "LTA", "LTB", "LTC" };
 
         static LicenceTests()
         {
-            Environment.SetEnvironmentVariable("GALTARIA_DATAVERSE_URL", "https://127.0.0.1:1");
-            Environment.SetEnvironmentVariable("GALTARIA_TENANT_ID", "tenant");
-            Environment.SetEnvironmentVariable("GALTARIA_CLIENT_ID", "client");
-            Environment.SetEnvironmentVariable("GALTARIA_CLIENT_SECRET", "secret");
             Environment.SetEnvironmentVariable("GALTARIA_TOKEN_AUTHORITY", "http://127.0.0.1:1");
             Environment.SetEnvironmentVariable("GALTARIA_PING_HOSTS", "127.0.0.1");
             Environment.SetEnvironmentVariable("GALTARIA_TIME_SERVER", "127.0.0.1:1");
@@ -33,11 +31,8 @@ namespace GaltaRia.Tests
 
         private static PluginLicenceManager NewManager(string productId, bool enforceFingerprintQuality = true)
         {
-            var credentials = SecureCredentialManager.GetCredentials();
-            Assert.True(credentials.IsValid);
-            return new PluginLicenceManager(productId, "Licence test", credentials.EnvironmentUrl, credentials.TenantId,
-                credentials.ClientId, credentials.ClientSecret, new[] { productId + "-" }, 30,
-                enforceFingerprintQuality, enableHeartbeat: false);
+            return new PluginLicenceManager(productId, "Licence test", Server, "tenant", "client", "secret",
+                new[] { productId + "-" }, 30, enforceFingerprintQuality, enableHeartbeat: false);
         }
 
         [Fact]
@@ -64,9 +59,7 @@ namespace GaltaRia.Tests
         public async Task UnreachableServerLeavesEveryBuiltInProductUnlicensedAndKeysNeedTheirProductsPrefix()
         {
             ProductRegistry.InitializeBuiltInProducts();
-            var credentials = SecureCredentialManager.GetCredentials();
-            using (var manager = new MultiProductLicenceManager(credentials.EnvironmentUrl, credentials.TenantId,
-                credentials.ClientId, credentials.ClientSecret, enableHeartbeat: false))
+            using (var manager = new MultiProductLicenceManager(Server, "tenant", "client", "secret", enableHeartbeat: false))
             {
                 LicenceStatus? raised = null;
                 manager.LicenseStatusChanged += (sender, e) => raised = e.NewStatus;

@@ -14,12 +14,12 @@ namespace LicenceManager.Infrastructure
     /// <summary>The licence server addresses a manager works with.</summary>
     public sealed class ApiEndpointProvider
     {
+        private readonly string[] _endpoints;
+
         public ApiEndpointProvider(string[] endpoints)
         {
-            Endpoints = endpoints ?? throw new ArgumentNullException(nameof(endpoints));
+            _endpoints = endpoints ?? throw new ArgumentNullException(nameof(endpoints));
         }
-
-        public string[] Endpoints { get; }
     }
 
     /// <summary>Runs a licence validation at an interval; after a beat that was not recorded as
