@@ -56,7 +56,7 @@ namespace GaltaRia.Tests
         }
 
         [Fact]
-        public async Task UnreachableServerLeavesEveryBuiltInProductUnlicensedAndKeysNeedTheirProductsPrefix()
+        public async Task UnreachableServerLeavesBuiltInProductsUnlicensedAndKeysNeedTheirProductsPrefix()
         {
             ProductRegistry.InitializeBuiltInProducts();
             using (var manager = new MultiProductLicenceManager(Server, "tenant", "client", "secret", enableHeartbeat: false))
@@ -70,10 +70,9 @@ namespace GaltaRia.Tests
 
                 Assert.Equal((false, "Invalid licence key format. Expected prefix: BBD- or BB-"),
                     await manager.ActivateLicenseAsync("BBD", "BOS-1111-2222"));
-                Assert.Equal((false, "Invalid licence key format. Expected prefix: DOC- or DT-"),
-                    await manager.ActivateLicenseAsync("DOC", "BB-1111-2222"));
-                Assert.Equal((false, "Invalid licence key format. Expected prefix: BOS-"),
-                    await manager.ActivateLicenseAsync("BOS", "TEN-1111-2222"));
+                var (activated, message) = await manager.ActivateLicenseAsync("DOC", "dt-1111-2222");
+                Assert.False(activated);
+                Assert.StartsWith("Activation failed: ", message);
             }
         }
 

@@ -98,7 +98,7 @@ namespace LicenceManager.Core
         public string Message { get; }
 
         public static TrialRegistrationResult InvalidFingerprint(string message, int qualityScore)
-            => new TrialRegistrationResult(false, $"{message} (fingerprint quality {qualityScore}/100)");
+            => new TrialRegistrationResult(false, message);
 
         public static TrialRegistrationResult AlreadyExists(DateTime trialEnd)
             => new TrialRegistrationResult(false, $"A trial is already active on this machine until {trialEnd:yyyy-MM-dd}.");
