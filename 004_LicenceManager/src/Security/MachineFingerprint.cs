@@ -71,7 +71,7 @@ namespace LicenceManager.Security
             int found = components.ValidComponentCount;
             bool isValid = found >= MinimumComponents;
 
-            // Earlier versions identified the machine by its Windows MachineGuid alone.
+            // Legacy machine ID form: the bare Windows MachineGuid.
             var candidates = string.IsNullOrEmpty(components.MachineGuid)
                 ? new[] { fingerprint }
                 : new[] { fingerprint, components.MachineGuid.ToUpperInvariant() };
