@@ -10,8 +10,7 @@ namespace Rhino.Runtime
     public abstract partial class CommonObject : IDisposable
     {
         public virtual bool IsValid => true;
-        public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
-        protected virtual void Dispose(bool disposing) { }
+        public void Dispose() { }
     }
 }
 
@@ -34,7 +33,7 @@ namespace Rhino.Geometry
     public partial class Point : GeometryBase
     {
         public Point(Point3d location) { Location = location; }
-        public Point3d Location { get; set; }
+        public Point3d Location { get; private set; }
         public override bool IsValid => Location.IsValid;
         public override bool Transform(Transform xform) { Location = xform * Location; return true; }
         public override GeometryBase Duplicate() => new Point(Location);
@@ -44,8 +43,8 @@ namespace Rhino.Geometry
     public partial class TextDot : GeometryBase
     {
         public TextDot(string text, Point3d location) { Text = text; Point = location; }
-        public string Text { get; set; }
-        public Point3d Point { get; set; }
+        public string Text { get; }
+        public Point3d Point { get; private set; }
         public override bool IsValid => Point.IsValid && !string.IsNullOrEmpty(Text);
         public override bool Transform(Transform xform) { Point = xform * Point; return true; }
         public override GeometryBase Duplicate() => new TextDot(Text, Point);

@@ -197,7 +197,7 @@ namespace Rhino.Geometry
     {
         public LineCurve(Line line) { Line = line; }
         public LineCurve(Point3d from, Point3d to) : this(new Line(from, to)) { }
-        public Line Line { get; set; }
+        public Line Line { get; private set; }
         internal override double T0 => 0;
         internal override double T1 => 1;
         public override int Degree => 1;
@@ -349,7 +349,7 @@ namespace Rhino.Geometry
         {
             var parts = _segments.Select(s => s.ToNurbsCurve()).ToList();
             int d = parts.Max(p => p.Degree);
-            parts = parts.Select(p => p.Degree == d ? p : NurbsCurve.FromLinear(p.Degree == 1 ? p.Points.Select(c => c.Location).ToList()
+            parts = parts.Select(p => p.Degree == d ? p : NurbsCurve.FromLinear(p.Degree == 1 ? p.ControlPoints.Select(c => c.Location).ToList()
                 : p.FineParams(16).Select(p.PointAt).ToList(), d)).ToList();
             return NurbsCurve.Join(parts);
         }

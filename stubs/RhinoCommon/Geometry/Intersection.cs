@@ -1,7 +1,6 @@
 // Part of the stand-in for Rhino's RhinoCommon API, written from this project's callers (see README).
 // Intersections computed on the curves' sample polylines (refined on the curves) and the breps' faces.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -118,13 +117,11 @@ namespace Rhino.Geometry.Intersect
         }
     }
 
-    public partial class CurveIntersections : IEnumerable<IntersectionEvent>
+    public partial class CurveIntersections
     {
         readonly List<IntersectionEvent> _events = new List<IntersectionEvent>();
         public int Count => _events.Count;
         public IntersectionEvent this[int index] => _events[index];
-        public IEnumerator<IntersectionEvent> GetEnumerator() => _events.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         internal void Add(Curve a, double ta, Curve b, double tb) =>
             _events.Add(new IntersectionEvent { PointA = a.PointAt(ta), PointB = b.PointAt(tb), ParameterA = ta, ParameterB = tb });

@@ -1,7 +1,6 @@
 // Part of the stand-in for Rhino's RhinoCommon API, written from this project's callers (see README).
 // NURBS curve: degree, weighted control points and a clamped knot vector (n + degree + 1 knots).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Rhino.Geometry.Collections;
@@ -20,6 +19,7 @@ namespace Rhino.Geometry
         }
 
         public NurbsCurvePointList Points => new NurbsCurvePointList(_points);
+        internal List<ControlPoint> ControlPoints => _points;
         public override int Degree => _degree;
         internal override double T0 => _knots[_degree];
         internal override double T1 => _knots[_points.Count];
@@ -108,13 +108,11 @@ namespace Rhino.Geometry
 
 namespace Rhino.Geometry.Collections
 {
-    public partial class NurbsCurvePointList : IEnumerable<ControlPoint>
+    public partial class NurbsCurvePointList
     {
         readonly List<ControlPoint> _points;
         internal NurbsCurvePointList(List<ControlPoint> points) { _points = points; }
         public int Count => _points.Count;
         public ControlPoint this[int index] => _points[index];
-        public IEnumerator<ControlPoint> GetEnumerator() => _points.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

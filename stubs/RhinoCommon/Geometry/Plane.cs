@@ -23,9 +23,9 @@ namespace Rhino.Geometry
         }
 
         public Point3d Origin { get; set; }
-        public Vector3d XAxis { get; set; }
-        public Vector3d YAxis { get; set; }
-        public Vector3d ZAxis { get; set; }
+        public Vector3d XAxis { get; private set; }
+        public Vector3d YAxis { get; private set; }
+        public Vector3d ZAxis { get; private set; }
         public Vector3d Normal => ZAxis;
 
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
@@ -59,8 +59,8 @@ namespace Rhino.Geometry
     public partial struct Line
     {
         public Line(Point3d from, Point3d to) { From = from; To = to; }
-        public Point3d From { get; set; }
-        public Point3d To { get; set; }
+        public Point3d From { get; }
+        public Point3d To { get; }
         public Vector3d Direction => To - From;
         public double Length => From.DistanceTo(To);
         public bool IsValid => From.IsValid && To.IsValid && From != To;
@@ -76,8 +76,8 @@ namespace Rhino.Geometry
     public partial struct BoundingBox
     {
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
-        public Point3d Min { get; set; }
-        public Point3d Max { get; set; }
+        public Point3d Min { get; }
+        public Point3d Max { get; }
         public static BoundingBox Empty => new BoundingBox(new Point3d(1, 0, 0), new Point3d(-1, 0, 0));
         public static BoundingBox Unset => new BoundingBox(Point3d.Unset, Point3d.Unset);
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
@@ -90,8 +90,8 @@ namespace Rhino.Geometry
         {
             if (!other.IsValid) return;
             if (!IsValid) { this = other; return; }
-            Min = new Point3d(Math.Min(Min.X, other.Min.X), Math.Min(Min.Y, other.Min.Y), Math.Min(Min.Z, other.Min.Z));
-            Max = new Point3d(Math.Max(Max.X, other.Max.X), Math.Max(Max.Y, other.Max.Y), Math.Max(Max.Z, other.Max.Z));
+            this = new BoundingBox(new Point3d(Math.Min(Min.X, other.Min.X), Math.Min(Min.Y, other.Min.Y), Math.Min(Min.Z, other.Min.Z)),
+                new Point3d(Math.Max(Max.X, other.Max.X), Math.Max(Max.Y, other.Max.Y), Math.Max(Max.Z, other.Max.Z)));
         }
 
         internal static BoundingBox FromPoints(IEnumerable<Point3d> points)
@@ -105,8 +105,8 @@ namespace Rhino.Geometry
     public partial struct Circle
     {
         public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
-        public Plane Plane { get; set; }
-        public double Radius { get; set; }
+        public Plane Plane { get; }
+        public double Radius { get; }
         public Point3d Center => Plane.Origin;
         public NurbsCurve ToNurbsCurve() => new Arc(Plane, Radius, 0, 2 * Math.PI).ToNurbsCurve();
     }
@@ -115,10 +115,10 @@ namespace Rhino.Geometry
     {
         internal Arc(Plane plane, double radius, double startAngle, double endAngle)
         { Plane = plane; Radius = radius; StartAngle = startAngle; EndAngle = endAngle; }
-        public Plane Plane { get; set; }
-        public double Radius { get; set; }
-        internal double StartAngle { get; set; }
-        internal double EndAngle { get; set; }
+        public Plane Plane { get; }
+        public double Radius { get; }
+        internal double StartAngle { get; }
+        internal double EndAngle { get; }
         public Point3d Center => Plane.Origin;
         public bool IsCircle => Math.Abs(Math.Abs(EndAngle - StartAngle) - 2 * Math.PI) < RhinoMath.ZeroTolerance;
         internal Point3d PointAt(double angle) => Plane.PointAt(Radius * Math.Cos(angle), Radius * Math.Sin(angle));
@@ -168,7 +168,7 @@ namespace Rhino.Geometry
 
     public partial struct ComponentIndex
     {
-        public ComponentIndex(ComponentIndexType type, int index) { ComponentIndexType = type; Index = index; }
+        internal ComponentIndex(ComponentIndexType type, int index) { ComponentIndexType = type; Index = index; }
         public ComponentIndexType ComponentIndexType { get; }
         public int Index { get; }
         public static ComponentIndex Unset => new ComponentIndex(ComponentIndexType.InvalidType, -1);

@@ -21,7 +21,7 @@ namespace Rhino.Geometry
                     default: throw new IndexOutOfRangeException();
                 }
             }
-            set
+            internal set
             {
                 switch (row * 4 + column)
                 {
