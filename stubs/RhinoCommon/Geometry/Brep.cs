@@ -212,6 +212,7 @@ namespace Rhino.Geometry
         public override bool Transform(Transform xform)
         {
             _srf.Transform(xform);
+            ClearGrid();
             if (_loops != null) for (int i = 0; i < _loops.Count; i++) _loops[i] = Curve.Transformed(_loops[i], xform);
             _polygons = null;
             if (xform.Determinant < 0) Reversed = !Reversed;

@@ -234,12 +234,12 @@ namespace Rhino.Geometry
             int n = Math.Max(4, (int)Math.Ceiling(64 * T1 / (2 * Math.PI)));
             return Enumerable.Range(0, n + 1).Select(i => T1 * i / n);
         }
-        // The arc under an affine map is an ellipse arc; its extremes in each coordinate are added to the samples.
+        // The arc under an affine map is an ellipse arc: its ends and its extremes in each coordinate.
         internal override IEnumerable<Point3d> BoxPoints(Transform xform)
         {
             var o = xform * Arc.Center;
             Vector3d x = xform * (Arc.Center + Arc.Plane.XAxis * Arc.Radius) - o, y = xform * (Arc.Center + Arc.Plane.YAxis * Arc.Radius) - o;
-            var pts = SampleParams().Select(t => xform * PointAt(t)).ToList();
+            var pts = new List<Point3d> { xform * PointAt(0), xform * PointAt(T1) };
             foreach (var (cx, cy) in new[] { (x.X, y.X), (x.Y, y.Y), (x.Z, y.Z) })
                 for (int k = 0; k < 2; k++)
                 {
@@ -330,7 +330,7 @@ namespace Rhino.Geometry
         public override Vector3d TangentAt(double t) { int i = Segment(t); return _segments[i].TangentAt(Local(i, t)); }
         public override double GetLength() => _segments.Sum(s => s.GetLength());
         internal override IEnumerable<double> SampleParams() =>
-            _segments.SelectMany((s, i) => s.FineParams(Degree == 1 ? 1 : 4).Select(p => Global(i, p)).Skip(i == 0 ? 0 : 1));
+            _segments.SelectMany((s, i) => s.SampleParams().Select(p => Global(i, p)).Skip(i == 0 ? 0 : 1));
         internal override IEnumerable<Point3d> BoxPoints(Transform xform) => _segments.SelectMany(s => s.BoxPoints(xform));
         internal override Curve Reversed()
         {

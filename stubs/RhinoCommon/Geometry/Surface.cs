@@ -56,7 +56,7 @@ namespace Rhino.Geometry
         {
             var candidates = Triangles().Select(tri =>
             {
-                var q = TriangleClosest(testPoint, PointAt(tri[0].u, tri[0].v), PointAt(tri[1].u, tri[1].v), PointAt(tri[2].u, tri[2].v), out var bu, out var bv);
+                var q = TriangleClosest(testPoint, tri[0].p, tri[1].p, tri[2].p, out var bu, out var bv);
                 return (d: q.DistanceTo(testPoint), tri, bu, bv);
             }).Where(c => !double.IsNaN(c.d)).OrderBy(c => c.d).Take(6);
             u = U0; v = V0;
@@ -126,15 +126,24 @@ namespace Rhino.Geometry
         internal override IEnumerable<Point3d> BoxPoints(Transform xform) =>
             UGrid().SelectMany(u => VGrid().Select(v => xform * PointAt(u, v)));
 
-        // Grid triangles as parameter triples.
-        internal IEnumerable<(double u, double v)[]> Triangles()
+        // Grid triangles: corner parameters and points (the grid is kept until the surface moves).
+        (double u, double v, Point3d p)[,] _grid;
+        protected void ClearGrid() => _grid = null;
+        internal IEnumerable<(double u, double v, Point3d p)[]> Triangles()
         {
-            var us = UGrid(); var vs = VGrid();
-            for (int i = 0; i + 1 < us.Length; i++)
-                for (int j = 0; j + 1 < vs.Length; j++)
+            if (_grid == null)
+            {
+                var us = UGrid(); var vs = VGrid();
+                _grid = new (double, double, Point3d)[us.Length, vs.Length];
+                for (int i = 0; i < us.Length; i++)
+                    for (int j = 0; j < vs.Length; j++) _grid[i, j] = (us[i], vs[j], PointAt(us[i], vs[j]));
+            }
+            var g = _grid;
+            for (int i = 0; i + 1 < g.GetLength(0); i++)
+                for (int j = 0; j + 1 < g.GetLength(1); j++)
                 {
-                    yield return new[] { (us[i], vs[j]), (us[i + 1], vs[j]), (us[i + 1], vs[j + 1]) };
-                    yield return new[] { (us[i], vs[j]), (us[i + 1], vs[j + 1]), (us[i], vs[j + 1]) };
+                    yield return new[] { g[i, j], g[i + 1, j], g[i + 1, j + 1] };
+                    yield return new[] { g[i, j], g[i + 1, j + 1], g[i, j + 1] };
                 }
         }
 
@@ -144,7 +153,7 @@ namespace Rhino.Geometry
             var hits = new List<(double, double, double)>();
             foreach (var tri in Triangles())
             {
-                Point3d a = PointAt(tri[0].u, tri[0].v), b = PointAt(tri[1].u, tri[1].v), c = PointAt(tri[2].u, tri[2].v);
+                Point3d a = tri[0].p, b = tri[1].p, c = tri[2].p;
                 Vector3d e1 = b - a, e2 = c - a, p = Vector3d.CrossProduct(dir, e2);
                 double det = e1 * p;
                 if (Math.Abs(det) < 1e-30) continue;
@@ -214,6 +223,7 @@ namespace Rhino.Geometry
         }
         public override bool Transform(Transform xform)
         {
+            ClearGrid();
             var corners = new[] { PointAt(_u0, _v0), PointAt(_u1, _v0), PointAt(_u1, _v1), PointAt(_u0, _v1) }.Select(p => xform * p).ToList();
             if (!_plane.Transform(xform)) return false;
             var box = BoundingBox.FromPoints(corners.Select(p => { var c = _plane.Coordinates(p); return new Point3d(c.X, c.Y, 0); }));
@@ -227,7 +237,7 @@ namespace Rhino.Geometry
     internal sealed partial class ExtrusionSurface : Surface
     {
         Transform Xform = Rhino.Geometry.Transform.Identity;
-        public override bool Transform(Transform xform) { Xform = xform * Xform; return true; }
+        public override bool Transform(Transform xform) { Xform = xform * Xform; ClearGrid(); return true; }
         readonly Curve _curve;
         readonly Vector3d _direction;
         internal ExtrusionSurface(Curve curve, Vector3d direction) { _curve = curve; _direction = direction; }
@@ -249,7 +259,7 @@ namespace Rhino.Geometry
     public partial class RevSurface : Surface
     {
         Transform Xform = Rhino.Geometry.Transform.Identity;
-        public override bool Transform(Transform xform) { Xform = xform * Xform; return true; }
+        public override bool Transform(Transform xform) { Xform = xform * Xform; ClearGrid(); return true; }
         readonly Curve _curve;
         readonly Line _axis;
         readonly double _a0, _a1;
