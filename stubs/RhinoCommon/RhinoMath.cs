@@ -10,5 +10,7 @@ namespace Rhino
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
         public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
+        // Equal doubles hash alike (0.0 and -0.0 are equal but differ in their bits).
+        internal static int Hash(double x) => (x == 0 ? 0.0 : x).GetHashCode();
     }
 }

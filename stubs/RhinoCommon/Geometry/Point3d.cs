@@ -24,7 +24,7 @@ namespace Rhino.Geometry
         public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
         public bool Equals(Point3d o) => X == o.X && Y == o.Y && Z == o.Z;
         public override bool Equals(object obj) => obj is Point3d p && Equals(p);
-        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
+        public override int GetHashCode() => RhinoMath.Hash(X) ^ (RhinoMath.Hash(Y) * 397) ^ (RhinoMath.Hash(Z) * 7919);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
         internal Vector3d AsVector => new Vector3d(X, Y, Z);
     }
@@ -64,7 +64,7 @@ namespace Rhino.Geometry
         public static bool operator !=(Vector3d a, Vector3d b) => !a.Equals(b);
         public bool Equals(Vector3d o) => X == o.X && Y == o.Y && Z == o.Z;
         public override bool Equals(object obj) => obj is Vector3d v && Equals(v);
-        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
+        public override int GetHashCode() => RhinoMath.Hash(X) ^ (RhinoMath.Hash(Y) * 397) ^ (RhinoMath.Hash(Z) * 7919);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
         internal Vector3d Unit { get { var v = this; v.Unitize(); return v; } }
     }

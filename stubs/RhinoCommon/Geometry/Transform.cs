@@ -173,7 +173,7 @@ namespace Rhino.Geometry
         public override int GetHashCode()
         {
             int h = 17;
-            for (int i = 0; i < 16; i++) h = h * 31 + this[i / 4, i % 4].GetHashCode();
+            for (int i = 0; i < 16; i++) h = h * 31 + RhinoMath.Hash(this[i / 4, i % 4]);
             return h;
         }
     }
