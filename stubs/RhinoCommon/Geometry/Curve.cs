@@ -44,7 +44,7 @@ namespace Rhino.Geometry
 
         public Curve DuplicateCurve() => (Curve)Duplicate();
 
-        public virtual NurbsCurve ToNurbsCurve() => NurbsCurve.FromLinear(FineParams(16).Select(PointAt).ToList(), 1);
+        public abstract NurbsCurve ToNurbsCurve();
 
         public virtual double GetLength()
         {
@@ -123,7 +123,7 @@ namespace Rhino.Geometry
         }
 
         // Golden-section search for the minimum of f on [lo, hi].
-        internal static double Minimize(Func<double, double> f, double lo, double hi)
+        static double Minimize(Func<double, double> f, double lo, double hi)
         {
             const double g = 0.6180339887498949;
             double a = lo, b = hi, c = b - g * (b - a), d = a + g * (b - a), fc = f(c), fd = f(d);
