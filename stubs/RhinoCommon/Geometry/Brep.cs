@@ -61,6 +61,7 @@ namespace Rhino.Geometry
             return Enumerable.Range(0, 9).All(i => a.PointAt(a.T0 + (a.T1 - a.T0) * i / 8).DistanceTo(b.PointAt(b.T0 + (b.T1 - b.T0) * i / 8)) <= tol);
         }
 
+        // A brep without open loops comes back as a copy; one whose open loops cannot be capped gives null.
         public Brep CapPlanarHoles(double tolerance)
         {
             var brep = DuplicateBrep();
@@ -74,7 +75,7 @@ namespace Rhino.Geometry
                 brep._naked.Remove(loop);
                 capped++;
             }
-            if (capped == 0) return null;
+            if (capped == 0 && brep._naked.Count > 0) return null;
             if (brep._naked.Count == 0) brep.OrientOutward();
             return brep;
         }
