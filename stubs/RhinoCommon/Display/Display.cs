@@ -31,13 +31,14 @@ namespace Rhino.Display
         public RhinoViewport ActiveViewport { get; } = new RhinoViewport();
     }
 
-    // Plan (top) parallel projection on a 1000 x 800 pixel window: window X grows with world X, window Y
-    // grows against world Y; rays run down the world Z axis.
+    // Plan (top) parallel projection on a 1000 x 800 pixel window, at first one world unit per pixel with the
+    // world origin at the window's centre: window X grows with world X, window Y against world Y; rays run
+    // down the world Z axis.
     public partial class RhinoViewport
     {
         const double Width = 1000, Height = 800, Depth = 1.0e5;
         Point3d _center = Point3d.Origin;
-        double _unitsPerPixel = 0.1;
+        double _unitsPerPixel = 1;
 
         public Point2d WorldToClient(Point3d worldPoint) => new Point2d(
             Width / 2 + (worldPoint.X - _center.X) / _unitsPerPixel,
