@@ -29,9 +29,9 @@ namespace Rhino.Input.Custom
     public partial class GetPoint : GetBaseClass
     {
         internal Point3d _point = Point3d.Unset;
-        Point3d _basePoint = Point3d.Unset;
 
-        public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) => _basePoint = basePoint;
+        // The base point only anchors what Rhino draws while the mouse moves; nothing is drawn here.
+        public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { }
 
         // A typed point x,y,z (or x,y) is the mouse moving to that point's window position and clicking there.
         public GetResult Get() => Ask(token =>
