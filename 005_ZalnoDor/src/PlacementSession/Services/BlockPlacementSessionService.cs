@@ -552,8 +552,8 @@ namespace ZalnoDor.Services
                         previewEditMouse = new PreviewEditMouseService(
                             doc,
                             brep,
-                            getPreviewStates: () => previewManager.Placements.EditStates as List<DataObjectEditState> ?? previewManager.Placements.EditStates.ToList(),
-                            onLabelClicked: (DataObjectEditState state) =>
+                            getEditStates: () => previewManager.Placements.EditStates as List<DataObjectEditState> ?? previewManager.Placements.EditStates.ToList(),
+                            onClicked: (DataObjectEditState state) =>
                             {
                                 // BUG-7 FIX: Guard against re-triggering while already in re-pick mode
                                 if (previewManager.Session.Mode == PreviewEditMode.RePicking)
@@ -563,7 +563,7 @@ namespace ZalnoDor.Services
                                 }
                                 
                                 LibraryLog.Info($"Block {state.Index + 1} clicked - entering re-pick mode");
-                                ZalnoDor.Services.PreviewToastService.Show($"Click a new location for block {state.Index + 1}", durationSeconds: 2.5, backgroundColor: System.Drawing.Color.FromArgb(230, 255, 180, 220));
+                                ZalnoDor.Services.PreviewToastService.Show($"Click a new location for block {state.Index + 1}", seconds: 2.5, color: System.Drawing.Color.FromArgb(230, 255, 180, 220));
 
                                 var savedState = ZalnoDor.Services.Preview.ConfigSnapshot.FromConfig(
                                     config.RotationDegrees, config.ScaleFactorX, config.ScaleFactorY,
@@ -586,8 +586,8 @@ namespace ZalnoDor.Services
                                     previewManager.Placements.DeleteObjectsAt(state.Index);
                                 }
                             },
-                            onLabelRightClicked: null,
-                            onDragStart: (DataObjectEditState state) =>
+                            onDragged: null,
+                            onDragStarted: (DataObjectEditState state) =>
                             {
                                 // BUG-8 FIX: Guard against being in drag mode already
                                 if (previewManager.Session.Mode == PreviewEditMode.Dragging)
@@ -624,8 +624,8 @@ namespace ZalnoDor.Services
                             previewEditMouse = new PreviewEditMouseService(
                                 doc,
                                 brep,
-                                getPreviewStates: () => previewManager.Placements.EditStates as List<DataObjectEditState> ?? previewManager.Placements.EditStates.ToList(),
-                                onLabelClicked: (DataObjectEditState state) =>
+                                getEditStates: () => previewManager.Placements.EditStates as List<DataObjectEditState> ?? previewManager.Placements.EditStates.ToList(),
+                                onClicked: (DataObjectEditState state) =>
                                 {
                                     // BUG-7 FIX: Guard against re-triggering while already in re-pick mode
                                     if (previewManager.Session.Mode == PreviewEditMode.RePicking)
@@ -654,8 +654,8 @@ namespace ZalnoDor.Services
                                         previewManager.Placements.DeleteObjectsAt(state.Index);
                                     }
                                 },
-                                onLabelRightClicked: null,
-                                onDragStart: null,
+                                onDragged: null,
+                                onDragStarted: null,
                                 log: (msg) => LibraryLog.Info($"[EditSession] {msg}"));
                             previewEditMouse.Enable();
                         }
@@ -1108,8 +1108,8 @@ namespace ZalnoDor.Services
                                 previewEditMouse = new PreviewEditMouseService(
                                     doc,
                                     brep,
-                                    getPreviewStates: () => previewManager.Placements.EditStates as List<DataObjectEditState> ?? previewManager.Placements.EditStates.ToList(),
-                                    onLabelClicked: (DataObjectEditState state) =>
+                                    getEditStates: () => previewManager.Placements.EditStates as List<DataObjectEditState> ?? previewManager.Placements.EditStates.ToList(),
+                                    onClicked: (DataObjectEditState state) =>
                                     {
                                         // Guard against re-triggering while already in re-pick mode
                                         if (previewManager.Session.Mode == PreviewEditMode.RePicking)
@@ -1119,7 +1119,7 @@ namespace ZalnoDor.Services
                                         }
 
                                         LibraryLog.Info($"Data object {state.Index + 1} clicked - entering re-pick mode");
-                                        ZalnoDor.Services.PreviewToastService.Show($"Click a new location for object {state.Index + 1}", durationSeconds: 2.5, backgroundColor: System.Drawing.Color.FromArgb(230, 255, 180, 220));
+                                        ZalnoDor.Services.PreviewToastService.Show($"Click a new location for object {state.Index + 1}", seconds: 2.5, color: System.Drawing.Color.FromArgb(230, 255, 180, 220));
 
                                         var savedState = ZalnoDor.Services.Preview.ConfigSnapshot.FromConfig(
                                             config.RotationDegrees, config.ScaleFactorX, config.ScaleFactorY,
@@ -1142,8 +1142,8 @@ namespace ZalnoDor.Services
                                             previewManager.Placements.DeleteObjectsAt(state.Index);
                                         }
                                     },
-                                    onLabelRightClicked: null,
-                                    onDragStart: (DataObjectEditState state) =>
+                                    onDragged: null,
+                                    onDragStarted: (DataObjectEditState state) =>
                                     {
                                         // Guard against being in drag mode already
                                         if (previewManager.Session.Mode == PreviewEditMode.Dragging)
@@ -1304,7 +1304,7 @@ namespace ZalnoDor.Services
                                     TryMoveTextDot(doc, editState.LabelDotId, $"{editState.Index + 1}", instancePosition);
                                     LibraryLog.Info($"[CLICK-TO-EDIT] Object {rePickIdx + 1} re-placed at {instancePosition} (rot={config.RotationDegrees:F1}, scale={config.ScaleFactorX:F2})");
 
-                                    ZalnoDor.Services.PreviewToastService.Show($"Object {rePickIdx + 1} re-placed", durationSeconds: 1.5, backgroundColor: System.Drawing.Color.FromArgb(230, 180, 255, 180));
+                                    ZalnoDor.Services.PreviewToastService.Show($"Object {rePickIdx + 1} re-placed", seconds: 1.5, color: System.Drawing.Color.FromArgb(230, 180, 255, 180));
                                 }
 
                                 previewEditMouse?.ClearRePick();

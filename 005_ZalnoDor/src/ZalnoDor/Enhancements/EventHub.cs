@@ -30,3 +30,17 @@ namespace ZalnoDor.Enhancements
         ValidationResult Validate(T input);
     }
 }
+
+namespace ZalnoDor.Enhancements
+{
+    public interface IPlugin
+    {
+        string Name { get; }
+        int Priority { get; }
+        bool IsEnabled { get; set; }
+        void Initialize();
+        void Shutdown();
+    }
+
+    public interface IPreviewStrategy { }
+}

@@ -10,6 +10,7 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Input.Custom;
 using Rhino.Runtime;
+using BlockDataRecord = ZalnoDor.Services.BlockDataRecord;
 
 namespace ZalnoDor.Interaction
 {
@@ -1114,8 +1115,8 @@ namespace ZalnoDor.Interaction
             if (records == null || records.Count == 0) return;
 
             _blockDataRecords = records;
-            _blockDataOrientCurve = BlockDataGeometryService.TryGetAllNamedCurvesJoined(records, "Orient", treatClosedAsOpen: true);
-            _blockDataBlockCurve = BlockDataGeometryService.TryGetNamedCurve(records, "Block", treatClosedAsOpen: false, sourceLayerContains: "Circle");
+            _blockDataOrientCurve = BlockDataGeometryService.TryGetAllNamedCurvesJoined(records, "Orient", preferPolyline: true);
+            _blockDataBlockCurve = BlockDataGeometryService.TryGetNamedCurve(records, "Block", preferPolyline: false, typeFilter: "Circle");
 
             foreach (var record in records)
             {

@@ -8,6 +8,7 @@ using ZalnoDor.Core;
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using Point = System.Drawing.Point;
 
 namespace ZalnoDor.Services
 {

@@ -168,7 +168,7 @@ namespace ZalnoDor.Services
 
             PreviewToastService.Show(
                 $"Pair {_currentIndex + 1}/{_targets.Count}: {target.SizeToken}",
-                durationSeconds: 3.0,
+                seconds: 3.0,
                 color: toastColor);
 
             AnimateToTarget(target);

@@ -4,6 +4,7 @@ using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
 using ZalnoDor.Contracts;
+using Point = System.Drawing.Point;
 
 namespace ZalnoDor.Services
 {
