@@ -1120,11 +1120,14 @@ namespace ZalnoDor.Tracking
                 if (key == null)
                     return;
                     
+                foreach (var fileKeyName in key.GetSubKeyNames())
+                {
+                using var fileKey = key.OpenSubKey(fileKeyName, writable: true);
                 var entriesToRemove = new System.Collections.Generic.List<string>();
                 
-                foreach (var valueName in key.GetValueNames())
+                foreach (var valueName in fileKey.GetValueNames())
                 {
-                    var lockInfo = key.GetValue(valueName) as string;
+                    var lockInfo = fileKey.GetValue(valueName) as string;
                     if (string.IsNullOrWhiteSpace(lockInfo))
                     {
                         entriesToRemove.Add(valueName);
@@ -1138,7 +1141,7 @@ namespace ZalnoDor.Tracking
                         continue;
                     }
 
-                    if (!int.TryParse(parts[0], out var pid))
+                    if (!int.TryParse(valueName, out var pid))
                     {
                         entriesToRemove.Add(valueName);
                         continue;
@@ -1156,12 +1159,13 @@ namespace ZalnoDor.Tracking
                 // Remove stale entries
                 foreach (var staleEntry in entriesToRemove)
                 {
-                    key.DeleteValue(staleEntry, throwOnMissingValue: false);
+                    fileKey.DeleteValue(staleEntry, throwOnMissingValue: false);
                 }
                 
                 if (entriesToRemove.Count > 0)
                 {
                     DocumentTrackingLog.Info($"Cleaned up {entriesToRemove.Count} stale file lock(s)");
+                }
                 }
             }
             catch (Exception ex)
