@@ -29,10 +29,15 @@ namespace ZalnoDor.Services
         public static Result<BrepRayHit> RayShoot(Ray3d ray, Brep brep)
         {
             if (brep == null || !brep.IsValid) return Result<BrepRayHit>.Fail("Invalid brep");
-            var points = Intersection.RayShoot(ray, new GeometryBase[] { brep }, 1);
+            var box = brep.GetBoundingBox(true);
+            var direction = ray.Direction;
+            if (!direction.Unitize()) return Result<BrepRayHit>.Fail("Ray has no direction");
+            var reach = new LineCurve(ray.Position, ray.Position + direction * (ray.Position.DistanceTo(box.Center) + box.Diagonal.Length));
+            Intersection.CurveBrep(reach, brep, RhinoMath.ZeroTolerance, out Curve[] _, out Point3d[] points);
             if (points == null || points.Length == 0) return Result<BrepRayHit>.Fail("Ray misses the brep");
+            var first = points.OrderBy(p => p.DistanceTo(ray.Position)).First();
 
-            if (!brep.ClosestPoint(points[0], out Point3d point, out ComponentIndex component, out double _, out double _, double.MaxValue, out Vector3d normal))
+            if (!brep.ClosestPoint(first, out Point3d point, out ComponentIndex component, out double _, out double _, double.MaxValue, out Vector3d normal))
                 return Result<BrepRayHit>.Fail("No closest point on the brep");
             if (!normal.Unitize()) normal = Vector3d.ZAxis;
             if (normal * ray.Direction > 0) normal = -normal;
@@ -49,7 +54,7 @@ namespace ZalnoDor.Services
             using (var go = new GetObject())
             {
                 go.SetCommandPrompt(prompt);
-                go.GeometryFilter = ObjectType.Surface | ObjectType.PolysrfFilter;
+                go.GeometryFilter = ObjectType.Surface | ObjectType.Brep;
                 go.SubObjectSelect = false;
                 if (go.Get() != GetResult.Object) return Result<ObjRef>.Fail("Selection cancelled");
                 return Result<ObjRef>.Ok(go.Object(0));
@@ -76,7 +81,12 @@ namespace ZalnoDor.Services
         {
             if (doc == null || string.IsNullOrEmpty(pattern)) return Result<IReadOnlyList<InstanceDefinition>>.Fail("No document or pattern");
             var regex = new Regex("^" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
-            var found = doc.InstanceDefinitions.Where(d => d != null && !d.IsDeleted && regex.IsMatch(d.Name)).ToList();
+            var found = new List<InstanceDefinition>();
+            for (int i = 0; i < doc.InstanceDefinitions.Count; i++)
+            {
+                var definition = doc.InstanceDefinitions[i];
+                if (definition != null && !definition.IsDeleted && regex.IsMatch(definition.Name)) found.Add(definition);
+            }
             return found.Count > 0
                 ? Result<IReadOnlyList<InstanceDefinition>>.Ok(found)
                 : Result<IReadOnlyList<InstanceDefinition>>.Fail($"No block matches '{pattern}'");
