@@ -29,15 +29,10 @@ namespace ZalnoDor.Services
         public static Result<BrepRayHit> RayShoot(Ray3d ray, Brep brep)
         {
             if (brep == null || !brep.IsValid) return Result<BrepRayHit>.Fail("Invalid brep");
-            var box = brep.GetBoundingBox(true);
-            var direction = ray.Direction;
-            if (!direction.Unitize()) return Result<BrepRayHit>.Fail("Ray has no direction");
-            var reach = new LineCurve(ray.Position, ray.Position + direction * (ray.Position.DistanceTo(box.Center) + box.Diagonal.Length));
-            Intersection.CurveBrep(reach, brep, RhinoMath.ZeroTolerance, out Curve[] _, out Point3d[] points);
+            var points = Intersection.RayShoot(ray, new GeometryBase[] { brep }, 1);
             if (points == null || points.Length == 0) return Result<BrepRayHit>.Fail("Ray misses the brep");
-            var first = points.OrderBy(p => p.DistanceTo(ray.Position)).First();
 
-            if (!brep.ClosestPoint(first, out Point3d point, out ComponentIndex component, out double _, out double _, double.MaxValue, out Vector3d normal))
+            if (!brep.ClosestPoint(points[0], out Point3d point, out ComponentIndex component, out double _, out double _, double.MaxValue, out Vector3d normal))
                 return Result<BrepRayHit>.Fail("No closest point on the brep");
             if (!normal.Unitize()) normal = Vector3d.ZAxis;
             if (normal * ray.Direction > 0) normal = -normal;

@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+using Rhino.Input.Custom;
+using Rhino.PlugIns;
+using ZalnoDor.Enhancements;
+using ZalnoDor.Interaction;
+using ZalnoDor.Services;
+using Keys = System.Windows.Forms.Keys;
+
+namespace GaltaRia.Tests
+{
+    // The stand-in's command line (typed tokens, the active document) is shared by the whole process.
+    [Collection("Rhino command line")]
+    public class ZalnoDorPlacementTests
+    {
+        private static Brep Square(double size) => Brep.CreatePlanarBreps(new PolylineCurve(new[]
+        {
+            new Point3d(0, 0, 0), new Point3d(size, 0, 0), new Point3d(size, size, 0), new Point3d(0, size, 0), new Point3d(0, 0, 0)
+        }))[0];
+
+        private static InstanceDefinition AddDefinition(RhinoDoc doc, string name) =>
+            doc.InstanceDefinitions[doc.InstanceDefinitions.Add(name, string.Empty, Point3d.Origin,
+                new GeometryBase[] { new LineCurve(new Point3d(-1, 0, 0), new Point3d(1, 0, 0)) })];
+
+        private static T WithTyped<T>(string lines, Func<T> run)
+        {
+            var saved = Console.In;
+            Console.SetIn(new StringReader(lines));
+            try { return run(); }
+            finally { Console.SetIn(saved); }
+        }
+
+        [Fact]
+        public void SingleSessionPlacesTheTypedPointWithTheHotkeyElevation()
+        {
+            var doc = RhinoDoc.New();
+            var brep = Square(10);
+            var definition = AddDefinition(doc, "Probe");
+            var pair = new ZalnoDor.Core.PairDefinitionInfo(definition, definition, "2.0", Vector3d.Unset,
+                Point3d.Origin, Point3d.Origin, new Vector3d(2, 1, 1), null, Transform.Identity, Transform.Identity);
+
+            int placed = WithTyped("Key=W 5,5,0\n\n", () => BlockPlacementSessionService.RunSingleBlockPlacementSession(
+                doc, brep, null, pair,
+                (RhinoDoc d, Brep b, Func<InstanceDefinition> getDefinition, string prompt, out Transform t, out string error,
+                    BlockPlacementConfig config, Func<List<Transform>> previews) =>
+                    BlockPlacementSessionService.TryGetBlockPlacementOnBrep(d, b, getDefinition, prompt, out t, out error, config,
+                        () => previews(), () => false, BlockTransformService.BuildPlacementTransform),
+                (Keys key, BlockPlacementConfig config, RhinoDoc d, List<Guid> ids, ref int count) =>
+                    BlockHotkeyService.HandleBasicHotkey(key, config, d, ids, ref count),
+                BlockAttributeService.ApplyPlacementAttributes,
+                BlockAttributeService.ApplyBlockDataToInstance,
+                BlockAttributeService.ApplyBlockDataToDefinition));
+
+            Assert.Equal(1, placed);
+            var instance = Assert.Single(doc.Objects.OfType<InstanceObject>());
+            Assert.Equal(new Point3d(5, 5, 0.05), instance.InstanceXform * Point3d.Origin);
+            Assert.True(BlockAttributeService.TryGetPlacementOptions(doc, instance.Id, out _, out _, out _, out _, out double elevation, out _));
+            Assert.Equal(0.05, elevation, 6);
+            Assert.Empty(doc.Objects.Where(o => o.Attributes.Name == "__GaltaRiaBlockPreview"));
+        }
+
+        [Fact]
+        public void RayHitOnBrepFacesTheViewerOnEitherSide()
+        {
+            var brep = Square(10);
+            var fromAbove = BrepHitTest.RayShoot(new Ray3d(new Point3d(2, 3, 50), -Vector3d.ZAxis), brep);
+            var fromBelow = BrepHitTest.RayShoot(new Ray3d(new Point3d(2, 3, -50), Vector3d.ZAxis), brep);
+            var miss = BrepHitTest.RayShoot(new Ray3d(new Point3d(20, 3, 50), -Vector3d.ZAxis), brep);
+
+            Assert.True(fromAbove.Success);
+            Assert.Equal(0, fromAbove.Value.Point.DistanceTo(new Point3d(2, 3, 0)), 6);
+            Assert.Equal(Vector3d.ZAxis, fromAbove.Value.Normal);
+            Assert.Equal(0, fromAbove.Value.ComponentIndex.Index);
+            Assert.Equal(-Vector3d.ZAxis, fromBelow.Value.Normal);
+            Assert.False(miss.Success);
+        }
+
+        [Fact]
+        public void PlacementTransformLiftsAlongTheFlippedNormalAndTurnsAboutIt()
+        {
+            var lifted = BlockTransformService.BuildPlacementTransformXY(new Point3d(3, 4, 0), Vector3d.ZAxis, 90, 1, 1, 1, 2, false, null);
+            var flipped = BlockTransformService.BuildPlacementTransformXY(new Point3d(3, 4, 0), Vector3d.ZAxis, 0, 1, 1, 1, 2, true, null);
+
+            Assert.Equal(0, (lifted * Point3d.Origin).DistanceTo(new Point3d(3, 4, 2)), 9);
+            Assert.Equal(0, (flipped * Point3d.Origin).DistanceTo(new Point3d(3, 4, -2)), 9);
+            Assert.Equal(0, (flipped * Vector3d.ZAxis - -Vector3d.ZAxis).Length, 9);
+            var turnedX = lifted * Vector3d.XAxis;
+            Assert.Equal(0, turnedX * Vector3d.XAxis, 9);
+            Assert.Equal(0, turnedX * Vector3d.ZAxis, 9);
+        }
+
+        [Fact]
+        public void SizeTokenFindsTheLibraryFileOnceAndCarriesItsBlockData()
+        {
+            var doc = RhinoDoc.New();
+            var library = Path.Combine(Path.GetTempPath(), "ZalnoLib" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(library);
+            File.WriteAllText(Path.Combine(library, "Block_3.6.3dm"),
+                "{\"objects\":[{\"geometry\":{\"type\":\"line\",\"from\":[0,0,0],\"to\":[3.6,0,0]}," +
+                "\"attributes\":{\"userStrings\":{\"GaltaRia_BlockData\":\"1;Line~Orient~~0,0,0,3.6,0,0~\"}}}]}");
+            var settings = LibrarySettings.Instance;
+            var previous = settings.LibraryFolderPath;
+            settings.LibraryFolderPath = library;
+            try
+            {
+                var token = BlockPlacementUtilities.Instance.ComputeSizeToken(new Vector3d(3.68, 2, 1));
+                var first = BlockDefinitionLoaderService.Instance.LoadBlockDefinitionFromLibrary(doc, token);
+                var second = BlockDefinitionLoaderService.Instance.LoadBlockDefinitionFromLibrary(doc, token);
+
+                Assert.Equal("3.6", token);
+                Assert.Equal(Path.GetFileName(library) + "_3.6", first.Name);
+                Assert.Equal(first.Index, second.Index);
+                Assert.Equal(1, doc.InstanceDefinitions.Count);
+                Assert.Equal("1;Line~Orient~~0,0,0,3.6,0,0~", BlockDataService.TryGetBlockDataFromDefinition(first));
+                Assert.Null(BlockDefinitionLoaderService.Instance.LoadBlockDefinitionFromLibrary(doc, "9.9"));
+                Assert.Same(first, BlockDefinitionLoaderService.Instance.LoadBlockDefinitionFromLibrary(doc, "9.9", first));
+            }
+            finally
+            {
+                settings.LibraryFolderPath = previous;
+                Directory.Delete(library, true);
+            }
+        }
+
+        [Fact]
+        public void BlockDataOnAnInstanceRoundTripsToItsNamedCurves()
+        {
+            var doc = RhinoDoc.New();
+            var instanceId = doc.Objects.AddInstanceObject(AddDefinition(doc, "Data").Index, Transform.Identity);
+            var raw = "2;Line~Orient~~0,0,0,4,0,0~;Circle~Block~Circles~1,1,0,0,0,1~2.5";
+            var encoded = "BB64:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(raw));
+
+            BlockAttributeService.ApplyBlockDataToInstance(doc, instanceId, encoded);
+            var stored = BlockAttributeService.GetBlockDataFromInstance(doc, instanceId);
+            var records = BlockDataGeometryService.DeserializeBlockDataRecords(
+                Encoding.UTF8.GetString(Convert.FromBase64String(stored.Substring("BB64:".Length))));
+
+            Assert.Equal(encoded, stored);
+            var block = BlockDataGeometryService.TryGetNamedCurve(records, "Block", false, "Circle");
+            Assert.True(block.TryGetCircle(out Circle circle));
+            Assert.Equal(2.5, circle.Radius, 9);
+            Assert.Equal(4, BlockDataGeometryService.TryGetAllNamedCurvesJoined(records, "Orient", true).GetLength(), 9);
+        }
+        [Fact]
+        public void KeyboardAdapterRunsBindingsAndSkipsModifiedKeys()
+        {
+            var heard = new List<Keys>();
+            int nextPair = 0;
+            HotkeyRegistry.Instance.Register(new HotkeyBinding(Keys.N, "Probe.Next", "next", () => ++nextPair > 0));
+            try
+            {
+                using (var adapter = new CommandKeyboardAdapter(HotkeyRegistry.Instance, false, false))
+                using (var gp = new GetPoint())
+                {
+                    adapter.HotkeyTriggered += (sender, key) => heard.Add(key);
+                    adapter.SuppressEcho(new[] { Keys.Q, Keys.Z, Keys.N });
+                    adapter.StartMonitoring(new[] { Keys.Q, Keys.Z, Keys.N });
+                    WithTyped("Key=ControlKey Key=Z Key=Q Key=N Key=E\n", () => gp.Get());
+                }
+            }
+            finally
+            {
+                HotkeyRegistry.Instance.Unregister("Probe.Next");
+            }
+
+            Assert.Equal(Keys.Q, Assert.Single(heard));
+            Assert.Equal(1, nextPair);
+        }
+
+        private sealed class ProbePlugIn : PlugIn { }
+
+        [Fact]
+        public void RecentFilesKeepNewestFirstWithinTheLimitAcrossSessions()
+        {
+            var store = new ProbePlugIn().Settings;
+            var key = "Probe.Recent." + Guid.NewGuid().ToString("N");
+            var recent = new RecentFilesService(key, () => store, null, 2);
+            recent.Add("a.3dm");
+            recent.Add("b.3dm");
+            recent.Add("A.3DM");
+            recent.Add("c.3dm");
+
+            Assert.Equal(new[] { "c.3dm", "A.3DM" }, recent.Files);
+            Assert.Equal(new[] { "c.3dm", "A.3DM" }, new RecentFilesService(key, () => store, null, 2).Files);
+            recent.Remove("c.3dm");
+            Assert.Equal("A.3DM", recent.GetByIndex(0));
+            Assert.Null(recent.GetByIndex(1));
+        }
+    }
+}
