@@ -67,6 +67,38 @@ namespace GaltaRia.Tests
         }
 
         [Fact]
+        public void MultiPairSessionPlacesTheBlockOfThePairChosenWithN()
+        {
+            var doc = RhinoDoc.New();
+            var brep = Square(10);
+            var first = AddDefinition(doc, "Pair1");
+            var second = AddDefinition(doc, "Pair2");
+            ZalnoDor.Core.PairDefinitionInfo Pair(InstanceDefinition d, string token, double x) => new ZalnoDor.Core.PairDefinitionInfo(d, d, token,
+                Vector3d.XAxis, new Point3d(x, 2, 0), new Point3d(x + 2, 2, 0), new Vector3d(2, 1, 1), null, Transform.Identity, Transform.Identity);
+
+            int placed = WithTyped("Key=N 5,5,0\n\n", () => BlockPlacementSessionService.RunMultiPairPlacementSession(
+                doc, brep, null, new List<ZalnoDor.Core.PairDefinitionInfo> { Pair(first, "1.0", 1), Pair(second, "2.0", 6) },
+                (RhinoDoc d, Brep b, Func<InstanceDefinition> getDefinition, string prompt, out Transform t, out string error,
+                    BlockPlacementConfig config, Func<List<Transform>> previews) =>
+                    BlockPlacementSessionService.TryGetBlockPlacementOnBrep(d, b, getDefinition, prompt, out t, out error, config,
+                        () => previews(), () => false, BlockTransformService.BuildPlacementTransform),
+                (Keys key, BlockPlacementConfig config, RhinoDoc d, List<Guid> ids, ref int count) => { },
+                BlockAttributeService.ApplyPlacementAttributes,
+                BlockAttributeService.ApplyBlockDataToInstance,
+                BlockAttributeService.ApplyBlockDataToDefinition,
+                BlockPlacementUtilities.TryGetMirrorPlane,
+                (d, token) => null,
+                BlockPlacementUtilities.Instance.GetDefinitionBoundingBox,
+                e => { },
+                name => { }));
+
+            Assert.Equal(1, placed);
+            var instance = Assert.Single(doc.Objects.OfType<InstanceObject>());
+            Assert.Same(second, instance.InstanceDefinition);
+            Assert.Equal(new Point3d(5, 5, 0), instance.InstanceXform * Point3d.Origin);
+        }
+
+        [Fact]
         public void RayHitOnBrepFacesTheViewerOnEitherSide()
         {
             var brep = Square(10);
