@@ -48,7 +48,7 @@ namespace BlockBuilder
                 if (!applyResult.Success)
                 {
                     return ChainResult<GeometryBase>.Fail(applyResult.Error,
-                        failedOperationIndex: i);
+                        failedIndex: i);
                 }
                 current = applyResult.Value;
             }
