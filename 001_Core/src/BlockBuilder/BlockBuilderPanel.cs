@@ -905,6 +905,7 @@ namespace BlockBuilder
             BlockBuilderHotkeys.RegisterAll(this);
 
             // Register Rhino 8 service for commands
+            BlockBuilderServiceLocator.Initialize();
             BlockBuilderServiceRegistration.RegisterPanel(this);
 
             // Register actual Rhino commands for script execution
