@@ -1,0 +1,70 @@
+using System.Linq;
+using BlockBuilder;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+
+namespace GaltaRia.Tests
+{
+    // The block data the panel saves and loads, and the operation chains it rebuilds geometry from.
+    [Collection("Rhino document")]
+    public sealed class BlockBuilderStorageTests
+    {
+        static GeometryChain CircleChain() =>
+            GeometryChain.FromCurve("Circle", new double[] { 3, 0, 0, 0, 0, 1 }, new double[] { 1 })
+                .Then(OperationStep.Planar())
+                .Then(OperationStep.Mirror(Plane.WorldYZ));
+
+        [Fact]
+        public void RecordsRoundTripThroughTheBlockAndTheInstanceDataComesFirst()
+        {
+            var doc = RhinoDoc.New();
+            var entry = new BuilderEntry(BuilderEntryType.Surface, "Disc;1~a", "src", Point3d.Unset, System.Guid.Empty)
+            {
+                StoredType = "Planar",
+                ParentType = "Circle",
+                ParentPoints = new[] { 0.5, -2, 0, 0, 0, 1 },
+                ParentParams = new[] { 1.25 },
+                OperationChain = CircleChain()
+            };
+            int index = BlockSerializer.TrySaveToBlock(doc, "B", new[] { entry }).Value;
+            Assert.Equal(index, BlockSerializer.TrySaveToBlock(doc, "B", new[] { entry }).Value - 1);   // saved again: replaced
+            Assert.True(doc.InstanceDefinitions[index].IsDeleted);
+
+            var loaded = BlockSerializer.LoadFromDefinition(doc, doc.InstanceDefinitions.Find("B", true), out _).Single();
+            Assert.Equal(new[] { "Planar", "Surface", "Disc;1~a", "src", "Circle" },
+                new[] { loaded.Type, loaded.EntryType, loaded.Name, loaded.SourceName, loaded.ParentType });
+            Assert.Equal(entry.ParentPoints, loaded.ParentPoints);
+            Assert.Equal(entry.ParentParams, loaded.ParentParams);
+            Assert.Equal(CircleChain().Serialize(), loaded.OperationChain.Serialize());
+
+            var instance = (InstanceObject)doc.Objects.Find(doc.Objects.AddInstanceObject(index + 1, Transform.Identity));
+            instance.Attributes.SetUserString("_bb_data", BlockSerializer.SerializeRecordsForAttach(new[] { new GeometryRecord { Type = "Point", Name = "P" } }));
+            Assert.Equal("P", BlockSerializer.TryLoadFromInstance(doc, instance).Value.Single().Name);
+
+            instance.Attributes.SetUserString("_bb_data", "BB64:not base64!");
+            var bad = BlockSerializer.TryLoadFromInstance(doc, instance);
+            Assert.False(bad.Success);
+            Assert.Equal("BB_SERIAL_FAIL", bad.ErrorCode);
+        }
+
+        [Fact]
+        public void ChainRebuildsItsGeometryAndNamesTheStepThatFails()
+        {
+            var chain = GeometryChain.Deserialize(CircleChain().Serialize());
+            var brep = ChainReconstructor.TryGetBrep(chain).Value;
+            var box = brep.GetBoundingBox(true);
+            Assert.True(box.Min.DistanceTo(new Point3d(-4, -1, 0)) < 1e-6 && box.Max.DistanceTo(new Point3d(-2, 1, 0)) < 1e-6);
+
+            var failing = ChainReconstructor.TryReconstruct(chain.Extend(OperationStep.Create("Loft", null)));
+            Assert.False(failing.Success);
+            Assert.Equal(2, failing.FailedOperationIndex);
+            Assert.Equal("Operation 'Loft' returned null.", failing.Error);
+
+            Assert.Equal("Chain has no base curve points.",
+                ChainReconstructor.TryGetCurve(GeometryChain.FromCurve("Line", null)).Error);
+            Assert.StartsWith("Reconstructed geometry is not a Curve", ChainReconstructor.TryGetCurve(chain).Error);
+        }
+    }
+}
