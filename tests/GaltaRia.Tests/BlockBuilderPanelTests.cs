@@ -16,7 +16,7 @@ namespace GaltaRia.Tests
 {
     // The Block Builder panel, registered and opened through Panels as the plug-in and Ten_BlockBuilder do,
     // in a real window; its menus, buttons and hotkeys are driven, and their prompts answered on the command line.
-    [Collection("Rhino document")]
+    [Collection("Rhino command line")]
     public sealed class BlockBuilderPanelTests : IDisposable
     {
         sealed class Host : PlugIn { }

@@ -8,7 +8,7 @@ using Xunit;
 namespace GaltaRia.Tests
 {
     // The block data the panel saves and loads, and the operation chains it rebuilds geometry from.
-    [Collection("Rhino document")]
+    [Collection("Rhino command line")]
     public sealed class BlockBuilderStorageTests
     {
         static GeometryChain CircleChain() =>
