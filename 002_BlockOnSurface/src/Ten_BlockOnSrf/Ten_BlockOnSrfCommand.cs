@@ -15,6 +15,7 @@ using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.Runtime;
+using Result = Rhino.Commands.Result;
 
 namespace BlockOnSurface
 {

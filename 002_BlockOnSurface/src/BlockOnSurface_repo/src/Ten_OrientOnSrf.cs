@@ -17,6 +17,7 @@ using Rhino.Runtime;
 using ZalnoDor.Enhancements;
 using System.Windows.Forms;
 using System.Threading;
+using Result = Rhino.Commands.Result;
 
 namespace BlockOnSurface
 {
@@ -225,7 +226,7 @@ namespace BlockOnSurface
             }
         }
 
-        private Result<List<BlockInstanceInfo>> SelectBlockInstances(
+        private Result<List<ZalnoDor.Core.BlockInstanceInfo>> SelectBlockInstances(
             RhinoDoc doc,
             out SizeOption sizeOption,
             out BlockSelectionMode? modeOverride,
@@ -342,16 +343,16 @@ namespace BlockOnSurface
 
                     if (res == GetResult.Cancel)
                     {
-                        return Result<List<BlockInstanceInfo>>.Fail("Operation cancelled by user");
+                        return Result<List<ZalnoDor.Core.BlockInstanceInfo>>.Fail("Operation cancelled by user");
                     }
 
                     if (gp.ObjectCount == 0)
                     {
-                        return Result<List<BlockInstanceInfo>>.Fail("No object selected");
+                        return Result<List<ZalnoDor.Core.BlockInstanceInfo>>.Fail("No object selected");
                     }
 
                     // Collect block instance info
-                    var blockInfos = new List<BlockInstanceInfo>();
+                    var blockInfos = new List<ZalnoDor.Core.BlockInstanceInfo>();
                     var seen = new HashSet<Guid>();
 
                     for (int i = 0; i < gp.ObjectCount; i++)
@@ -367,7 +368,7 @@ namespace BlockOnSurface
                                 var boundingBox = GetDefinitionBoundingBox(definition);
                                 var sizeToken = BlockDataService.ExtractSizeToken(definition.Name);
 
-                                blockInfos.Add(new BlockInstanceInfo(
+                                blockInfos.Add(new ZalnoDor.Core.BlockInstanceInfo(
                                     instanceRef,
                                     definition,
                                     location,
@@ -379,7 +380,7 @@ namespace BlockOnSurface
 
                     if (blockInfos.Count == 0)
                     {
-                        return Result<List<BlockInstanceInfo>>.Fail("No valid block instances selected");
+                        return Result<List<ZalnoDor.Core.BlockInstanceInfo>>.Fail("No valid block instances selected");
                     }
 
                     // If Multi mode and at most 2 blocks selected, check for group membership
@@ -391,16 +392,16 @@ namespace BlockOnSurface
                     }
 
                     LibraryLog.Info($"Selected {blockInfos.Count} block instance(s)");
-                    return Result<List<BlockInstanceInfo>>.Ok(blockInfos);
+                    return Result<List<ZalnoDor.Core.BlockInstanceInfo>>.Ok(blockInfos);
                 }
             }
         }
-        private static List<BlockInstanceInfo> ExpandSelectionToGroupMembers(
+        private static List<ZalnoDor.Core.BlockInstanceInfo> ExpandSelectionToGroupMembers(
             RhinoDoc doc,
-            List<BlockInstanceInfo> initialBlocks,
+            List<ZalnoDor.Core.BlockInstanceInfo> initialBlocks,
             HashSet<Guid> seen)
         {
-            var allBlocks = new List<BlockInstanceInfo>(initialBlocks);
+            var allBlocks = new List<ZalnoDor.Core.BlockInstanceInfo>(initialBlocks);
 
             foreach (var blockInfo in initialBlocks)
             {
@@ -429,7 +430,7 @@ namespace BlockOnSurface
                         var boundingBox = GetDefinitionBoundingBox(definition);
                         var sizeToken = BlockDataService.ExtractSizeToken(definition.Name);
 
-                        allBlocks.Add(new BlockInstanceInfo(
+                        allBlocks.Add(new ZalnoDor.Core.BlockInstanceInfo(
                             memberInstance,
                             definition,
                             location,
@@ -589,7 +590,7 @@ namespace BlockOnSurface
             RhinoDoc doc,
             Brep brep,
             BlockSelectionMode selectionMode,
-            List<BlockInstanceInfo> selectedBlocks,
+            List<ZalnoDor.Core.BlockInstanceInfo> selectedBlocks,
             SizeOption sizeOption,
             bool autoCamera)
         {
@@ -605,7 +606,7 @@ namespace BlockOnSurface
 
         private List<PairDefinitionInfo> BuildPairDefinitionsFromLibrary(
             RhinoDoc doc,
-            List<BlockInstanceInfo> blocks,
+            List<ZalnoDor.Core.BlockInstanceInfo> blocks,
             BlockSelectionMode mode,
             SizeOption sizeOption)
         {
@@ -747,7 +748,7 @@ namespace BlockOnSurface
                 ApplyBlockDataToInstance,
                 ApplyBlockDataToDefinition,
                 TryGetMirrorPlane,
-                useAdvancedPlacement: true);
+                showBlockDataBlockCurve: true);
         }
 
         private int RunMultiPairPlacementSession(
@@ -771,7 +772,7 @@ namespace BlockOnSurface
                 GetDefinitionBoundingBox,
                 evt => EventHub.Publish(evt),
                 counterName => Metrics.IncrementCounter(counterName, 1),
-                useAdvancedPlacement: true);
+                showBlockDataBlockCurve: true);
         }
 
         private bool TryGetBlockPlacementOnBrep(

@@ -14,6 +14,7 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using ZalnoDor.Enhancements;
 using ZalnoDor.Services;
+using Result = Rhino.Commands.Result;
 
 namespace TenFree.Commands
 {
@@ -168,16 +169,16 @@ namespace TenFree.Commands
                 "Orient");
 
             var pairInfo = new PairDefinitionInfo(
-                blockDef: blockDef,
-                blockDefinition: null,
-                alignmentMode: string.Empty,
-                up: Vector3d.Unset,
-                basePoint: Point3d.Origin,
-                aimPoint: Point3d.Unset,
-                dirVector: Vector3d.Zero,
-                attributeData: blockData,
-                tensorXform: Transform.Identity,
-                meshCrvXform: Transform.Unset);
+                first: blockDef,
+                second: null,
+                sizeToken: string.Empty,
+                helperAxis: Vector3d.Unset,
+                firstPosition: Point3d.Origin,
+                secondPosition: Point3d.Unset,
+                pairSize: Vector3d.Zero,
+                blockData: blockData,
+                firstTransform: Transform.Identity,
+                secondTransform: Transform.Unset);
 
             // Publish session started event
             EventHub.Publish(new PlacementSessionStartedEvent(
