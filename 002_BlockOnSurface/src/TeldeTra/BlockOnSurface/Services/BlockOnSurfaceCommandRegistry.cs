@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using PlacementHotkeyRegistry = ZalnoDor.Enhancements.HotkeyRegistry;
 
 namespace BlockOnSurface {
     /// <summary>
