@@ -468,7 +468,7 @@ namespace GaltaRia
 
                 // Initialize all products (registers BBD, BOS in ProductRegistry)
                 global::LicenceManager.ProductRegistry.InitializeBuiltInProducts();
-                LibraryLog.Info($"Registered {global::LicenceManager.ProductRegistry.Instance.AllProducts.Length} products for licensing");
+                LibraryLog.Info($"Registered {(global::LicenceManager.ProductRegistry.Instance.AllProducts.Length)} products for licensing");
 
                 _multiProductManager = new MultiProductLicenceManager(
                     credentials.EnvironmentUrl,
