@@ -12,11 +12,7 @@ namespace GaltaRiaHost
         [STAThread]
         private static int Main(string[] args)
         {
-            if (args.Length > 0 && RhinoDoc.OpenFile(args[0]) == null)
-            {
-                Console.Error.WriteLine($"Could not open {args[0]}");
-                return 1;
-            }
+            if (args.Length > 0) RhinoDoc.Open(args[0]);
 
             if (RhinoApp.LoadPlugIn(typeof(GaltaRia.GaltaRiaPlugIn), out var errorMessage) != LoadReturnCode.Success)
             {
