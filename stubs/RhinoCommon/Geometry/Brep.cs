@@ -26,11 +26,15 @@ namespace Rhino.Geometry
         {
             if (inputLoop == null || !inputLoop.IsClosed) return null;
             var face = BrepFace.Planar(inputLoop.DuplicateCurve(), 0);
-            if (face == null) return null;
+            return face == null ? null : new[] { FromTrimmedFace(face) };
+        }
+
+        internal static Brep FromTrimmedFace(BrepFace face)
+        {
             var brep = new Brep();
             brep.AddFace(face);
-            brep._edges.Add(new BrepEdge(inputLoop.DuplicateCurve()));
-            return new[] { brep };
+            brep._edges.AddRange(face.Loops.Select(l => new BrepEdge(l.DuplicateCurve())));
+            return brep;
         }
 
         // One untrimmed face; its boundary sides (v = V0, u = U1, v = V1, u = U0) that are neither a point nor a
@@ -161,6 +165,7 @@ namespace Rhino.Geometry
 
         internal BrepFace(Surface surface, List<Curve> loops) { _srf = surface; _loops = loops; }
         internal int Index { get; set; }
+        internal List<Curve> Loops => _loops;
         internal bool Reversed { get; set; }
 
         // A plane trimmed by a closed planar curve (null when it is not closed and planar within tol).
@@ -181,11 +186,7 @@ namespace Rhino.Geometry
 
         public Brep DuplicateFace(bool duplicateMeshes)
         {
-            if (_loops == null) return Brep.FromSurface(_srf, Reversed);
-            var brep = Brep.CreatePlanarBreps(_loops[0])[0];
-            brep.Faces[0].Reversed = Reversed;
-            brep.Faces[0]._srf = _srf.Duplicate() as Surface;
-            return brep;
+            return _loops == null ? Brep.FromSurface(_srf, Reversed) : Brep.FromTrimmedFace(Copy());
         }
 
         internal void Shrink()
