@@ -72,8 +72,9 @@ namespace Rhino.Geometry
             {
                 Point3d p = pts[i], q = pts[(i + 1) % pts.Count];
                 newell += new Vector3d((p.Y - q.Y) * (p.Z + q.Z), (p.Z - q.Z) * (p.X + q.X), (p.X - q.X) * (p.Y + q.Y));
-                c += p / pts.Count;
+                c += p;
             }
+            c /= pts.Count;
             if (n.Length <= tol * (b - a).Length)
             {
                 plane = (b - a).IsTiny() ? new Plane(c, Vector3d.ZAxis) : new Plane(c, new Plane(c, b - a).XAxis);
