@@ -128,7 +128,7 @@ namespace Rhino.Geometry
 
         // Grid triangles: corner parameters and points (the grid is kept until the surface moves).
         (double u, double v, Point3d p)[,] _grid;
-        protected void ClearGrid() => _grid = null;
+        internal void ClearGrid() => _grid = null;
         internal IEnumerable<(double u, double v, Point3d p)[]> Triangles()
         {
             if (_grid == null)
@@ -165,17 +165,18 @@ namespace Rhino.Geometry
                 if (bu < -eps || bv < -eps || bu + bv > 1 + eps) continue;
                 double u = tri[0].u + bu * (tri[1].u - tri[0].u) + bv * (tri[2].u - tri[0].u);
                 double v = tri[0].v + bu * (tri[1].v - tri[0].v) + bv * (tri[2].v - tri[0].v);
-                // Newton steps on S(u,v) = from + t dir.
+                // Newton steps on S(u,v) = from + t dir, inside the triangle's grid cell.
+                double ulo = tri.Min(x => x.u), uhi = tri.Max(x => x.u), vlo = tri.Min(x => x.v), vhi = tri.Max(x => x.v);
                 for (int i = 0; i < 8; i++)
                 {
-                    Derivatives(u, v, out var su, out var sv);
+                    Derivatives(u, v, out var su, out var sv, ulo, uhi, vlo, vhi);
                     var r = from + dir * t - PointAt(u, v);
                     var m = new Transform();
                     for (int k = 0; k < 3; k++) { m[k, 0] = Get(su, k); m[k, 1] = Get(sv, k); m[k, 2] = -Get(dir, k); }
                     m[3, 3] = 1;
                     if (!m.TryGetInverse(out var inv)) break;
                     var d = inv * r;
-                    u = Math.Max(U0, Math.Min(U1, u + d.X)); v = Math.Max(V0, Math.Min(V1, v + d.Y)); t += d.Z;
+                    u = Math.Max(ulo, Math.Min(uhi, u + d.X)); v = Math.Max(vlo, Math.Min(vhi, v + d.Y)); t += d.Z;
                 }
                 hits.Add((t, u, v));
             }
