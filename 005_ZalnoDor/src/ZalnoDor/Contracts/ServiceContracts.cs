@@ -4,9 +4,7 @@ using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using ZalnoDor.Core;
 using ZalnoDor.Services;
-using BlockDataRecord = ZalnoDor.Services.BlockDataRecord;
 
 namespace ZalnoDor.Contracts
 {
