@@ -99,6 +99,41 @@ namespace GaltaRia.Tests
         }
 
         [Fact]
+        public void EditSessionReplacesTheInstancesKeepingTheirPlacementAndAddsTheTypedOne()
+        {
+            var doc = RhinoDoc.New();
+            var brep = Square(100);
+            var definition = AddDefinition(doc, "Edited");
+            var original = Transform.Translation(new Vector3d(2, 2, 0));
+            var originalId = doc.Objects.AddInstanceObject(definition.Index, original);
+            BlockAttributeService.SavePlacementOptions(doc, originalId, 1.5, 1, 1, 30, 0, false);
+            var pair = new ZalnoDor.Core.PairDefinitionInfo(definition, definition, "2.0", Vector3d.Unset,
+                Point3d.Origin, Point3d.Origin, new Vector3d(2, 1, 1), null, Transform.Identity, Transform.Identity);
+
+            int placed = WithTyped("60,60,0\n\n", () => BlockPlacementSessionService.RunEditBlockPlacementSession(
+                doc, brep, null, pair,
+                (RhinoDoc d, Brep b, Func<InstanceDefinition> getDefinition, string prompt, out Transform t, out string error,
+                    BlockPlacementConfig config, Func<List<Transform>> previews) =>
+                    BlockPlacementSessionService.TryGetBlockPlacementOnBrep(d, b, getDefinition, prompt, out t, out error, config,
+                        () => previews(), () => false, BlockTransformService.BuildPlacementTransform),
+                (Keys key, BlockPlacementConfig config, RhinoDoc d, List<Guid> ids, ref int count) => { },
+                BlockAttributeService.ApplyPlacementAttributes,
+                BlockAttributeService.ApplyBlockDataToInstance,
+                BlockAttributeService.ApplyBlockDataToDefinition,
+                new List<Transform> { original }, new List<Guid> { originalId }));
+
+            Assert.Equal(2, placed);
+            Assert.Null(doc.Objects.Find(originalId));
+            var instances = doc.Objects.OfType<InstanceObject>().ToList();
+            Assert.Equal(original, instances[0].InstanceXform);
+            Assert.True(BlockAttributeService.TryGetPlacementOptions(doc, instances[0].Id, out double scaleX, out _, out _, out double rotation, out _, out _));
+            Assert.Equal(1.5, scaleX, 6);
+            Assert.Equal(30, rotation, 6);
+            Assert.Equal(new Point3d(60, 60, 0), instances[1].InstanceXform * Point3d.Origin);
+            Assert.Equal(2, doc.Objects.Count());
+        }
+
+        [Fact]
         public void RayHitOnBrepFacesTheViewerOnEitherSide()
         {
             var brep = Square(10);
