@@ -25,9 +25,9 @@ namespace GaltaRia.Tests
             new Point3d(0, 0, 0), new Point3d(size, 0, 0), new Point3d(size, size, 0), new Point3d(0, size, 0), new Point3d(0, 0, 0)
         }))[0];
 
-        private static InstanceDefinition AddDefinition(RhinoDoc doc, string name) =>
+        private static InstanceDefinition AddDefinition(RhinoDoc doc, string name, double halfLength = 1) =>
             doc.InstanceDefinitions[doc.InstanceDefinitions.Add(name, string.Empty, Point3d.Origin,
-                new GeometryBase[] { new LineCurve(new Point3d(-1, 0, 0), new Point3d(1, 0, 0)) })];
+                new GeometryBase[] { new LineCurve(new Point3d(-halfLength, 0, 0), new Point3d(halfLength, 0, 0)) })];
 
         private static T WithTyped<T>(string lines, Func<T> run)
         {
@@ -188,6 +188,23 @@ namespace GaltaRia.Tests
                 Assert.Equal("1;Line~Orient~~0,0,0,3.6,0,0~", BlockDataService.TryGetBlockDataFromDefinition(first));
                 Assert.Null(BlockDefinitionLoaderService.Instance.LoadBlockDefinitionFromLibrary(doc, "9.9"));
                 Assert.Same(first, BlockDefinitionLoaderService.Instance.LoadBlockDefinitionFromLibrary(doc, "9.9", first));
+
+                // A pair of 3.2 and 4.0 wide blocks, averaged, asks the library for the 3.6 block.
+                ZalnoDor.Core.BlockInstanceInfo Placed(double halfLength, double x)
+                {
+                    var id = doc.Objects.AddInstanceObject(AddDefinition(doc, "W" + halfLength, halfLength).Index, Transform.Translation(new Vector3d(x, 10, 0)));
+                    var instance = (InstanceObject)doc.Objects.Find(id);
+                    return new ZalnoDor.Core.BlockInstanceInfo(instance, instance.InstanceDefinition, new Point3d(x, 10, 0), instance.Geometry.GetBoundingBox(true), string.Empty);
+                }
+                string applied = null;
+                var pairs = BlockPlacementUtilities.BuildPairDefinitionsFromLibrary(doc, new[] { Placed(1.6, 10), Placed(2, 14) },
+                    ZalnoDor.Core.BlockSelectionMode.Pair, ZalnoDor.Core.SizeOption.Average, (d, definition, data) => applied = data);
+                var pair = Assert.Single(pairs);
+                Assert.Same(first, pair.First);
+                Assert.Equal("3.6", pair.SizeToken);
+                Assert.Equal(Vector3d.XAxis, pair.HelperAxis);
+                Assert.Equal(3.6, pair.PairSize.X, 9);
+                Assert.Equal(pair.BlockData, applied);
             }
             finally
             {
