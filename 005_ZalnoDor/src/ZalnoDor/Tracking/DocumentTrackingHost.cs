@@ -57,7 +57,6 @@ namespace ZalnoDor.Tracking
 
                 RhinoDoc.NewDocument += OnNewDocument;
                 RhinoDoc.EndOpenDocument += OnEndOpenDocument;
-                RhinoDoc.EndSaveDocument += OnEndSaveDocument;
                 RhinoDoc.CloseDocument += OnCloseDocument;
 
                 // A document already open when tracking starts: its real open time is unknown.
@@ -81,7 +80,6 @@ namespace ZalnoDor.Tracking
 
                 RhinoDoc.NewDocument -= OnNewDocument;
                 RhinoDoc.EndOpenDocument -= OnEndOpenDocument;
-                RhinoDoc.EndSaveDocument -= OnEndSaveDocument;
                 RhinoDoc.CloseDocument -= OnCloseDocument;
 
                 if (_configuration.PanelType != null)
@@ -118,7 +116,6 @@ namespace ZalnoDor.Tracking
         /// Hands the sessions not yet exported to the configured Excel exporter, as one summary per document,
         /// appended to DocTracking.xlsx in the Work folder (else the user's documents folder).
         /// Closed sessions are exported once; active sessions only when asked, and again at later exports.
-        /// Sessions captured at start are left out until their document is saved.
         /// </summary>
         public static void ForceExport(string reason, bool includeActiveSessions)
         {
@@ -132,7 +129,7 @@ namespace ZalnoDor.Tracking
                 }
 
                 var pending = Records
-                    .Where(r => !r.ExportMarked && !r.IsInitialCapture && (r.IsClosed || includeActiveSessions))
+                    .Where(r => !r.ExportMarked && (r.IsClosed || includeActiveSessions))
                     .ToList();
                 if (pending.Count == 0)
                 {
@@ -204,26 +201,6 @@ namespace ZalnoDor.Tracking
             lock (SyncRoot)
             {
                 StartSession(e.Document, e.FileName, isNewDocument: false, isInitialCapture: false);
-            }
-        }
-
-        private static void OnEndSaveDocument(object sender, DocumentSaveEventArgs e)
-        {
-            lock (SyncRoot)
-            {
-                var record = FindActiveRecord(e.Document);
-                if (record == null)
-                    return;
-
-                if (!string.Equals(record.FilePath, e.FileName, StringComparison.OrdinalIgnoreCase))
-                {
-                    if (!string.IsNullOrEmpty(record.FilePath))
-                        ProcessFileTracker.UnregisterFileClose(record.FilePath);
-                    ProcessFileTracker.RegisterFileOpen(e.FileName);
-                }
-
-                record.UpdateFileContext(DisplayNameOf(e.FileName), e.FileName, record.IsNewDocument);
-                record.MarkExportable();
             }
         }
 
