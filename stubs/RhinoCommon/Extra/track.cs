@@ -53,7 +53,7 @@ namespace Rhino
             return doc;
         }
 
-        // Host side.
+        // Host side: closes the document; the active document stays set (the stand-in always has one).
         public void Close() => CloseDocument?.Invoke(null, new DocumentEventArgs(this));
     }
 }
