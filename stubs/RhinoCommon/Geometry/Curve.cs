@@ -44,7 +44,7 @@ namespace Rhino.Geometry
 
         public Curve DuplicateCurve() => (Curve)Duplicate();
 
-        public virtual NurbsCurve ToNurbsCurve() => NurbsCurve.FromLinear(FineParams(16).Select(PointAt).ToList(), 1);
+        public abstract NurbsCurve ToNurbsCurve();
 
         public virtual double GetLength()
         {
@@ -72,8 +72,9 @@ namespace Rhino.Geometry
             {
                 Point3d p = pts[i], q = pts[(i + 1) % pts.Count];
                 newell += new Vector3d((p.Y - q.Y) * (p.Z + q.Z), (p.Z - q.Z) * (p.X + q.X), (p.X - q.X) * (p.Y + q.Y));
-                c += p / pts.Count;
+                c += p;
             }
+            c /= pts.Count;
             if (n.Length <= tol * (b - a).Length)
             {
                 plane = (b - a).IsTiny() ? new Plane(c, Vector3d.ZAxis) : new Plane(c, new Plane(c, b - a).XAxis);
@@ -123,7 +124,7 @@ namespace Rhino.Geometry
         }
 
         // Golden-section search for the minimum of f on [lo, hi].
-        internal static double Minimize(Func<double, double> f, double lo, double hi)
+        static double Minimize(Func<double, double> f, double lo, double hi)
         {
             const double g = 0.6180339887498949;
             double a = lo, b = hi, c = b - g * (b - a), d = a + g * (b - a), fc = f(c), fd = f(d);
@@ -234,12 +235,12 @@ namespace Rhino.Geometry
             int n = Math.Max(4, (int)Math.Ceiling(64 * T1 / (2 * Math.PI)));
             return Enumerable.Range(0, n + 1).Select(i => T1 * i / n);
         }
-        // The arc under an affine map is an ellipse arc; its extremes in each coordinate are added to the samples.
+        // The arc under an affine map is an ellipse arc: its ends and its extremes in each coordinate.
         internal override IEnumerable<Point3d> BoxPoints(Transform xform)
         {
             var o = xform * Arc.Center;
             Vector3d x = xform * (Arc.Center + Arc.Plane.XAxis * Arc.Radius) - o, y = xform * (Arc.Center + Arc.Plane.YAxis * Arc.Radius) - o;
-            var pts = SampleParams().Select(t => xform * PointAt(t)).ToList();
+            var pts = new List<Point3d> { xform * PointAt(0), xform * PointAt(T1) };
             foreach (var (cx, cy) in new[] { (x.X, y.X), (x.Y, y.Y), (x.Z, y.Z) })
                 for (int k = 0; k < 2; k++)
                 {
@@ -330,7 +331,7 @@ namespace Rhino.Geometry
         public override Vector3d TangentAt(double t) { int i = Segment(t); return _segments[i].TangentAt(Local(i, t)); }
         public override double GetLength() => _segments.Sum(s => s.GetLength());
         internal override IEnumerable<double> SampleParams() =>
-            _segments.SelectMany((s, i) => s.FineParams(Degree == 1 ? 1 : 4).Select(p => Global(i, p)).Skip(i == 0 ? 0 : 1));
+            _segments.SelectMany((s, i) => s.SampleParams().Select(p => Global(i, p)).Skip(i == 0 ? 0 : 1));
         internal override IEnumerable<Point3d> BoxPoints(Transform xform) => _segments.SelectMany(s => s.BoxPoints(xform));
         internal override Curve Reversed()
         {
