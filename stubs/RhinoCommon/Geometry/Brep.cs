@@ -26,11 +26,15 @@ namespace Rhino.Geometry
         {
             if (inputLoop == null || !inputLoop.IsClosed) return null;
             var face = BrepFace.Planar(inputLoop.DuplicateCurve(), 0);
-            if (face == null) return null;
+            return face == null ? null : new[] { FromTrimmedFace(face) };
+        }
+
+        internal static Brep FromTrimmedFace(BrepFace face)
+        {
             var brep = new Brep();
             brep.AddFace(face);
-            brep._edges.Add(new BrepEdge(inputLoop.DuplicateCurve()));
-            return new[] { brep };
+            brep._edges.AddRange(face.Loops.Select(l => new BrepEdge(l.DuplicateCurve())));
+            return brep;
         }
 
         // One untrimmed face; its boundary sides (v = V0, u = U1, v = V1, u = U0) that are neither a point nor a
@@ -61,6 +65,7 @@ namespace Rhino.Geometry
             return Enumerable.Range(0, 9).All(i => a.PointAt(a.T0 + (a.T1 - a.T0) * i / 8).DistanceTo(b.PointAt(b.T0 + (b.T1 - b.T0) * i / 8)) <= tol);
         }
 
+        // A brep without open loops comes back as a copy; one whose open loops cannot be capped gives null.
         public Brep CapPlanarHoles(double tolerance)
         {
             var brep = DuplicateBrep();
@@ -74,7 +79,7 @@ namespace Rhino.Geometry
                 brep._naked.Remove(loop);
                 capped++;
             }
-            if (capped == 0) return null;
+            if (capped == 0 && brep._naked.Count > 0) return null;
             if (brep._naked.Count == 0) brep.OrientOutward();
             return brep;
         }
@@ -160,6 +165,7 @@ namespace Rhino.Geometry
 
         internal BrepFace(Surface surface, List<Curve> loops) { _srf = surface; _loops = loops; }
         internal int Index { get; set; }
+        internal List<Curve> Loops => _loops;
         internal bool Reversed { get; set; }
 
         // A plane trimmed by a closed planar curve (null when it is not closed and planar within tol).
@@ -180,11 +186,7 @@ namespace Rhino.Geometry
 
         public Brep DuplicateFace(bool duplicateMeshes)
         {
-            if (_loops == null) return Brep.FromSurface(_srf, Reversed);
-            var brep = Brep.CreatePlanarBreps(_loops[0])[0];
-            brep.Faces[0].Reversed = Reversed;
-            brep.Faces[0]._srf = _srf.Duplicate() as Surface;
-            return brep;
+            return _loops == null ? Brep.FromSurface(_srf, Reversed) : Brep.FromTrimmedFace(Copy());
         }
 
         internal void Shrink()
@@ -212,6 +214,7 @@ namespace Rhino.Geometry
         public override bool Transform(Transform xform)
         {
             _srf.Transform(xform);
+            ClearGrid();
             if (_loops != null) for (int i = 0; i < _loops.Count; i++) _loops[i] = Curve.Transformed(_loops[i], xform);
             _polygons = null;
             if (xform.Determinant < 0) Reversed = !Reversed;
