@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BlockOnSurface;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Rhino.PlugIns;
+using Xunit;
+using ZalnoDor.Services;
+using RhinoResult = Rhino.Commands.Result;
+
+namespace GaltaRia.Tests
+{
+    // A document with a tilted planar surface, a plug-in settings store and a library folder of stand-in block files.
+    internal sealed class PlacementFixture : IDisposable
+    {
+        private sealed class SettingsPlugIn : PlugIn { }
+
+        // The surface z = y/2; its normal leans back from +Z.
+        public static readonly Vector3d Normal = new Vector3d(0, -1, 2) / Math.Sqrt(5);
+        public const string BlockData = "1;Line~Orient Block on surface~~0,0,0,3.6,0,0~";
+
+        public readonly RhinoDoc Doc = RhinoDoc.New();
+        public readonly PersistentSettings Store = new SettingsPlugIn().Settings;
+        public readonly string Library = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "BosLib" + Guid.NewGuid().ToString("N"))).FullName;
+        public readonly Guid SurfaceId;
+
+        public PlacementFixture()
+        {
+            LibrarySettings.SettingsProvider = () => Store;
+            LibrarySettings.Instance.LibraryFolderPath = Library;
+            SurfaceId = Doc.Objects.AddBrep(Brep.CreatePlanarBreps(new PolylineCurve(new[]
+            {
+                new Point3d(0, 0, 0), new Point3d(20, 0, 0), new Point3d(20, 20, 10), new Point3d(0, 20, 10), new Point3d(0, 0, 0)
+            }))[0]);
+            WriteBlock("Block_3.6.3dm", 3.6);
+        }
+
+        public string WriteBlock(string fileName, double length)
+        {
+            var path = Path.Combine(Library, fileName);
+            var data = "BB64:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(BlockData));
+            File.WriteAllText(path, FormattableString.Invariant(
+                $"{{\"objects\":[{{\"geometry\":{{\"type\":\"polyline\",\"points\":[[0,0,0],[{length},0,0],[{length},1,0],[0,1,0],[0,0,0]]}},\"attributes\":{{\"userStrings\":{{\"GaltaRia_BlockData\":\"{data}\"}}}}}}]}}"));
+            return path;
+        }
+
+        // Runs a command's Execute (as the plug-in's wrappers do) with the given lines typed at its prompts.
+        public RhinoResult Typed(string lines, Func<RhinoResult> execute)
+        {
+            var saved = Console.In;
+            Console.SetIn(new StringReader(lines));
+            try { return execute(); }
+            finally { Console.SetIn(saved); }
+        }
+
+        public InstanceObject[] Instances => Doc.Objects.OfType<InstanceObject>().ToArray();
+
+        public void Dispose()
+        {
+            LibrarySettings.Instance.LibraryFolderPath = string.Empty;
+            Directory.Delete(Library, true);
+        }
+    }
+
+    [Collection("Rhino command line")]
+    public class BlockOnSurfaceCommandTests
+    {
+        [Fact]
+        public void BlockOnSrfPlacesTheFileBlockOnTheSurfaceAlongItsNormal()
+        {
+            using (var f = new PlacementFixture())
+            {
+                var file = Path.Combine(f.Library, "Block_3.6.3dm");
+                var result = f.Typed($"BlockFilePath \"{file}\" Scale 10 Rotation 0 Elevation 0 {f.SurfaceId}\nKey=W 5,5\nEnter\n",
+                    () => new Ten_BlockOnSrfCommand().Execute(f.Doc, default));
+
+                Assert.Equal(RhinoResult.Success, result);
+                var instance = Assert.Single(f.Instances);
+                var xform = instance.InstanceXform;
+                Assert.Equal(0, (xform * Point3d.Origin - (new Point3d(5, 5, 2.5) + PlacementFixture.Normal * 0.05)).Length, 6);
+                Assert.Equal(0, (xform * Vector3d.ZAxis - PlacementFixture.Normal).Length, 6);
+                Assert.StartsWith("1.000000|1.000000|1.000000|0.000000|0.050000|", instance.Attributes.GetUserString("_ten_placement_options"));
+                Assert.Contains("~Orient~", Encoding.UTF8.GetString(Convert.FromBase64String(instance.Attributes.GetUserString("_bb_data").Substring(5))));
+                Assert.Equal("0.05", f.Store.GetString("BlockOnSurface.Ten_BlockOnSrf.Elevation", null));
+                Assert.StartsWith(file, f.Store.GetString("GaltaRia.BlockOnSrf.RecentFiles", null));
+            }
+        }
+    }
+}
