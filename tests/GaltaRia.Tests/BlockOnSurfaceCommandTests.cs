@@ -56,6 +56,17 @@ namespace GaltaRia.Tests
             finally { Console.SetIn(saved); }
         }
 
+        // An instance of a length x 1 source block (size token: the length rounded down to 0.1) at the given point.
+        public Guid AddSource(double length, Point3d at)
+        {
+            var name = "Src" + length;
+            int index = Doc.InstanceDefinitions.Find(name, true)?.Index ?? Doc.InstanceDefinitions.Add(name, string.Empty, Point3d.Origin,
+                new GeometryBase[] { new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(length, 0, 0), new Point3d(length, 1, 0), new Point3d(0, 0, 0) }) });
+            return Doc.Objects.AddInstanceObject(index, Transform.Translation(at - Point3d.Origin));
+        }
+
+        public InstanceObject[] Placed => Instances.Where(i => !i.InstanceDefinition.Name.StartsWith("Src")).ToArray();
+
         public InstanceObject[] Instances => Doc.Objects.OfType<InstanceObject>().ToArray();
 
         public void Dispose()
@@ -107,6 +118,27 @@ namespace GaltaRia.Tests
                 Assert.Null(f.Doc.Objects.Find(original.Id));
                 Assert.Equal(new Point3d(12, 12, 6), moved.InstanceXform * Point3d.Origin);
                 Assert.Equal(0, (moved.InstanceXform * Vector3d.ZAxis - PlacementFixture.Normal).Length, 6);
+            }
+        }
+
+        [Fact]
+        public void OrientOnSrfPairModeAddsTheMirroredCopyOnM()
+        {
+            using (var f = new PlacementFixture())
+            {
+                Point3d a = new Point3d(5, 2, 2), b = new Point3d(15, 2, 2);
+                var result = f.Typed($"Mode=Two {f.AddSource(3.65, a)} {f.AddSource(3.65, b)}\n{f.SurfaceId}\nKey=M\n10,10\nEnter\n",
+                    () => new Ten_OrientOnSrfCommand().Execute(f.Doc, default));
+
+                Assert.Equal(RhinoResult.Success, result);
+                var placed = f.Placed;
+                Assert.Equal(2, placed.Length);
+                Assert.All(placed, i => Assert.EndsWith("_3.6", i.InstanceDefinition.Name));
+                var plane = BlockPlacementUtilities.TryGetMirrorPlane((Brep)f.Doc.Objects.Find(f.SurfaceId).Geometry, a, b).Value;
+                var block = placed.Single(i => i.InstanceXform.Determinant > 0).InstanceXform;
+                var mirrored = placed.Single(i => i.InstanceXform.Determinant < 0).InstanceXform;
+                Assert.Equal(new Point3d(10, 10, 5), block * Point3d.Origin);
+                Assert.Equal(0, ((Transform.Mirror(plane) * block) * new Point3d(1, 2, 3) - mirrored * new Point3d(1, 2, 3)).Length, 6);
             }
         }
     }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using Rhino;
+using Rhino.Geometry;
 using Rhino.PlugIns;
 using TenFree.Commands;
 using Xunit;
@@ -60,6 +62,24 @@ namespace GaltaRia.Tests
             {
                 Directory.Delete(library, true);
                 Directory.Delete(other, true);
+            }
+        }
+
+        [Fact]
+        public void FreeOrientMultiModeStepsToTheNextPairOnN()
+        {
+            using (var f = new PlacementFixture())
+            {
+                f.WriteBlock("Block_4.0.3dm", 4.0);
+                var sources = string.Join(" ", f.AddSource(3.65, new Point3d(2, 2, 1)), f.AddSource(3.65, new Point3d(2, 5, 2.5)),
+                    f.AddSource(4.05, new Point3d(14, 2, 1)), f.AddSource(4.05, new Point3d(14, 5, 2.5)));
+                var result = f.Typed($"Mode=Multi {sources}\nEnter\n{f.SurfaceId}\n5,12\nKey=N\n12,12\nEnter\n",
+                    () => new Ten_FreeOrientCommand().Execute(f.Doc, default));
+
+                Assert.Equal(Rhino.Commands.Result.Success, result);
+                var placed = f.Placed;
+                Assert.Equal(new[] { "_3.6", "_4.0" }, placed.Select(i => i.InstanceDefinition.Name.Substring(i.InstanceDefinition.Name.Length - 4)));
+                Assert.All(placed, i => Assert.Equal(0, (i.InstanceXform * Vector3d.ZAxis - PlacementFixture.Normal).Length, 6));
             }
         }
     }
