@@ -141,5 +141,71 @@ namespace GaltaRia.Tests
                 Assert.Equal(0, ((Transform.Mirror(plane) * block) * new Point3d(1, 2, 3) - mirrored * new Point3d(1, 2, 3)).Length, 6);
             }
         }
+
+        [Fact]
+        public void BlockOnSrfRefusesABlockFileThatIsGone()
+        {
+            using (var f = new PlacementFixture())
+            {
+                f.Store.SetString("BlockOnSurface.Ten_BlockOnSrf.BlockFilePath", Path.Combine(f.Library, "Gone.3dm"));
+                var result = f.Typed($"{f.SurfaceId}\n", () => new Ten_BlockOnSrfCommand().Execute(f.Doc, default));
+
+                Assert.Equal(RhinoResult.Failure, result);
+                Assert.Empty(f.Instances);
+            }
+        }
+
+        [Fact]
+        public void OrientOnSrfRefusesWithoutALibraryFolder()
+        {
+            using (var f = new PlacementFixture())
+            {
+                LibrarySettings.Instance.LibraryFolderPath = string.Empty;
+                var result = f.Typed($"{f.AddSource(3.65, new Point3d(5, 2, 1))}\n{f.SurfaceId}\n5,5\nEnter\n",
+                    () => new Ten_OrientOnSrfCommand().Execute(f.Doc, default));
+
+                Assert.Equal(RhinoResult.Failure, result);
+                Assert.Empty(f.Placed);
+            }
+        }
+
+        [Fact]
+        public void SizingPicksThePairSizeAndRoundsItsTokenDown()
+        {
+            var sizing = BlockSizingService.Instance;
+            Vector3d small = new Vector3d(3.68, 1, 1), big = new Vector3d(4.2, 2, 1);
+
+            Assert.Equal(big, sizing.ComputeTargetSize(small, big, ZalnoDor.Core.SizeOption.Big));
+            Assert.Equal(small, sizing.ComputeTargetSize(small, big, ZalnoDor.Core.SizeOption.Small));
+            Assert.Equal("3.9", sizing.ComputeSizeToken(sizing.ComputeTargetSize(small, big, ZalnoDor.Core.SizeOption.Average)));
+            Assert.Equal("3.6", sizing.ComputeSizeToken(small));
+        }
+
+        [Fact]
+        public void MirrorPlaneHoldsThePairAxisAndTheSurfaceNormal()
+        {
+            var flat = Brep.CreatePlanarBreps(new PolylineCurve(new[]
+            {
+                new Point3d(0, 0, 0), new Point3d(20, 0, 0), new Point3d(20, 20, 0), new Point3d(0, 20, 0), new Point3d(0, 0, 0)
+            }))[0];
+            var plane = BlockPairingService.Instance.ComputeMirrorPlane(flat, new Point3d(5, 5, 1), new Point3d(15, 5, 1)).Value;
+
+            Assert.Equal(new Point3d(10, 5, 1), plane.Origin);
+            Assert.Equal(0, Math.Abs(plane.ZAxis * Vector3d.YAxis) - 1, 9);
+            Assert.Null(BlockPairingService.Instance.ComputeMirrorPlane(flat, new Point3d(5, 5, 0), new Point3d(15, 5, 0)));
+            Assert.Equal(new Point3d(3, 1, 0), PlacementTransformService.Instance.ComputeMirrorTransform(plane, Transform.Identity) * new Point3d(3, 9, 0));
+        }
+
+        [Fact]
+        public void PlacementTransformStandsTheBlockOnTheNormalTurnedAboutIt()
+        {
+            var service = PlacementTransformService.Instance;
+            var xform = service.BuildPlacementTransform(new Point3d(1, 2, 3), Vector3d.XAxis, 90, 2, 0.5, true, Vector3d.Unset);
+            var straight = service.BuildPlacementTransform(new Point3d(1, 2, 3), Vector3d.XAxis, 0, 2, 0.5, true, Vector3d.Unset);
+
+            Assert.Equal(new Point3d(0.5, 2, 3), xform * Point3d.Origin);
+            Assert.Equal(-2 * Vector3d.XAxis, xform * Vector3d.ZAxis);
+            Assert.Equal(0, (xform * Vector3d.XAxis - straight * Vector3d.YAxis).Length, 9);
+        }
     }
 }

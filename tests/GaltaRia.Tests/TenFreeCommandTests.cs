@@ -82,5 +82,23 @@ namespace GaltaRia.Tests
                 Assert.All(placed, i => Assert.Equal(0, (i.InstanceXform * Vector3d.ZAxis - PlacementFixture.Normal).Length, 6));
             }
         }
+
+        [Fact]
+        public void FreeBlockOnSrfPlacesTheBlockWithTheTypedScaleAndRotation()
+        {
+            using (var f = new PlacementFixture())
+            {
+                var result = f.Typed($"BlockFilePath \"{Path.Combine(f.Library, "Block_3.6.3dm")}\" Scale 20 Rotation 90 Elevation 0 {f.SurfaceId}\n5,5\nEnter\n",
+                    () => new Ten_FreeBlockOnSrfCommand().Execute(f.Doc, default));
+
+                Assert.Equal(Rhino.Commands.Result.Success, result);
+                var instance = Assert.Single(f.Instances);
+                Assert.Equal(new Point3d(5, 5, 2.5), instance.InstanceXform * Point3d.Origin);
+                Assert.Equal(0, (instance.InstanceXform * Vector3d.ZAxis - 2 * PlacementFixture.Normal).Length, 6);
+                Assert.StartsWith("2.000000|2.000000|2.000000|90.000000|0.000000|", instance.Attributes.GetUserString("_ten_placement_options"));
+                Assert.Equal("2", f.Store.GetString("BlockOnSurface.Ten_FreeBlockOnSrf.ScaleFactorX", null));
+                Assert.Equal("90", f.Store.GetString("BlockOnSurface.Ten_FreeBlockOnSrf.Rotation", null));
+            }
+        }
     }
 }
