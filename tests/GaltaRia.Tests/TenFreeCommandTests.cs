@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Rhino;
 using Rhino.Geometry;
-using Rhino.PlugIns;
 using TenFree.Commands;
 using Xunit;
 using ZalnoDor.Services;
@@ -14,8 +13,6 @@ namespace GaltaRia.Tests
     [Collection("Rhino command line")]
     public class TenFreeCommandTests
     {
-        private sealed class SettingsPlugIn : PlugIn { }
-
         private static string Run(string script)
         {
             var saved = Console.Out;
@@ -29,39 +26,36 @@ namespace GaltaRia.Tests
         [Fact]
         public void LibraryFolderActionsAreKeptInThePlugInSettings()
         {
-            var store = new SettingsPlugIn().Settings;
-            LibrarySettings.SettingsProvider = () => store;
-            var settings = LibrarySettings.Instance;
-            var library = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "TenLib" + Guid.NewGuid().ToString("N"))).FullName;
-            var other = library + "_new";
-            File.WriteAllText(Path.Combine(library, "Block_3.6.3dm"), "{\"objects\":[]}");
-            RhinoApp.AddCommand(new Ten_LibraryFolderCommand());
-            try
+            using (var f = new PlacementFixture())
             {
-                Assert.Contains("Found 1 block file(s)", Run($"Ten_FreeLibraryFolder Set \"{library}\" Ten_FreeLibraryFolder Commit"));
-                Assert.Equal(library, settings.CommittedPath);
-                Assert.Equal(library, store.GetString("GaltaRia.LibraryFolderPath", null));
+                var settings = LibrarySettings.Instance;
+                var other = f.Library + "_new";
+                RhinoApp.AddCommand(new Ten_LibraryFolderCommand());
+                try
+                {
+                    Assert.Contains("Found 1 block file(s)", Run($"Ten_FreeLibraryFolder Set \"{f.Library}\" Ten_FreeLibraryFolder Commit"));
+                    Assert.Equal(f.Library, settings.CommittedPath);
+                    Assert.Equal(f.Library, f.Store.GetString("GaltaRia.LibraryFolderPath", null));
 
-                var output = Run($"Ten_FreeLibraryFolder Set \"{other}\" Yes Ten_FreeLibraryFolder Status Enter");
-                Assert.Contains("Created directory", output);
-                Assert.Contains("Uncommitted changes", output);
-                Assert.True(Directory.Exists(other));
-                Assert.True(settings.HasUncommittedChanges);
-                Run("Ten_FreeLibraryFolder Revert");
-                Assert.Equal(library, store.GetString("GaltaRia.LibraryFolderPath", null));
+                    var output = Run($"Ten_FreeLibraryFolder Set \"{other}\" Yes Ten_FreeLibraryFolder Status Enter");
+                    Assert.Contains("Created directory", output);
+                    Assert.Contains("Uncommitted changes", output);
+                    Assert.True(settings.HasUncommittedChanges);
+                    Run("Ten_FreeLibraryFolder Revert");
+                    Assert.Equal(f.Library, f.Store.GetString("GaltaRia.LibraryFolderPath", null));
 
-                Assert.Contains("  Block_3.6", Run("Ten_FreeLibraryFolder List"));
-                Run("Ten_FreeLibraryFolder Color 10,20,30");
-                Assert.Equal("10,20,30", store.GetString("GaltaRia.OrientPreviewColor", null));
+                    Assert.Contains("  Block_3.6", Run("Ten_FreeLibraryFolder List"));
+                    Run("Ten_FreeLibraryFolder Color 10,20,30");
+                    Assert.Equal("10,20,30", f.Store.GetString("GaltaRia.OrientPreviewColor", null));
 
-                Run("Ten_FreeLibraryFolder Clear Yes");
-                Assert.False(settings.IsConfigured);
-                Assert.Equal(string.Empty, store.GetString("GaltaRia.LibraryFolderPath", null));
-            }
-            finally
-            {
-                Directory.Delete(library, true);
-                Directory.Delete(other, true);
+                    Run("Ten_FreeLibraryFolder Clear Yes");
+                    Assert.False(settings.IsConfigured);
+                    Assert.Equal(string.Empty, f.Store.GetString("GaltaRia.LibraryFolderPath", null));
+                }
+                finally
+                {
+                    Directory.Delete(other, true);
+                }
             }
         }
 
