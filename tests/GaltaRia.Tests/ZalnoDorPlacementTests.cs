@@ -25,9 +25,9 @@ namespace GaltaRia.Tests
             new Point3d(0, 0, 0), new Point3d(size, 0, 0), new Point3d(size, size, 0), new Point3d(0, size, 0), new Point3d(0, 0, 0)
         }))[0];
 
-        private static InstanceDefinition AddDefinition(RhinoDoc doc, string name) =>
+        private static InstanceDefinition AddDefinition(RhinoDoc doc, string name, double halfLength = 1) =>
             doc.InstanceDefinitions[doc.InstanceDefinitions.Add(name, string.Empty, Point3d.Origin,
-                new GeometryBase[] { new LineCurve(new Point3d(-1, 0, 0), new Point3d(1, 0, 0)) })];
+                new GeometryBase[] { new LineCurve(new Point3d(-halfLength, 0, 0), new Point3d(halfLength, 0, 0)) })];
 
         private static T WithTyped<T>(string lines, Func<T> run)
         {
@@ -99,6 +99,41 @@ namespace GaltaRia.Tests
         }
 
         [Fact]
+        public void EditSessionReplacesTheInstancesKeepingTheirPlacementAndAddsTheTypedOne()
+        {
+            var doc = RhinoDoc.New();
+            var brep = Square(100);
+            var definition = AddDefinition(doc, "Edited");
+            var original = Transform.Translation(new Vector3d(2, 2, 0));
+            var originalId = doc.Objects.AddInstanceObject(definition.Index, original);
+            BlockAttributeService.SavePlacementOptions(doc, originalId, 1.5, 1, 1, 30, 0, false);
+            var pair = new ZalnoDor.Core.PairDefinitionInfo(definition, definition, "2.0", Vector3d.Unset,
+                Point3d.Origin, Point3d.Origin, new Vector3d(2, 1, 1), null, Transform.Identity, Transform.Identity);
+
+            int placed = WithTyped("60,60,0\n\n", () => BlockPlacementSessionService.RunEditBlockPlacementSession(
+                doc, brep, null, pair,
+                (RhinoDoc d, Brep b, Func<InstanceDefinition> getDefinition, string prompt, out Transform t, out string error,
+                    BlockPlacementConfig config, Func<List<Transform>> previews) =>
+                    BlockPlacementSessionService.TryGetBlockPlacementOnBrep(d, b, getDefinition, prompt, out t, out error, config,
+                        () => previews(), () => false, BlockTransformService.BuildPlacementTransform),
+                (Keys key, BlockPlacementConfig config, RhinoDoc d, List<Guid> ids, ref int count) => { },
+                BlockAttributeService.ApplyPlacementAttributes,
+                BlockAttributeService.ApplyBlockDataToInstance,
+                BlockAttributeService.ApplyBlockDataToDefinition,
+                new List<Transform> { original }, new List<Guid> { originalId }));
+
+            Assert.Equal(2, placed);
+            Assert.Null(doc.Objects.Find(originalId));
+            var instances = doc.Objects.OfType<InstanceObject>().ToList();
+            Assert.Equal(original, instances[0].InstanceXform);
+            Assert.True(BlockAttributeService.TryGetPlacementOptions(doc, instances[0].Id, out double scaleX, out _, out _, out double rotation, out _, out _));
+            Assert.Equal(1.5, scaleX, 6);
+            Assert.Equal(30, rotation, 6);
+            Assert.Equal(new Point3d(60, 60, 0), instances[1].InstanceXform * Point3d.Origin);
+            Assert.Equal(2, doc.Objects.Count());
+        }
+
+        [Fact]
         public void RayHitOnBrepFacesTheViewerOnEitherSide()
         {
             var brep = Square(10);
@@ -153,6 +188,23 @@ namespace GaltaRia.Tests
                 Assert.Equal("1;Line~Orient~~0,0,0,3.6,0,0~", BlockDataService.TryGetBlockDataFromDefinition(first));
                 Assert.Null(BlockDefinitionLoaderService.Instance.LoadBlockDefinitionFromLibrary(doc, "9.9"));
                 Assert.Same(first, BlockDefinitionLoaderService.Instance.LoadBlockDefinitionFromLibrary(doc, "9.9", first));
+
+                // A pair of 3.2 and 4.0 wide blocks, averaged, asks the library for the 3.6 block.
+                ZalnoDor.Core.BlockInstanceInfo Placed(double halfLength, double x)
+                {
+                    var id = doc.Objects.AddInstanceObject(AddDefinition(doc, "W" + halfLength, halfLength).Index, Transform.Translation(new Vector3d(x, 10, 0)));
+                    var instance = (InstanceObject)doc.Objects.Find(id);
+                    return new ZalnoDor.Core.BlockInstanceInfo(instance, instance.InstanceDefinition, new Point3d(x, 10, 0), instance.Geometry.GetBoundingBox(true), string.Empty);
+                }
+                string applied = null;
+                var pairs = BlockPlacementUtilities.BuildPairDefinitionsFromLibrary(doc, new[] { Placed(1.6, 10), Placed(2, 14) },
+                    ZalnoDor.Core.BlockSelectionMode.Pair, ZalnoDor.Core.SizeOption.Average, (d, definition, data) => applied = data);
+                var pair = Assert.Single(pairs);
+                Assert.Same(first, pair.First);
+                Assert.Equal("3.6", pair.SizeToken);
+                Assert.Equal(Vector3d.XAxis, pair.HelperAxis);
+                Assert.Equal(3.6, pair.PairSize.X, 9);
+                Assert.Equal(pair.BlockData, applied);
             }
             finally
             {
