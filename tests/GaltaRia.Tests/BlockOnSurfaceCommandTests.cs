@@ -170,15 +170,26 @@ namespace GaltaRia.Tests
         }
 
         [Fact]
-        public void SizingPicksThePairSizeAndRoundsItsTokenDown()
+        public void PairSizeTokenFindsItsLibraryFileByName()
         {
-            var sizing = BlockSizingService.Instance;
-            Vector3d small = new Vector3d(3.68, 1, 1), big = new Vector3d(4.2, 2, 1);
+            using (var f = new PlacementFixture())
+            {
+                f.WriteBlock("B_4.0x1x0.3dm", 4.0);
+                var blocks = new[] { 3.65, 4.05 }.Select((length, i) =>
+                {
+                    var instance = (InstanceObject)f.Doc.Objects.Find(f.AddSource(length, new Point3d(2, 2 + 3 * i, 1)));
+                    return new BlockInstanceInfo(instance, instance.InstanceDefinition, instance.InstanceXform * Point3d.Origin,
+                        BoundingBox.Empty, string.Empty, new Vector3d(length, 1, 1));
+                }).ToList();
+                var pairing = BlockPairingService.Instance;
 
-            Assert.Equal(big, sizing.ComputeTargetSize(small, big, ZalnoDor.Core.SizeOption.Big));
-            Assert.Equal(small, sizing.ComputeTargetSize(small, big, ZalnoDor.Core.SizeOption.Small));
-            Assert.Equal("3.9", sizing.ComputeSizeToken(sizing.ComputeTargetSize(small, big, ZalnoDor.Core.SizeOption.Average)));
-            Assert.Equal("3.6", sizing.ComputeSizeToken(small));
+                var big = Assert.Single(pairing.BuildPairDefinitions(f.Doc, blocks, PlacementMode.Pair, ZalnoDor.Core.SizeOption.Big));
+                var small = Assert.Single(pairing.BuildPairDefinitions(f.Doc, blocks, PlacementMode.Pair, ZalnoDor.Core.SizeOption.Small));
+                Assert.Equal("4.0", big.SizeToken);
+                Assert.Equal("B_4.0x1x0", big.First.Name);
+                Assert.Equal("Block_3.6", small.First.Name);
+                Assert.Empty(pairing.BuildPairDefinitions(f.Doc, blocks, PlacementMode.Pair, ZalnoDor.Core.SizeOption.Average));
+            }
         }
 
         [Fact]
