@@ -366,6 +366,7 @@ namespace GaltaRia
                 _licenceManager = null;
 
                 PluginManager.Instance.ShutdownAll();
+                ZalnoDorServiceRegistration.UnregisterAll();
                 HotkeyRegistry.Instance.Clear();
                 CommandRegistry.Instance.Clear();
                 ServiceContainer.Instance.Clear();
@@ -582,6 +583,7 @@ namespace GaltaRia
             container.RegisterSingleton(CommandRegistry.Instance);
             container.RegisterSingleton(PluginManager.Instance);
             container.RegisterSingleton(ServiceAccessTracker.Instance);
+            ZalnoDorServiceRegistration.RegisterAll();
         }
 
         private void RegisterCommands()
