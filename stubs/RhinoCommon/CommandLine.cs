@@ -6,7 +6,7 @@ using System.Text;
 
 namespace Rhino
 {
-    internal static class CommandLine
+    internal static partial class CommandLine
     {
         static readonly Stack<Queue<string>> Scripts = new Stack<Queue<string>>();
         static readonly Queue<string> Typed = new Queue<string>();
