@@ -105,17 +105,14 @@ namespace GaltaRia.Tests
         {
             using (var f = new PlacementFixture())
             {
-                var file = Path.Combine(f.Library, "Block_3.6.3dm");
-                f.Typed($"BlockFilePath \"{file}\" Scale 10 Rotation 0 Elevation 0 {f.SurfaceId}\n5,5\nEnter\n",
-                    () => new Ten_BlockOnSrfCommand().Execute(f.Doc, default));
-                var original = Assert.Single(f.Instances);
+                var original = f.AddSource(3.65, new Point3d(5, 5, 2.5));
 
-                var result = f.Typed($"{original.Id}\nEnter\n{f.SurfaceId}\n5,5\n12,12\nEnter\n",
+                var result = f.Typed($"{original}\nEnter\n{f.SurfaceId}\n5,5\n12,12\nEnter\n",
                     () => new Ten_EditBlockOnSrfCommand().Execute(f.Doc, default));
 
                 Assert.Equal(RhinoResult.Success, result);
                 var moved = Assert.Single(f.Instances);
-                Assert.Null(f.Doc.Objects.Find(original.Id));
+                Assert.Null(f.Doc.Objects.Find(original));
                 Assert.Equal(new Point3d(12, 12, 6), moved.InstanceXform * Point3d.Origin);
                 Assert.Equal(0, (moved.InstanceXform * Vector3d.ZAxis - PlacementFixture.Normal).Length, 6);
             }
