@@ -367,6 +367,7 @@ namespace GaltaRia
 
                 PluginManager.Instance.ShutdownAll();
                 ZalnoDorServiceRegistration.UnregisterAll();
+                global::BlockOnSurface.BlockOnSurfaceServiceRegistration.UnregisterAll();
                 HotkeyRegistry.Instance.Clear();
                 CommandRegistry.Instance.Clear();
                 ServiceContainer.Instance.Clear();
@@ -584,6 +585,7 @@ namespace GaltaRia
             container.RegisterSingleton(PluginManager.Instance);
             container.RegisterSingleton(ServiceAccessTracker.Instance);
             ZalnoDorServiceRegistration.RegisterAll();
+            global::BlockOnSurface.BlockOnSurfaceServiceRegistration.RegisterAll();
         }
 
         private void RegisterCommands()
