@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using ClosedXML.Excel;
 using DocTracking.Panels;
@@ -46,21 +47,11 @@ namespace GaltaRia.Tests
             Directory.Delete(_dir, true);
         }
 
-        // The plug-in's exporter (GaltaRiaPlugIn.ExportDocTrackingToExcel), which ExcelHelper serves.
-        private static void ExcelExporter(string path, string sheet, IReadOnlyCollection<DocumentSummaryInfo> summaries)
-        {
-            using var workbook = ExcelHelper.OpenOrCreateWorkbook(path);
-            var worksheet = ExcelHelper.GetOrCreateWorksheet(workbook, sheet);
-            var lastRow = ExcelHelper.GetLastRow(worksheet);
-            if (lastRow == 0)
-            {
-                ExcelHelper.EnsureStandardHeaders(worksheet);
-                lastRow = 1;
-            }
-            foreach (var summary in summaries)
-                ExcelHelper.WriteTrackingRow(worksheet, ++lastRow, DateTime.Now, summary.DocumentName, summary.TotalDuration, summary.SessionCount, summary.RhinoVersion);
-            ExcelHelper.AutoFitAndSave(workbook, worksheet, path);
-        }
+        // The plug-in's own exporter, which DocumentTrackingHost.Initialize receives from GaltaRiaPlugIn.
+        private static readonly Action<string, string, IReadOnlyCollection<DocumentSummaryInfo>> ExcelExporter =
+            (Action<string, string, IReadOnlyCollection<DocumentSummaryInfo>>)Delegate.CreateDelegate(
+                typeof(Action<string, string, IReadOnlyCollection<DocumentSummaryInfo>>),
+                typeof(GaltaRiaPlugIn).GetMethod("ExportDocTrackingToExcel", BindingFlags.NonPublic | BindingFlags.Static));
 
         private string Document(string name)
         {
