@@ -59,7 +59,18 @@ namespace Rhino.DocObjects.Tables
         }
 
         public bool ModifyAttributes(Guid objectId, ObjectAttributes newAttributes, bool quiet) =>
-            ModifyAttributes(Find(objectId), newAttributes, quiet);
+            ModifyAttributes(Find(objectId) ?? FindDefinitionObject(objectId), newAttributes, quiet);
+
+        // A block definition's own objects are reached by id too, as the callers expect.
+        RhinoObject FindDefinitionObject(Guid objectId)
+        {
+            for (int i = 0; i < _doc.InstanceDefinitions.Count; i++)
+            {
+                var found = _doc.InstanceDefinitions[i].Objects?.FirstOrDefault(o => o.Id == objectId);
+                if (found != null) return found;
+            }
+            return null;
+        }
 
         public bool ModifyAttributes(RhinoObject obj, ObjectAttributes newAttributes, bool quiet)
         {
