@@ -12,7 +12,7 @@ namespace GaltaRiaHost
         [STAThread]
         private static int Main(string[] args)
         {
-            if (args.Length > 0) RhinoDoc.Open(args[0]);
+            if (args.Length > 0) RhinoDoc.OpenDocument(args[0]);
 
             if (RhinoApp.LoadPlugIn(typeof(GaltaRia.GaltaRiaPlugIn), out var errorMessage) != LoadReturnCode.Success)
             {
