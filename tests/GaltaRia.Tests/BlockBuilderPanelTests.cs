@@ -37,6 +37,7 @@ namespace GaltaRia.Tests
         {
             Panels.ClosePanel(BlockBuilderPanel.PanelId);
             Console.SetIn(new StringReader(""));
+            RhinoDoc.New();
         }
 
         static IEnumerable<Control> Controls(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Controls(x)));
