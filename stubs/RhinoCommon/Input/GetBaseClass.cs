@@ -58,7 +58,7 @@ namespace Rhino.Input.Custom
         readonly List<CommandLineOption> _options = new List<CommandLineOption>();
         bool _acceptNothing, _acceptString;
         CommandLineOption _option;
-        GetResult _result = GetResult.Cancel;
+        private protected GetResult _result = GetResult.Cancel;
         internal double _number;
         internal string _string;
         internal string _default;

@@ -35,7 +35,7 @@ namespace Rhino.Input.Custom
             {
                 _objects.AddRange(doc.Objects.Where(o => o.IsSelected(false) > 0 && Accepts(o)).Select(o => new ObjRef(o)));
                 if (maximumNumber > 0 && _objects.Count > maximumNumber) _objects.RemoveRange(maximumNumber, _objects.Count - maximumNumber);
-                if (_objects.Count > 0 && _objects.Count >= minimumNumber) return GetResult.Object;
+                if (_objects.Count > 0 && _objects.Count >= minimumNumber) return _result = GetResult.Object;
                 _objects.Clear();
             }
             while (true)
@@ -49,7 +49,7 @@ namespace Rhino.Input.Custom
                     return GetResult.Object;
                 }, GetResult.Nothing);
                 if (result == GetResult.Object && (maximumNumber <= 0 || _objects.Count < maximumNumber)) continue;
-                if (result == GetResult.Nothing && _objects.Count > 0 && _objects.Count >= minimumNumber) return GetResult.Object;
+                if (result == GetResult.Nothing && _objects.Count > 0 && _objects.Count >= minimumNumber) return _result = GetResult.Object;
                 return result;
             }
         }
