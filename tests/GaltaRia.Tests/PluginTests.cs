@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using LicenceManager;
 using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
 using Rhino.PlugIns;
 using Xunit;
 using ZalnoDor.Tracking;
@@ -50,18 +53,30 @@ namespace GaltaRia.Tests
         }
 
         [Fact]
-        public void LoadedAsTheHostLoadsItAFreeCommandKeepsItsFolderInThePlugInSettings()
+        public void LoadedAsTheHostLoadsItOnAnOpenedDocumentFreeCommandsKeepTheFolderAndPlaceBlocksAtTypedPoints()
         {
-            Assert.Contains("GaltaRia plugin loaded successfully", Load(withCredentials: false));
             var library = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "PluginLib" + Guid.NewGuid().ToString("N"))).FullName;
+            var document = Path.Combine(library, "floor.3dm");
+            File.WriteAllText(document, "{\"objects\":[{\"geometry\":{\"type\":\"planar\",\"boundary\":{\"type\":\"polyline\"," +
+                "\"points\":[[0,0,0],[20,0,0],[20,10,0],[0,10,0],[0,0,0]]}},\"attributes\":{\"name\":\"Floor\"}}]}");
+            File.WriteAllText(Path.Combine(library, "Block.3dm"), "{\"objects\":[{\"geometry\":{\"type\":\"polyline\",\"points\":[[0,0,0],[1,0,0],[1,1,0]]}}]}");
             try
             {
+                var doc = RhinoDoc.OpenDocument(document);
+                Assert.Contains("GaltaRia plugin loaded successfully", Load(withCredentials: false));
                 Assert.Contains($"Library folder set to: {library}", Run($"Ten_FreeLibraryFolder Set \"{library}\" Ten_FreeLibraryFolder Commit"));
                 Assert.Equal(library, GaltaRiaPlugIn.Instance.Settings.GetString("GaltaRia.LibraryFolderPath", null));
+
+                // The opened floor fills the plan view, so the second point is not a click on the first block's label.
+                Assert.Contains("Session Complete: 2 block(s) placed", Run($"Ten_FreeBlockOnSrf BlockFilePath \"{Path.Combine(library, "Block.3dm")}\" Scale 10 Rotation 0 Floor 5,5,0 15,5,0 Enter"));
+                var placed = doc.Objects.OfType<InstanceObject>().Select(i => i.InstanceXform * Point3d.Origin).OrderBy(p => p.X).ToArray();
+                Assert.Equal(2, placed.Length);
+                Assert.True(placed[0].DistanceTo(new Point3d(5, 5, 0)) < 0.05 && placed[1].DistanceTo(new Point3d(15, 5, 0)) < 0.05);
                 Run("Ten_FreeLibraryFolder Clear Yes");
             }
             finally
             {
+                RhinoDoc.CreateDocument();
                 Directory.Delete(library, true);
             }
         }

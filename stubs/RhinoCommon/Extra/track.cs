@@ -34,12 +34,16 @@ namespace Rhino
         public static event EventHandler<DocumentOpenEventArgs> EndOpenDocument;
         public static event EventHandler<DocumentEventArgs> CloseDocument;
 
-        // Host side: closes the active document and opens the file (see Open) as the active document.
+        // Host side: closes the active document and opens the file (see Open) as the active document,
+        // its plan view zoomed to the extents of its objects.
         public static RhinoDoc OpenDocument(string path)
         {
             ActiveDoc?.Close();
             var doc = Open(path);
             doc.Path = System.IO.Path.GetFullPath(path);
+            var extents = Geometry.BoundingBox.Empty;
+            foreach (var obj in doc.Objects) extents.Union(obj.Geometry.GetBoundingBox(true));
+            doc.Views.ActiveView.ActiveViewport.ZoomBoundingBox(extents);
             EndOpenDocument?.Invoke(null, new DocumentOpenEventArgs(doc, doc.Path));
             return doc;
         }
