@@ -10,6 +10,7 @@ using Rhino.PlugIns;
 using Xunit;
 using ZalnoDor.Services;
 using RhinoResult = Rhino.Commands.Result;
+using static GaltaRia.Tests.CommandLine;
 
 namespace GaltaRia.Tests
 {
@@ -26,6 +27,7 @@ namespace GaltaRia.Tests
         public readonly PersistentSettings Store = new SettingsPlugIn().Settings;
         public readonly string Library = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "BosLib" + Guid.NewGuid().ToString("N"))).FullName;
         public readonly Guid SurfaceId;
+        public readonly string BlockFile;
 
         public PlacementFixture()
         {
@@ -35,8 +37,14 @@ namespace GaltaRia.Tests
             {
                 new Point3d(0, 0, 0), new Point3d(20, 0, 0), new Point3d(20, 20, 10), new Point3d(0, 20, 10), new Point3d(0, 0, 0)
             }))[0]);
-            WriteBlock("Block_3.6.3dm", 3.6);
+            BlockFile = WriteBlock("Block_3.6.3dm", 3.6);
         }
+
+        // A flat size x size square face on the world XY plane, corner at the origin.
+        public static Brep Square(double size) => Brep.CreatePlanarBreps(new PolylineCurve(new[]
+        {
+            new Point3d(0, 0, 0), new Point3d(size, 0, 0), new Point3d(size, size, 0), new Point3d(0, size, 0), new Point3d(0, 0, 0)
+        }))[0];
 
         public string WriteBlock(string fileName, double length)
         {
@@ -47,14 +55,6 @@ namespace GaltaRia.Tests
             return path;
         }
 
-        // Runs a command's Execute (as the plug-in's wrappers do) with the given lines typed at its prompts.
-        public RhinoResult Typed(string lines, Func<RhinoResult> execute)
-        {
-            var saved = Console.In;
-            Console.SetIn(new StringReader(lines));
-            try { return execute(); }
-            finally { Console.SetIn(saved); }
-        }
 
         // An instance of a length x 1 source block (size token: the length rounded down to 0.1) at the given point.
         public Guid AddSource(double length, Point3d at)
@@ -84,8 +84,7 @@ namespace GaltaRia.Tests
         {
             using (var f = new PlacementFixture())
             {
-                var file = Path.Combine(f.Library, "Block_3.6.3dm");
-                var result = f.Typed($"BlockFilePath \"{file}\" Scale 10 Rotation 0 Elevation 0 {f.SurfaceId}\nKey=W 5,5\nEnter\n",
+                var result = Typed($"BlockFilePath \"{f.BlockFile}\" Scale 10 Rotation 0 Elevation 0 {f.SurfaceId}\nKey=W 5,5\nEnter\n",
                     () => new Ten_BlockOnSrfCommand().Execute(f.Doc, default));
 
                 Assert.Equal(RhinoResult.Success, result);
@@ -96,7 +95,7 @@ namespace GaltaRia.Tests
                 Assert.StartsWith("1.000000|1.000000|1.000000|0.000000|0.050000|", instance.Attributes.GetUserString("_ten_placement_options"));
                 Assert.Contains("~Orient~", Encoding.UTF8.GetString(Convert.FromBase64String(instance.Attributes.GetUserString("_bb_data").Substring(5))));
                 Assert.Equal("0.05", f.Store.GetString("BlockOnSurface.Ten_BlockOnSrf.Elevation", null));
-                Assert.StartsWith(file, f.Store.GetString("GaltaRia.BlockOnSrf.RecentFiles", null));
+                Assert.StartsWith(f.BlockFile, f.Store.GetString("GaltaRia.BlockOnSrf.RecentFiles", null));
             }
         }
 
@@ -107,7 +106,7 @@ namespace GaltaRia.Tests
             {
                 var original = f.AddSource(3.65, new Point3d(5, 5, 2.5));
 
-                var result = f.Typed($"{original}\nEnter\n{f.SurfaceId}\n5,5\n12,12\nEnter\n",
+                var result = Typed($"{original}\nEnter\n{f.SurfaceId}\n5,5\n12,12\nEnter\n",
                     () => new Ten_EditBlockOnSrfCommand().Execute(f.Doc, default));
 
                 Assert.Equal(RhinoResult.Success, result);
@@ -124,7 +123,7 @@ namespace GaltaRia.Tests
             using (var f = new PlacementFixture())
             {
                 Point3d a = new Point3d(5, 2, 2), b = new Point3d(15, 2, 2);
-                var result = f.Typed($"Mode=Two {f.AddSource(3.65, a)} {f.AddSource(3.65, b)}\n{f.SurfaceId}\nKey=M\n10,10\nEnter\n",
+                var result = Typed($"Mode=Two {f.AddSource(3.65, a)} {f.AddSource(3.65, b)}\n{f.SurfaceId}\nKey=M\n10,10\nEnter\n",
                     () => new Ten_OrientOnSrfCommand().Execute(f.Doc, default));
 
                 Assert.Equal(RhinoResult.Success, result);
@@ -145,7 +144,7 @@ namespace GaltaRia.Tests
             using (var f = new PlacementFixture())
             {
                 f.Store.SetString("BlockOnSurface.Ten_BlockOnSrf.BlockFilePath", Path.Combine(f.Library, "Gone.3dm"));
-                var result = f.Typed($"{f.SurfaceId}\n", () => new Ten_BlockOnSrfCommand().Execute(f.Doc, default));
+                var result = Typed($"{f.SurfaceId}\n", () => new Ten_BlockOnSrfCommand().Execute(f.Doc, default));
 
                 Assert.Equal(RhinoResult.Failure, result);
                 Assert.Empty(f.Instances);
@@ -158,7 +157,7 @@ namespace GaltaRia.Tests
             using (var f = new PlacementFixture())
             {
                 LibrarySettings.Instance.LibraryFolderPath = string.Empty;
-                var result = f.Typed($"{f.AddSource(3.65, new Point3d(5, 2, 1))}\n{f.SurfaceId}\n5,5\nEnter\n",
+                var result = Typed($"{f.AddSource(3.65, new Point3d(5, 2, 1))}\n{f.SurfaceId}\n5,5\nEnter\n",
                     () => new Ten_OrientOnSrfCommand().Execute(f.Doc, default));
 
                 Assert.Equal(RhinoResult.Failure, result);
@@ -192,10 +191,7 @@ namespace GaltaRia.Tests
         [Fact]
         public void MirrorPlaneHoldsThePairAxisAndTheSurfaceNormal()
         {
-            var flat = Brep.CreatePlanarBreps(new PolylineCurve(new[]
-            {
-                new Point3d(0, 0, 0), new Point3d(20, 0, 0), new Point3d(20, 20, 0), new Point3d(0, 20, 0), new Point3d(0, 0, 0)
-            }))[0];
+            var flat = PlacementFixture.Square(20);
             var plane = BlockPairingService.Instance.ComputeMirrorPlane(flat, new Point3d(5, 5, 1), new Point3d(15, 5, 1)).Value;
 
             Assert.Equal(new Point3d(10, 5, 1), plane.Origin);

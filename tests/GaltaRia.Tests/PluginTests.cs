@@ -8,6 +8,7 @@ using Rhino.Geometry;
 using Rhino.PlugIns;
 using Xunit;
 using ZalnoDor.Tracking;
+using static GaltaRia.Tests.CommandLine;
 
 namespace GaltaRia.Tests
 {
@@ -38,18 +39,6 @@ namespace GaltaRia.Tests
             var output = Capture(() => Assert.Equal(LoadReturnCode.Success, RhinoApp.LoadPlugIn(typeof(GaltaRiaPlugIn), out errorMessage)));
             Assert.Equal(string.Empty, errorMessage);
             return output;
-        }
-
-        private static string Run(string script) => Capture(() => RhinoApp.RunScript(script, false));
-
-        private static string Capture(Action action)
-        {
-            var saved = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try { action(); }
-            finally { Console.SetOut(saved); }
-            return output.ToString();
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using Rhino.Geometry;
 using TenFree.Commands;
 using Xunit;
 using ZalnoDor.Services;
+using static GaltaRia.Tests.CommandLine;
 
 namespace GaltaRia.Tests
 {
@@ -13,16 +14,6 @@ namespace GaltaRia.Tests
     [Collection("Rhino command line")]
     public class TenFreeCommandTests
     {
-        private static string Run(string script)
-        {
-            var saved = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try { RhinoApp.RunScript(script, false); }
-            finally { Console.SetOut(saved); }
-            return output.ToString();
-        }
-
         [Fact]
         public void LibraryFolderActionsAreKeptInThePlugInSettings()
         {
@@ -67,7 +58,7 @@ namespace GaltaRia.Tests
                 f.WriteBlock("Block_4.0.3dm", 4.0);
                 var sources = string.Join(" ", f.AddSource(3.65, new Point3d(2, 2, 1)), f.AddSource(3.65, new Point3d(2, 5, 2.5)),
                     f.AddSource(4.05, new Point3d(14, 2, 1)), f.AddSource(4.05, new Point3d(14, 5, 2.5)));
-                var result = f.Typed($"Mode=Multi {sources}\nEnter\n{f.SurfaceId}\n5,12\nKey=N\n12,12\nEnter\n",
+                var result = Typed($"Mode=Multi {sources}\nEnter\n{f.SurfaceId}\n5,12\nKey=N\n12,12\nEnter\n",
                     () => new Ten_FreeOrientCommand().Execute(f.Doc, default));
 
                 Assert.Equal(Rhino.Commands.Result.Success, result);
@@ -82,7 +73,7 @@ namespace GaltaRia.Tests
         {
             using (var f = new PlacementFixture())
             {
-                var result = f.Typed($"BlockFilePath \"{Path.Combine(f.Library, "Block_3.6.3dm")}\" Scale 20 Rotation 90 Elevation 0 {f.SurfaceId}\n5,5\nEnter\n",
+                var result = Typed($"BlockFilePath \"{f.BlockFile}\" Scale 20 Rotation 90 Elevation 0 {f.SurfaceId}\n5,5\nEnter\n",
                     () => new Ten_FreeBlockOnSrfCommand().Execute(f.Doc, default));
 
                 Assert.Equal(Rhino.Commands.Result.Success, result);

@@ -13,6 +13,7 @@ using ZalnoDor.Enhancements;
 using ZalnoDor.Interaction;
 using ZalnoDor.Services;
 using Keys = System.Windows.Forms.Keys;
+using static GaltaRia.Tests.CommandLine;
 
 namespace GaltaRia.Tests
 {
@@ -20,38 +21,32 @@ namespace GaltaRia.Tests
     [Collection("Rhino command line")]
     public class ZalnoDorPlacementTests
     {
-        private static Brep Square(double size) => Brep.CreatePlanarBreps(new PolylineCurve(new[]
-        {
-            new Point3d(0, 0, 0), new Point3d(size, 0, 0), new Point3d(size, size, 0), new Point3d(0, size, 0), new Point3d(0, 0, 0)
-        }))[0];
-
         private static InstanceDefinition AddDefinition(RhinoDoc doc, string name, double halfLength = 1) =>
             doc.InstanceDefinitions[doc.InstanceDefinitions.Add(name, string.Empty, Point3d.Origin,
                 new GeometryBase[] { new LineCurve(new Point3d(-halfLength, 0, 0), new Point3d(halfLength, 0, 0)) })];
 
-        private static T WithTyped<T>(string lines, Func<T> run)
-        {
-            var saved = Console.In;
-            Console.SetIn(new StringReader(lines));
-            try { return run(); }
-            finally { Console.SetIn(saved); }
-        }
+        // The sessions' point getter: a ray hit on the brep, placed with the default transform.
+        private static bool PlaceOnBrep(RhinoDoc d, Brep b, Func<InstanceDefinition> getDefinition, string prompt, out Transform t, out string error,
+            BlockPlacementConfig config, Func<List<Transform>> previews) =>
+            BlockPlacementSessionService.TryGetBlockPlacementOnBrep(d, b, getDefinition, prompt, out t, out error, config,
+                () => previews(), () => false, BlockTransformService.BuildPlacementTransform);
+
+        private static void NoHotkey(Keys key, BlockPlacementConfig config, RhinoDoc d, List<Guid> ids, ref int count) { }
+
+        private static ZalnoDor.Core.PairDefinitionInfo Pair(InstanceDefinition d, string token, Vector3d axis, Point3d first, Point3d second) =>
+            new ZalnoDor.Core.PairDefinitionInfo(d, d, token, axis, first, second, new Vector3d(2, 1, 1), null, Transform.Identity, Transform.Identity);
 
         [Fact]
         public void SingleSessionPlacesTheTypedPointWithTheHotkeyElevation()
         {
             var doc = RhinoDoc.New();
-            var brep = Square(10);
+            var brep = PlacementFixture.Square(10);
             var definition = AddDefinition(doc, "Probe");
-            var pair = new ZalnoDor.Core.PairDefinitionInfo(definition, definition, "2.0", Vector3d.Unset,
-                Point3d.Origin, Point3d.Origin, new Vector3d(2, 1, 1), null, Transform.Identity, Transform.Identity);
+            var pair = Pair(definition, "2.0", Vector3d.Unset, Point3d.Origin, Point3d.Origin);
 
-            int placed = WithTyped("Key=W 5,5,0\n\n", () => BlockPlacementSessionService.RunSingleBlockPlacementSession(
+            int placed = Typed("Key=W 5,5,0\n\n", () => BlockPlacementSessionService.RunSingleBlockPlacementSession(
                 doc, brep, null, pair,
-                (RhinoDoc d, Brep b, Func<InstanceDefinition> getDefinition, string prompt, out Transform t, out string error,
-                    BlockPlacementConfig config, Func<List<Transform>> previews) =>
-                    BlockPlacementSessionService.TryGetBlockPlacementOnBrep(d, b, getDefinition, prompt, out t, out error, config,
-                        () => previews(), () => false, BlockTransformService.BuildPlacementTransform),
+                PlaceOnBrep,
                 (Keys key, BlockPlacementConfig config, RhinoDoc d, List<Guid> ids, ref int count) =>
                     BlockHotkeyService.HandleBasicHotkey(key, config, d, ids, ref count),
                 BlockAttributeService.ApplyPlacementAttributes,
@@ -70,19 +65,19 @@ namespace GaltaRia.Tests
         public void MultiPairSessionPlacesTheBlockOfThePairChosenWithN()
         {
             var doc = RhinoDoc.New();
-            var brep = Square(10);
+            var brep = PlacementFixture.Square(10);
             var first = AddDefinition(doc, "Pair1");
             var second = AddDefinition(doc, "Pair2");
-            ZalnoDor.Core.PairDefinitionInfo Pair(InstanceDefinition d, string token, double x) => new ZalnoDor.Core.PairDefinitionInfo(d, d, token,
-                Vector3d.XAxis, new Point3d(x, 2, 0), new Point3d(x + 2, 2, 0), new Vector3d(2, 1, 1), null, Transform.Identity, Transform.Identity);
+            var pairs = new List<ZalnoDor.Core.PairDefinitionInfo>
+            {
+                Pair(first, "1.0", Vector3d.XAxis, new Point3d(1, 2, 0), new Point3d(3, 2, 0)),
+                Pair(second, "2.0", Vector3d.XAxis, new Point3d(6, 2, 0), new Point3d(8, 2, 0))
+            };
 
-            int placed = WithTyped("Key=N 5,5,0\n\n", () => BlockPlacementSessionService.RunMultiPairPlacementSession(
-                doc, brep, null, new List<ZalnoDor.Core.PairDefinitionInfo> { Pair(first, "1.0", 1), Pair(second, "2.0", 6) },
-                (RhinoDoc d, Brep b, Func<InstanceDefinition> getDefinition, string prompt, out Transform t, out string error,
-                    BlockPlacementConfig config, Func<List<Transform>> previews) =>
-                    BlockPlacementSessionService.TryGetBlockPlacementOnBrep(d, b, getDefinition, prompt, out t, out error, config,
-                        () => previews(), () => false, BlockTransformService.BuildPlacementTransform),
-                (Keys key, BlockPlacementConfig config, RhinoDoc d, List<Guid> ids, ref int count) => { },
+            int placed = Typed("Key=N 5,5,0\n\n", () => BlockPlacementSessionService.RunMultiPairPlacementSession(
+                doc, brep, null, pairs,
+                PlaceOnBrep,
+                NoHotkey,
                 BlockAttributeService.ApplyPlacementAttributes,
                 BlockAttributeService.ApplyBlockDataToInstance,
                 BlockAttributeService.ApplyBlockDataToDefinition,
@@ -102,21 +97,17 @@ namespace GaltaRia.Tests
         public void EditSessionReplacesTheInstancesKeepingTheirPlacementAndAddsTheTypedOne()
         {
             var doc = RhinoDoc.New();
-            var brep = Square(100);
+            var brep = PlacementFixture.Square(100);
             var definition = AddDefinition(doc, "Edited");
             var original = Transform.Translation(new Vector3d(2, 2, 0));
             var originalId = doc.Objects.AddInstanceObject(definition.Index, original);
             BlockAttributeService.SavePlacementOptions(doc, originalId, 1.5, 1, 1, 30, 0, false);
-            var pair = new ZalnoDor.Core.PairDefinitionInfo(definition, definition, "2.0", Vector3d.Unset,
-                Point3d.Origin, Point3d.Origin, new Vector3d(2, 1, 1), null, Transform.Identity, Transform.Identity);
+            var pair = Pair(definition, "2.0", Vector3d.Unset, Point3d.Origin, Point3d.Origin);
 
-            int placed = WithTyped("60,60,0\n\n", () => BlockPlacementSessionService.RunEditBlockPlacementSession(
+            int placed = Typed("60,60,0\n\n", () => BlockPlacementSessionService.RunEditBlockPlacementSession(
                 doc, brep, null, pair,
-                (RhinoDoc d, Brep b, Func<InstanceDefinition> getDefinition, string prompt, out Transform t, out string error,
-                    BlockPlacementConfig config, Func<List<Transform>> previews) =>
-                    BlockPlacementSessionService.TryGetBlockPlacementOnBrep(d, b, getDefinition, prompt, out t, out error, config,
-                        () => previews(), () => false, BlockTransformService.BuildPlacementTransform),
-                (Keys key, BlockPlacementConfig config, RhinoDoc d, List<Guid> ids, ref int count) => { },
+                PlaceOnBrep,
+                NoHotkey,
                 BlockAttributeService.ApplyPlacementAttributes,
                 BlockAttributeService.ApplyBlockDataToInstance,
                 BlockAttributeService.ApplyBlockDataToDefinition,
@@ -136,7 +127,7 @@ namespace GaltaRia.Tests
         [Fact]
         public void RayHitOnBrepFacesTheViewerOnEitherSide()
         {
-            var brep = Square(10);
+            var brep = PlacementFixture.Square(10);
             var fromAbove = BrepHitTest.RayShoot(new Ray3d(new Point3d(2, 3, 50), -Vector3d.ZAxis), brep);
             var fromBelow = BrepHitTest.RayShoot(new Ray3d(new Point3d(2, 3, -50), Vector3d.ZAxis), brep);
             var miss = BrepHitTest.RayShoot(new Ray3d(new Point3d(20, 3, 50), -Vector3d.ZAxis), brep);
@@ -246,7 +237,7 @@ namespace GaltaRia.Tests
                     adapter.HotkeyTriggered += (sender, key) => heard.Add(key);
                     adapter.SuppressEcho(new[] { Keys.Q, Keys.Z, Keys.N });
                     adapter.StartMonitoring(new[] { Keys.Q, Keys.Z, Keys.N });
-                    WithTyped("Key=ControlKey Key=Z Key=Q Key=N Key=E\n", () => gp.Get());
+                    Typed("Key=ControlKey Key=Z Key=Q Key=N Key=E\n", () => gp.Get());
                 }
             }
             finally
