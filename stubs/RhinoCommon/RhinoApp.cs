@@ -11,11 +11,9 @@ namespace Rhino
 
     public static partial class RhinoApp
     {
-        public static void WriteLine() => Console.Out.WriteLine();
         public static void WriteLine(string message) => Console.Out.WriteLine(message);
         public static void WriteLine(string format, object arg0) => Console.Out.WriteLine(format, arg0);
         public static void WriteLine(string format, object arg0, object arg1) => Console.Out.WriteLine(format, arg0, arg1);
-        public static void WriteLine(string format, params object[] args) => Console.Out.WriteLine(format, args);
 
         public static Version Version { get; } = new Version(8, 0);
 

@@ -214,7 +214,6 @@ namespace Rhino.Geometry
         public override bool Transform(Transform xform)
         {
             _srf.Transform(xform);
-            ClearGrid();
             if (_loops != null) for (int i = 0; i < _loops.Count; i++) _loops[i] = Curve.Transformed(_loops[i], xform);
             _polygons = null;
             if (xform.Determinant < 0) Reversed = !Reversed;
@@ -232,13 +231,16 @@ namespace Rhino.Geometry
         // Even-odd rule over the trimming loops (in the plane's coordinates).
         internal bool Inside(double u, double v)
         {
-            if (_loops == null) return true;
-            bool inside = false;
+            return _loops == null || Crossings(v).Count(x => u < x) % 2 == 1;
+        }
+
+        // Where the horizontal line at v crosses the trimming loops.
+        IEnumerable<double> Crossings(double v)
+        {
             foreach (var poly in Polygons())
                 for (int i = 0, j = poly.Length - 1; i < poly.Length; j = i++)
-                    if ((poly[i].Y > v) != (poly[j].Y > v) && u < poly[j].X + (v - poly[j].Y) * (poly[i].X - poly[j].X) / (poly[i].Y - poly[j].Y))
-                        inside = !inside;
-            return inside;
+                    if ((poly[i].Y > v) != (poly[j].Y > v))
+                        yield return poly[j].X + (v - poly[j].Y) * (poly[i].X - poly[j].X) / (poly[i].Y - poly[j].Y);
         }
 
         // A point of the face away from its boundary (a trimmed face: midway between the first two crossings of a scanline).
@@ -246,13 +248,7 @@ namespace Rhino.Geometry
         {
             u = (U0 + U1) / 2; v = V0 + (V1 - V0) * 0.5123;
             if (_loops == null) return true;
-            double y = v;
-            var xs = new List<double>();
-            foreach (var poly in Polygons())
-                for (int i = 0, j = poly.Length - 1; i < poly.Length; j = i++)
-                    if ((poly[i].Y > y) != (poly[j].Y > y))
-                        xs.Add(poly[j].X + (y - poly[j].Y) * (poly[i].X - poly[j].X) / (poly[i].Y - poly[j].Y));
-            xs.Sort();
+            var xs = Crossings(v).OrderBy(x => x).ToList();
             if (xs.Count < 2) return false;
             u = (xs[0] + xs[1]) / 2;
             return true;

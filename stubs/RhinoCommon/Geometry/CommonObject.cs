@@ -53,15 +53,11 @@ namespace Rhino.Geometry
 
     public partial class Mesh : GeometryBase
     {
-        internal List<Point3d> Vertices { get; } = new List<Point3d>();
-        public override bool IsValid => Vertices.Count > 0;
-        public override bool Transform(Transform xform)
-        {
-            for (int i = 0; i < Vertices.Count; i++) Vertices[i] = xform * Vertices[i];
-            return true;
-        }
-        public override GeometryBase Duplicate() { var m = new Mesh(); m.Vertices.AddRange(Vertices); return m; }
-        internal override IEnumerable<Point3d> BoxPoints(Transform xform) => Vertices.Select(v => xform * v);
+        // Nothing here builds a mesh's faces; a mesh only stands as a type the callers test for.
+        public override bool IsValid => false;
+        public override bool Transform(Transform xform) => true;
+        public override GeometryBase Duplicate() => new Mesh();
+        internal override IEnumerable<Point3d> BoxPoints(Transform xform) => Enumerable.Empty<Point3d>();
     }
 
     // A block instance: the definition's geometry placed by a transform.

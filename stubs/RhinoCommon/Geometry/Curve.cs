@@ -26,7 +26,12 @@ namespace Rhino.Geometry
         internal List<double> FineParams(int parts)
         {
             var ts = SampleParams().ToList();
-            if (Degree == 1 || parts <= 1) return ts;
+            return Degree == 1 || parts <= 1 ? ts : Subdivide(ts, parts);
+        }
+
+        // Each span between the parameters cut in 'parts' pieces.
+        internal static List<double> Subdivide(List<double> ts, int parts)
+        {
             var r = new List<double> { ts[0] };
             for (int i = 1; i < ts.Count; i++)
                 for (int j = 1; j <= parts; j++) r.Add(ts[i - 1] + (ts[i] - ts[i - 1]) * j / parts);

@@ -25,7 +25,7 @@ namespace Rhino.Geometry.Intersect
             for (int i = 0; i < ts.Count; i++)
             {
                 double a = ts[i], fa = f(a);
-                if (Math.Abs(fa) <= tolerance) { events.Add(curve, a, curve, a); continue; }
+                if (Math.Abs(fa) <= tolerance) { events.Add(curve, a); continue; }
                 if (i + 1 == ts.Count) break;
                 double b = ts[i + 1], fb = f(b);
                 if (Math.Abs(fb) <= tolerance || (fa > 0) == (fb > 0)) continue;
@@ -34,7 +34,7 @@ namespace Rhino.Geometry.Intersect
                     double m = (a + b) / 2, fm = f(m);
                     if ((fm > 0) == (fa > 0)) { a = m; fa = fm; } else b = m;
                 }
-                events.Add(curve, (a + b) / 2, curve, (a + b) / 2);
+                events.Add(curve, (a + b) / 2);
             }
             events.Merge(tolerance);
             return events;
@@ -59,7 +59,7 @@ namespace Rhino.Geometry.Intersect
                         curveA.ClosestPoint(curveB.PointAt(v), out u);
                         curveB.ClosestPoint(curveA.PointAt(u), out v);
                     }
-                    if (curveA.PointAt(u).DistanceTo(curveB.PointAt(v)) <= tolerance) events.Add(curveA, u, curveB, v);
+                    if (curveA.PointAt(u).DistanceTo(curveB.PointAt(v)) <= tolerance) events.Add(curveA, u);
                 }
             events.Merge(Math.Max(tolerance, overlapTolerance));
             return events;
@@ -123,8 +123,8 @@ namespace Rhino.Geometry.Intersect
         public int Count => _events.Count;
         public IntersectionEvent this[int index] => _events[index];
 
-        internal void Add(Curve a, double ta, Curve b, double tb) =>
-            _events.Add(new IntersectionEvent { PointA = a.PointAt(ta), PointB = b.PointAt(tb), ParameterA = ta, ParameterB = tb });
+        internal void Add(Curve a, double ta) =>
+            _events.Add(new IntersectionEvent { PointA = a.PointAt(ta), ParameterA = ta });
 
         // One event per place: events whose points lie within tolerance of an earlier one are dropped.
         internal void Merge(double tolerance)
@@ -140,8 +140,6 @@ namespace Rhino.Geometry.Intersect
     public partial class IntersectionEvent
     {
         public Point3d PointA { get; internal set; }
-        internal Point3d PointB { get; set; }
         internal double ParameterA { get; set; }
-        internal double ParameterB { get; set; }
     }
 }

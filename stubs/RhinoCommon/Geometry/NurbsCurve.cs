@@ -82,11 +82,7 @@ namespace Rhino.Geometry
         internal override IEnumerable<double> SampleParams()
         {
             var ks = _knots.Skip(_degree).Take(_points.Count - _degree + 1).Distinct().ToList();
-            if (_degree == 1) return ks;
-            var r = new List<double> { ks[0] };
-            for (int i = 1; i < ks.Count; i++)
-                for (int j = 1; j <= 16; j++) r.Add(ks[i - 1] + (ks[i] - ks[i - 1]) * j / 16);
-            return r;
+            return _degree == 1 ? ks : Subdivide(ks, 16);
         }
 
         internal override Curve Reversed()

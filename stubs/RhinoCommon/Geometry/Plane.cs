@@ -50,9 +50,7 @@ namespace Rhino.Geometry
         }
 
         internal Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
-        internal Point3d PointAt(double u, double v, double w) => Origin + XAxis * u + YAxis * v + ZAxis * w;
         internal double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
-        internal Point3d ClosestPoint(Point3d p) => p - ZAxis * DistanceTo(p);
         internal Point2d Coordinates(Point3d p) { var d = p - Origin; return new Point2d(d * XAxis, d * YAxis); }
     }
 

@@ -63,9 +63,7 @@ namespace Rhino.Geometry
             double best = double.MaxValue;
             foreach (var (_, tri, bu, bv) in candidates)
             {
-                double cu = tri[0].u + bu * (tri[1].u - tri[0].u) + bv * (tri[2].u - tri[0].u);
-                double cv = tri[0].v + bu * (tri[1].v - tri[0].v) + bv * (tri[2].v - tri[0].v);
-                double ulo = tri.Min(t => t.u), uhi = tri.Max(t => t.u), vlo = tri.Min(t => t.v), vhi = tri.Max(t => t.v);
+                var (cu, cv, ulo, uhi, vlo, vhi) = Cell(tri, bu, bv);
                 for (int i = 0; i < 30; i++)
                 {
                     Derivatives(cu, cv, out var su, out var sv, ulo, uhi, vlo, vhi);
@@ -129,6 +127,11 @@ namespace Rhino.Geometry
         // Grid triangles: corner parameters and points (the grid is kept until the surface moves).
         (double u, double v, Point3d p)[,] _grid;
         internal void ClearGrid() => _grid = null;
+        // The (u, v) at barycentric (bu, bv) of a grid triangle, and the bounds of its grid cell.
+        static (double u, double v, double ulo, double uhi, double vlo, double vhi) Cell((double u, double v, Point3d p)[] tri, double bu, double bv) =>
+            (tri[0].u + bu * (tri[1].u - tri[0].u) + bv * (tri[2].u - tri[0].u), tri[0].v + bu * (tri[1].v - tri[0].v) + bv * (tri[2].v - tri[0].v),
+             tri.Min(t => t.u), tri.Max(t => t.u), tri.Min(t => t.v), tri.Max(t => t.v));
+
         internal IEnumerable<(double u, double v, Point3d p)[]> Triangles()
         {
             if (_grid == null)
@@ -163,10 +166,8 @@ namespace Rhino.Geometry
                 double bv = (dir * q) / det, t = (e2 * q) / det;
                 const double eps = 1e-9;
                 if (bu < -eps || bv < -eps || bu + bv > 1 + eps) continue;
-                double u = tri[0].u + bu * (tri[1].u - tri[0].u) + bv * (tri[2].u - tri[0].u);
-                double v = tri[0].v + bu * (tri[1].v - tri[0].v) + bv * (tri[2].v - tri[0].v);
                 // Newton steps on S(u,v) = from + t dir, inside the triangle's grid cell.
-                double ulo = tri.Min(x => x.u), uhi = tri.Max(x => x.u), vlo = tri.Min(x => x.v), vhi = tri.Max(x => x.v);
+                var (u, v, ulo, uhi, vlo, vhi) = Cell(tri, bu, bv);
                 for (int i = 0; i < 8; i++)
                 {
                     Derivatives(u, v, out var su, out var sv, ulo, uhi, vlo, vhi);

@@ -68,9 +68,9 @@ namespace Rhino.Input
             {
                 gp.SetCommandPrompt(prompt);
                 gp.AcceptNothing(acceptNothing);
-                var result = gp.Get();
+                gp.Get();
                 point = gp._point;
-                return result == GetResult.Point ? Result.Success : result == GetResult.Nothing ? Result.Nothing : Result.Cancel;
+                return gp.CommandResult();
             }
         }
 
@@ -83,10 +83,10 @@ namespace Rhino.Input
                 gn.SetDefaultNumber(outputNumber);
                 gn.SetLowerLimit(lowerLimit, false);
                 gn._upper = upperLimit;
-                var result = gn.Get();
-                if (result != GetResult.Number) return result == GetResult.Nothing ? Result.Nothing : Result.Cancel;
-                outputNumber = gn.Number();
-                return Result.Success;
+                gn.Get();
+                var result = gn.CommandResult();
+                if (result == Result.Success) outputNumber = gn.Number();
+                return result;
             }
         }
     }
