@@ -42,4 +42,7 @@ namespace ZalnoDor.Contracts
     public interface ILabelMouseControllerService { }
     public interface IDataObjectEditLabelService { }
     public interface IMultiBlockPairNavigationService { }
+    public interface IFolderPreferences { }
+    public interface IProcessFileTracker { }
+    public interface IDocumentTrackingService { }
 }

@@ -202,8 +202,9 @@ namespace ZalnoDor.Services
         public Vector3d GetBlockInstanceSize(RhinoDoc doc, RhinoObject obj)
         {
             if (!(obj is InstanceObject instance) || instance.InstanceDefinition == null) return Vector3d.Unset;
-            var info = new BlockInstanceInfo(instance, instance.InstanceDefinition, GetInstanceCenter(instance),
-                instance.Geometry.GetBoundingBox(true), ExtractSizeTokenOf(instance));
+            var box = instance.Geometry.GetBoundingBox(true);
+            var info = new BlockInstanceInfo(instance, instance.InstanceDefinition, box.IsValid ? box.Center : Point3d.Unset,
+                box, BlockPlacementUtilities.ExtractSizeToken(instance.InstanceDefinition.Name));
             return GetBlockInstanceSize(info);
         }
 
@@ -223,7 +224,5 @@ namespace ZalnoDor.Services
 
         public Point3d GetInstanceBasePoint(InstanceObject instance) =>
             instance == null ? Point3d.Unset : instance.InstanceXform * Point3d.Origin;
-
-        private static string ExtractSizeTokenOf(InstanceObject instance) => BlockPlacementUtilities.ExtractSizeToken(instance.InstanceDefinition.Name);
     }
 }

@@ -1,24 +1,9 @@
-using System;
-using System.Collections.Generic;
-using ZalnoDor.Tracking;
-
-namespace ZalnoDor.Contracts
-{
-    public interface IDocumentTrackingService
-    {
-        Guid PanelId { get; }
-        IReadOnlyList<DocumentSessionInfo> GetDocumentSessions();
-        IReadOnlyList<DocumentSummaryInfo> GetDocumentSummaries();
-        void ForceExport(string reason, bool includeActiveSessions);
-    }
-}
+using ZalnoDor.Contracts;
 
 namespace ZalnoDor.Tracking
 {
-    using ZalnoDor.Contracts;
-
     /// <summary>
-    /// The service face of the static <see cref="DocumentTrackingHost"/>.
+    /// The service face of the static <see cref="DocumentTrackingHost"/>, as registered with the service container.
     /// </summary>
     public sealed class DocumentTrackingServiceAdapter : IDocumentTrackingService
     {
@@ -27,10 +12,5 @@ namespace ZalnoDor.Tracking
         private DocumentTrackingServiceAdapter()
         {
         }
-
-        public Guid PanelId => DocumentTrackingHost.PanelId;
-        public IReadOnlyList<DocumentSessionInfo> GetDocumentSessions() => DocumentTrackingHost.GetDocumentSessions();
-        public IReadOnlyList<DocumentSummaryInfo> GetDocumentSummaries() => DocumentTrackingHost.GetDocumentSummaries();
-        public void ForceExport(string reason, bool includeActiveSessions) => DocumentTrackingHost.ForceExport(reason, includeActiveSessions);
     }
 }
