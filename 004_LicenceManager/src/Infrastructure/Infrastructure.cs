@@ -11,14 +11,11 @@ using Newtonsoft.Json;
 
 namespace LicenceManager.Infrastructure
 {
-    /// <summary>The licence server addresses a manager works with.</summary>
+    /// <summary>The licence server addresses a manager works with (the manager keeps it; nothing reads it back).</summary>
     public sealed class ApiEndpointProvider
     {
-        private readonly string[] _endpoints;
-
         public ApiEndpointProvider(string[] endpoints)
         {
-            _endpoints = endpoints ?? throw new ArgumentNullException(nameof(endpoints));
         }
     }
 
@@ -148,10 +145,7 @@ namespace LicenceManager.Infrastructure
                     FingerprintQuality = fingerprintQuality,
                     CachedAtUtc = DateTime.UtcNow
                 };
-                var data = ProtectedData.Protect(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(state)),
-                    _entropy, DataProtectionScope.CurrentUser);
-                using (var key = Registry.CurrentUser.CreateSubKey(_registryPath))
-                    key.SetValue(ValueName, Convert.ToBase64String(data));
+                SecureStorage.WriteProtected(_registryPath, ValueName, JsonConvert.SerializeObject(state), _entropy, DataProtectionScope.CurrentUser);
             }
             catch (Exception)
             {
@@ -206,13 +200,8 @@ namespace LicenceManager.Infrastructure
         {
             try
             {
-                using (var key = Registry.CurrentUser.OpenSubKey(_registryPath))
-                {
-                    if (!(key?.GetValue(ValueName) is string stored))
-                        return null;
-                    var json = ProtectedData.Unprotect(Convert.FromBase64String(stored), _entropy, DataProtectionScope.CurrentUser);
-                    return JsonConvert.DeserializeObject<OfflineCacheState>(Encoding.UTF8.GetString(json));
-                }
+                var json = SecureStorage.ReadProtected(_registryPath, ValueName, _entropy, DataProtectionScope.CurrentUser);
+                return json == null ? null : JsonConvert.DeserializeObject<OfflineCacheState>(json);
             }
             catch (Exception)
             {

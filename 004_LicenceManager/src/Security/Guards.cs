@@ -18,6 +18,8 @@ namespace LicenceManager.Security
 
         public static void StoreAssemblyHash(string productId)
         {
+            if (StoredHashes.ContainsKey(productId))
+                return;
             var hash = ComputeAssemblyHash();
             if (hash != null)
                 StoredHashes.TryAdd(productId, hash);
@@ -135,43 +137,30 @@ namespace LicenceManager.Security
         }
     }
 
+    // The plug-in builds these three and hands them on, but nothing reads them back: they hold nothing.
+
     /// <summary>Per-product store the plug-in hands to its distributed validator.</summary>
     public sealed class ObfuscatedStorage
     {
-        private readonly string _productId;
-
         public ObfuscatedStorage(string productId)
         {
-            _productId = productId ?? throw new ArgumentNullException(nameof(productId));
         }
     }
 
     /// <summary>Ties the plug-in's own licence manager to its security guard and storage.</summary>
     public sealed class DistributedLicenseValidator
     {
-        private readonly PluginLicenceManager _licenceManager;
-        private readonly HardenedSecurityGuard _securityGuard;
-        private readonly ObfuscatedStorage _storage;
-
         public DistributedLicenseValidator(PluginLicenceManager licenceManager, HardenedSecurityGuard securityGuard,
             ObfuscatedStorage storage)
         {
-            _licenceManager = licenceManager ?? throw new ArgumentNullException(nameof(licenceManager));
-            _securityGuard = securityGuard ?? throw new ArgumentNullException(nameof(securityGuard));
-            _storage = storage ?? throw new ArgumentNullException(nameof(storage));
         }
     }
 
     /// <summary>Process-wide holder of the plug-in's validator and guard.</summary>
     public static class LicenseGuard
     {
-        private static DistributedLicenseValidator _validator;
-        private static HardenedSecurityGuard _securityGuard;
-
         public static void Initialize(DistributedLicenseValidator validator, HardenedSecurityGuard securityGuard)
         {
-            _validator = validator;
-            _securityGuard = securityGuard;
         }
     }
 

@@ -91,7 +91,7 @@ namespace LicenceManager.Security
 
             var (encryptionKey, macKey) = DeriveKeys(passphrase, salt);
             var expected = ComputeMac(macKey, salt, iv, cipher);
-            if (expected.Length != mac.Length || expected.Where((b, i) => b != mac[i]).Any())
+            if (!expected.SequenceEqual(mac))
             {
                 error = "Wrong passphrase, or the transfer file was changed.";
                 return false;

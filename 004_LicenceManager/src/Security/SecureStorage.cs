@@ -30,13 +30,8 @@ namespace LicenceManager.Security
         {
             try
             {
-                using (var key = Registry.CurrentUser.OpenSubKey(_registryPath))
-                {
-                    if (!(key?.GetValue(name) is string stored))
-                        return null;
-                    var text = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(stored), _entropy, _scope));
-                    return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-                }
+                var text = ReadProtected(_registryPath, name, _entropy, _scope);
+                return text == null ? (DateTime?)null : DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             }
             catch (Exception)
             {
@@ -48,21 +43,33 @@ namespace LicenceManager.Security
         {
             try
             {
-                using (var key = Registry.CurrentUser.CreateSubKey(_registryPath))
+                if (value == null)
                 {
-                    if (value == null)
-                    {
+                    using (var key = Registry.CurrentUser.CreateSubKey(_registryPath))
                         key.DeleteValue(name, throwOnMissingValue: false);
-                        return;
-                    }
-                    var data = ProtectedData.Protect(Encoding.UTF8.GetBytes(value.Value.ToString("o", CultureInfo.InvariantCulture)), _entropy, _scope);
-                    key.SetValue(name, Convert.ToBase64String(data));
+                    return;
                 }
+                WriteProtected(_registryPath, name, value.Value.ToString("o", CultureInfo.InvariantCulture), _entropy, _scope);
             }
             catch (Exception)
             {
                 // Best effort: the value is then simply not remembered
             }
+        }
+
+        // A DPAPI-protected text in the registry value HKCU\{path}\{name}; null when there is none.
+        internal static string ReadProtected(string path, string name, byte[] entropy, DataProtectionScope scope)
+        {
+            using (var key = Registry.CurrentUser.OpenSubKey(path))
+                return key?.GetValue(name) is string stored
+                    ? Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(stored), entropy, scope))
+                    : null;
+        }
+
+        internal static void WriteProtected(string path, string name, string text, byte[] entropy, DataProtectionScope scope)
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(path))
+                key.SetValue(name, Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(text), entropy, scope)));
         }
 
         public void Clear()
