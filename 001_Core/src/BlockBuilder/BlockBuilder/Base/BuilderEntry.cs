@@ -166,7 +166,7 @@ namespace BlockBuilder
         {
             return new GeometryRecord
             {
-                Type = StoredType ?? GetTypeFromName(),
+                Type = string.IsNullOrEmpty(StoredType) ? GetTypeFromName() : StoredType,
                 EntryType = Type.ToString(),
                 Name = Name,
                 SourceName = SourceName,
