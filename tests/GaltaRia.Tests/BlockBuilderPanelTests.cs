@@ -146,9 +146,10 @@ namespace GaltaRia.Tests
             Assert.Empty(Nodes(1));
             Click("Undo");
             Assert.Equal(new[] { "Line 2" }, Nodes(1));
-            Assert.Equal(2, Geometry<LineCurve>().Count(l => l.Line.Length == 3));   // the restored entry gets new geometry
+            Assert.Single(Geometry<LineCurve>());   // the deleted entry's geometry went with it and came back once
 
             Click("Clear All");
+            Assert.Empty(_doc.Objects);
             Assert.True(BlockBuilderHotkeys.ProcessKey(Keys.Control | Keys.Z));
             Assert.Equal("Restored 1 entries.", Status);
         }

@@ -1644,6 +1644,11 @@ namespace BlockBuilder
             {
                 var records = _entries.Select(entry => entry.ToRecord()).ToList();
                 _undoStack.Push(new UndoAction(UndoActionType.ClearAll, records));
+                foreach (var entry in _entries)
+                {
+                    if (entry.ObjectId != Guid.Empty) RhinoDoc.ActiveDoc?.Objects.Delete(entry.ObjectId, true);
+                }
+                RhinoDoc.ActiveDoc?.Views.Redraw();
             }
             ClearAllEntries();
         }
@@ -2202,7 +2207,7 @@ namespace BlockBuilder
             }
 
             // Handle Surfaces
-            if (rec.Type == "Planar" || rec.Type == "Revolve" || rec.Type == "Revolve_Mirror" ||
+            if (rec.Type == "Planar" || rec.Type == "Planar_Mirror" || rec.Type == "Revolve" || rec.Type == "Revolve_Mirror" ||
                 rec.Type == "Cap" || rec.Type == "Cap_Mirror" || rec.Type == "Surface" ||
                 isArraySurface || isMirrorSurface)
             {
@@ -2223,10 +2228,12 @@ namespace BlockBuilder
                     if (baseCurve != null)
                     {
                         // Apply surface operation
-                        if (rec.Type == "Planar")
+                        if (rec.Type == "Planar" || rec.Type == "Planar_Mirror")
                         {
                             var planar = Brep.CreatePlanarBreps(baseCurve);
                             if (planar != null && planar.Length > 0) brep = planar[0];
+                            if (brep != null && rec.Type == "Planar_Mirror" && GeometryStorage.TryPointsToPlane(rec.SecondParentPoints, out var planarMirror))
+                                brep.Transform(Transform.Mirror(planarMirror));
                         }
                         else if (rec.Type == "Revolve" || rec.Type == "Revolve_Mirror")
                         {
@@ -2777,7 +2784,7 @@ namespace BlockBuilder
                         }
                     }
                 }
-                else if (rec.Type == "Planar" || rec.Type == "Revolve" || rec.Type == "Revolve_Mirror" ||
+                else if (rec.Type == "Planar" || rec.Type == "Planar_Mirror" || rec.Type == "Revolve" || rec.Type == "Revolve_Mirror" ||
                          rec.Type == "Cap" || rec.Type == "Cap_Mirror" || rec.Type == "Surface" ||
                          isArraySurface || isMirrorSurface)
                 {
@@ -2796,10 +2803,12 @@ namespace BlockBuilder
                         var baseCurve = GeometryReconstructor.ReconstructCurve(rec.ParentType, rec.ParentPoints, rec.ParentParams);
                         if (baseCurve != null)
                         {
-                            if (rec.Type == "Planar")
+                            if (rec.Type == "Planar" || rec.Type == "Planar_Mirror")
                             {
                                 var planar = Brep.CreatePlanarBreps(baseCurve);
                                 if (planar != null && planar.Length > 0) brep = planar[0];
+                                if (brep != null && rec.Type == "Planar_Mirror" && GeometryStorage.TryPointsToPlane(rec.SecondParentPoints, out var planarMirror))
+                                    brep.Transform(Transform.Mirror(planarMirror));
                             }
                             else if (rec.Type == "Revolve" || rec.Type == "Revolve_Mirror")
                             {
@@ -3351,6 +3360,8 @@ namespace BlockBuilder
                 if (selectedNode != null && selectedNode.Tag is BuilderEntry selectedEntry)
                 {
                     _undoStack.Push(new UndoAction(UndoActionType.Delete, selectedEntry.ToRecord()));
+                    if (selectedEntry.ObjectId != Guid.Empty) RhinoDoc.ActiveDoc?.Objects.Delete(selectedEntry.ObjectId, true);
+                    RhinoDoc.ActiveDoc?.Views.Redraw();
                     _entries.Remove(selectedEntry);
                     selectedNode.Remove();
                     UpdateStatus();
@@ -3377,8 +3388,10 @@ namespace BlockBuilder
             {
                 foreach (var entry in checkedEntries)
                 {
+                    if (entry.ObjectId != Guid.Empty) RhinoDoc.ActiveDoc?.Objects.Delete(entry.ObjectId, true);
                     _entries.Remove(entry);
                 }
+                RhinoDoc.ActiveDoc?.Views.Redraw();
 
                 foreach (var node in checkedNodes)
                 {
