@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using BlockBuilder;
 using Rhino;
@@ -29,8 +30,10 @@ namespace GaltaRia.Tests
                 OperationChain = CircleChain()
             };
             int index = BlockSerializer.TrySaveToBlock(doc, "B", new[] { entry }).Value;
-            Assert.Equal(index, BlockSerializer.TrySaveToBlock(doc, "B", new[] { entry }).Value - 1);   // saved again: replaced
-            Assert.True(doc.InstanceDefinitions[index].IsDeleted);
+            var placed = doc.Objects.AddInstanceObject(index, Transform.Identity);
+            Assert.Equal(index, BlockSerializer.TrySaveToBlock(doc, "B", new[] { entry }).Value);   // saved again: replaced in place
+            var instance = (InstanceObject)doc.Objects.Find(placed);
+            Assert.NotNull(instance);
 
             var loaded = BlockSerializer.LoadFromDefinition(doc, doc.InstanceDefinitions.Find("B", true), out _).Single();
             Assert.Equal(new[] { "Planar", "Surface", "Disc;1~a", "src", "Circle" },
@@ -39,7 +42,18 @@ namespace GaltaRia.Tests
             Assert.Equal(entry.ParentParams, loaded.ParentParams);
             Assert.Equal(CircleChain().Serialize(), loaded.OperationChain.Serialize());
 
-            var instance = (InstanceObject)doc.Objects.Find(doc.Objects.AddInstanceObject(index + 1, Transform.Identity));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // a decimal comma
+            try
+            {
+                BlockSerializer.TrySaveToBlock(doc, "C", new[] { entry });
+                Assert.Equal(entry.ParentPoints, BlockSerializer.LoadFromDefinition(doc, doc.InstanceDefinitions.Find("C", true), out _).Single().ParentPoints);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
             instance.Attributes.SetUserString("_bb_data", BlockSerializer.SerializeRecordsForAttach(new[] { new GeometryRecord { Type = "Point", Name = "P" } }));
             Assert.Equal("P", BlockSerializer.TryLoadFromInstance(doc, instance).Value.Single().Name);
 

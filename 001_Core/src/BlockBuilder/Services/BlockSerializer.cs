@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -32,11 +33,6 @@ namespace BlockBuilder
 
                 // Check if block already exists
                 int existingIdx = FindBlockIndex(doc, blockName);
-                if (existingIdx >= 0)
-                {
-                    // Replace the existing definition by deleting it first
-                    doc.InstanceDefinitions.Delete(existingIdx, true, false);
-                }
 
                 // Create the block definition
                 var marker = new Rhino.Geometry.Point(Rhino.Geometry.Point3d.Origin);
@@ -48,7 +44,16 @@ namespace BlockBuilder
                 var attrs = new ObjectAttributes { Name = "." };
                 attrs.SetUserString(UserStringKey, data);
 
-                int idx = doc.InstanceDefinitions.Add(blockName, "", Point3d.Origin, new GeometryBase[] { marker }, new ObjectAttributes[] { attrs });
+                int idx;
+                if (existingIdx >= 0)
+                {
+                    // Replace the existing definition's geometry in place so placed instances are kept
+                    idx = doc.InstanceDefinitions.ModifyGeometry(existingIdx, new GeometryBase[] { marker }, new ObjectAttributes[] { attrs }) ? existingIdx : -1;
+                }
+                else
+                {
+                    idx = doc.InstanceDefinitions.Add(blockName, "", Point3d.Origin, new GeometryBase[] { marker }, new ObjectAttributes[] { attrs });
+                }
 
                 if (idx < 0)
                     return BuilderResult<int>.Fail("Failed to create block definition.", "BB_OP_FAIL");
@@ -198,22 +203,22 @@ namespace BlockBuilder
                 sb.Append('~');
                 sb.Append(EscapeName(r.SourceName));
                 sb.Append('~');
-                sb.Append(string.Join(",", r.Points));
+                sb.Append(JoinDoubles(r.Points));
                 sb.Append('~');
-                sb.Append(string.Join(",", r.Params));
+                sb.Append(JoinDoubles(r.Params));
                 sb.Append('~');
                 sb.Append(r.ParentType ?? "");
                 sb.Append('~');
-                sb.Append(string.Join(",", r.ParentPoints));
+                sb.Append(JoinDoubles(r.ParentPoints));
                 sb.Append('~');
-                sb.Append(string.Join(",", r.ParentParams));
+                sb.Append(JoinDoubles(r.ParentParams));
                 // Second parent fields
                 sb.Append('~');
                 sb.Append(r.SecondParentType ?? "");
                 sb.Append('~');
-                sb.Append(string.Join(",", r.SecondParentPoints));
+                sb.Append(JoinDoubles(r.SecondParentPoints));
                 sb.Append('~');
-                sb.Append(string.Join(",", r.SecondParentParams));
+                sb.Append(JoinDoubles(r.SecondParentParams));
                 sb.Append('~');
                 sb.Append(EscapeName(r.SecondParentName ?? ""));
                 // Entry type field
@@ -223,9 +228,9 @@ namespace BlockBuilder
                 sb.Append('~');
                 sb.Append(r.ThirdParentType ?? "");
                 sb.Append('~');
-                sb.Append(string.Join(",", r.ThirdParentPoints));
+                sb.Append(JoinDoubles(r.ThirdParentPoints));
                 sb.Append('~');
-                sb.Append(string.Join(",", r.ThirdParentParams));
+                sb.Append(JoinDoubles(r.ThirdParentParams));
                 sb.Append('~');
                 sb.Append(EscapeName(r.ThirdParentName ?? ""));
                 // Operation chain field
@@ -319,9 +324,15 @@ namespace BlockBuilder
             var result = new List<double>();
             foreach (var t in tokens)
             {
-                if (double.TryParse(t.Trim(), out double d)) result.Add(d);
+                if (double.TryParse(t.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) result.Add(d);
             }
             return result.ToArray();
+        }
+
+        private static string JoinDoubles(IEnumerable<double> values)
+        {
+            if (values == null) return "";
+            return string.Join(",", values.Select(v => v.ToString("R", CultureInfo.InvariantCulture)));
         }
     }
 }

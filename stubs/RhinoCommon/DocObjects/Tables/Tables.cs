@@ -29,17 +29,33 @@ namespace Rhino.DocObjects.Tables
         {
             var items = geometry?.Where(g => g != null).ToList();
             if (string.IsNullOrEmpty(name) || Find(name, true) != null || items == null || items.Count == 0) return -1;
+            _definitions.Add(new InstanceDefinition { Name = name, Index = _definitions.Count, Objects = Copies(items, attributes, Transform.Translation(Point3d.Origin - basePoint)) });
+            return _definitions.Count - 1;
+        }
+
+        // Replaces a definition's geometry; its instances stay and show the new geometry.
+        public bool ModifyGeometry(int idefIndex, IEnumerable<GeometryBase> newGeometry, IEnumerable<ObjectAttributes> newAttributes)
+        {
+            var definition = this[idefIndex];
+            var items = newGeometry?.Where(g => g != null).ToList();
+            if (definition == null || definition.IsDeleted || items == null || items.Count == 0) return false;
+            definition.Objects = Copies(items, newAttributes, Transform.Identity);
+            foreach (var reference in _doc.Objects.OfType<InstanceObject>().Where(o => o.InstanceDefinition == definition))
+                reference.InstanceXform = reference.InstanceXform;
+            return true;
+        }
+
+        static RhinoObject[] Copies(List<GeometryBase> items, IEnumerable<ObjectAttributes> attributes, Transform xform)
+        {
             var attributeList = attributes?.ToList();
-            var toOrigin = Transform.Translation(Point3d.Origin - basePoint);
             var objects = new RhinoObject[items.Count];
             for (int i = 0; i < items.Count; i++)
             {
                 var copy = items[i].Duplicate();
-                copy.Transform(toOrigin);
+                copy.Transform(xform);
                 objects[i] = new RhinoObject(copy, attributeList != null && i < attributeList.Count ? attributeList[i]?.Duplicate() : null);
             }
-            _definitions.Add(new InstanceDefinition { Name = name, Index = _definitions.Count, Objects = objects });
-            return _definitions.Count - 1;
+            return objects;
         }
 
         public InstanceDefinition Find(string instanceDefinitionName, bool ignoreDeletedInstanceDefinitions) =>
