@@ -151,11 +151,11 @@ namespace BlockOnSurface
             Vector3d helperAxis)
         {
             if (!point.IsValid || !normal.IsValid || normal.IsTiny())
-                return Transform.Identity;
+                return Transform.Unset;
 
             var n = flipNormal ? -normal : normal;
             if (!n.Unitize())
-                return Transform.Identity;
+                return Transform.Unset;
 
             Plane plane;
             if (helperAxis.IsValid && !helperAxis.IsTiny())
@@ -178,7 +178,7 @@ namespace BlockOnSurface
             }
 
             if (!plane.IsValid)
-                return Transform.Identity;
+                return Transform.Unset;
 
             if (Math.Abs(extraElevation) > RhinoMath.ZeroTolerance)
                 plane.Origin += n * extraElevation;
@@ -296,6 +296,7 @@ namespace BlockOnSurface
         public override bool IsApplicable(PlacementStrategyContext context)
         {
             return base.IsApplicable(context) &&
+                   _baseStrategy.IsApplicable(context) &&
                    context.MirrorPlane.HasValue &&
                    context.MirrorPlane.Value.IsValid;
         }
@@ -331,6 +332,11 @@ namespace BlockOnSurface
         {
             _baseStrategy = baseStrategy ?? new SinglePlacementStrategy();
             _snapDistance = snapDistance;
+        }
+
+        public override bool IsApplicable(PlacementStrategyContext context)
+        {
+            return base.IsApplicable(context) && _baseStrategy.IsApplicable(context);
         }
 
         public override Transform ComputeTransform(PlacementStrategyContext context)
