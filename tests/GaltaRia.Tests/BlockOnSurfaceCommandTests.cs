@@ -189,15 +189,14 @@ namespace GaltaRia.Tests
         }
 
         [Fact]
-        public void MirrorPlaneHoldsThePairAxisAndTheSurfaceNormal()
+        public void MirrorPlaneStandsNormalToThePairAxisAtItsMidpoint()
         {
             var flat = PlacementFixture.Square(20);
-            var plane = BlockPairingService.Instance.ComputeMirrorPlane(flat, new Point3d(5, 5, 1), new Point3d(15, 5, 1)).Value;
+            var plane = BlockPairingService.Instance.ComputeMirrorPlane(flat, new Point3d(5, 5, 0), new Point3d(15, 5, 0)).Value;
 
-            Assert.Equal(new Point3d(10, 5, 1), plane.Origin);
-            Assert.Equal(0, Math.Abs(plane.ZAxis * Vector3d.YAxis) - 1, 9);
-            Assert.Null(BlockPairingService.Instance.ComputeMirrorPlane(flat, new Point3d(5, 5, 0), new Point3d(15, 5, 0)));
-            Assert.Equal(new Point3d(3, 1, 0), PlacementTransformService.Instance.ComputeMirrorTransform(plane, Transform.Identity) * new Point3d(3, 9, 0));
+            Assert.Equal(new Point3d(10, 5, 0), plane.Origin);
+            Assert.Equal(0, Math.Abs(plane.ZAxis * Vector3d.XAxis) - 1, 9);
+            Assert.Equal(new Point3d(15, 5, 0), PlacementTransformService.Instance.ComputeMirrorTransform(plane, Transform.Identity) * new Point3d(5, 5, 0));
         }
 
         [Fact]

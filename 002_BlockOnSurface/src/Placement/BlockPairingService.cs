@@ -286,12 +286,11 @@ namespace BlockOnSurface
             if (helperAxis.IsTiny() || projAxis.IsTiny()) return null;
 
             // Compute mirror plane
-            var crossProduct = Vector3d.CrossProduct(helperAxis, projAxis);
-            if (crossProduct.IsTiny()) return null;
-            crossProduct.Unitize();
+            var planeNormal = helperAxis;
+            if (!planeNormal.Unitize()) return null;
 
             var origin = (first + second) / 2.0;
-            var mirrorPlane = new Plane(origin, crossProduct);
+            var mirrorPlane = new Plane(origin, planeNormal);
 
             return mirrorPlane.IsValid ? (Plane?)mirrorPlane : null;
         }

@@ -44,7 +44,7 @@ namespace ZalnoDor.Services
         public static string ExtractSizeToken(string name) => BlockDataService.ExtractSizeToken(name);
 
         /// <summary>
-        /// Plane through the midpoint of the pair that holds the pair axis' normal; blocks mirror across it
+        /// Plane through the midpoint of the pair, normal to the pair axis; blocks mirror across it
         /// from one side of the pair to the other (as 002's BlockPairingService.ComputeMirrorPlane).
         /// </summary>
         public static Plane? TryGetMirrorPlane(Brep brep, Point3d firstPoint, Point3d secondPoint)
@@ -59,7 +59,7 @@ namespace ZalnoDor.Services
             var projAxis = closest - firstPoint;
             if (helperAxis.IsTiny() || projAxis.IsTiny()) return null;
 
-            var normal = Vector3d.CrossProduct(helperAxis, projAxis);
+            var normal = helperAxis;
             if (!normal.Unitize()) return null;
 
             var plane = new Plane(mid, normal);
