@@ -46,6 +46,7 @@ namespace BlockOnSurface
         protected override Result ExecuteCommand(RhinoDoc doc, RunMode mode)
         {
             _sessionTimer.Restart();
+            _suppressPlacementUntilTick = Environment.TickCount;
 
             using (new ServiceAccessScope(
                 "Ten_EditBlockOnSrf",

@@ -62,6 +62,7 @@ namespace BlockOnSurface
         protected override Result ExecuteCommand(RhinoDoc doc, RunMode mode)
         {
             _sessionTimer.Restart();
+            _suppressPlacementUntilTick = Environment.TickCount;
             using (new ServiceAccessScope("Ten_OrientOnSrf", "Command"))
             {
                 try
