@@ -223,16 +223,21 @@ namespace ZalnoDor.Services
                         // Calculate scale factors for each axis
                         double scaleX = Math.Abs(currentSize.X) > 0.001
                             ? targetSize.X / currentSize.X
-                            : 1.0;
+                            : 0.0;
                         double scaleY = Math.Abs(currentSize.Y) > 0.001
                             ? targetSize.Y / currentSize.Y
-                            : 1.0;
+                            : 0.0;
                         double scaleZ = Math.Abs(currentSize.Z) > 0.001
                             ? targetSize.Z / currentSize.Z
-                            : 1.0;
+                            : 0.0;
+                        int axisCount = (Math.Abs(currentSize.X) > 0.001 ? 1 : 0)
+                            + (Math.Abs(currentSize.Y) > 0.001 ? 1 : 0)
+                            + (Math.Abs(currentSize.Z) > 0.001 ? 1 : 0);
 
                         // Use uniform scaling based on average to maintain aspect ratio
-                        double avgScale = (scaleX + scaleY + scaleZ) / 3.0;
+                        double avgScale = axisCount > 0
+                            ? (scaleX + scaleY + scaleZ) / axisCount
+                            : 1.0;
                         if (Math.Abs(avgScale - 1.0) > 0.001)
                         {
                             var scaleTransform = Transform.Scale(basePoint, avgScale);
@@ -281,7 +286,7 @@ namespace ZalnoDor.Services
         /// </summary>
         public static string[] GetSupportedExtensions()
         {
-            return new[] { ".3dm", ".dwg", ".dxf" };
+            return new[] { ".3dm" };
         }
 
         /// <summary>
