@@ -682,6 +682,53 @@ namespace ZalnoDor.Services
                         interactionState = previewEditMouse?.State ?? MouseInteractionState.Idle;
                         rePickIdx = previewEditMouse?.RePickIndex ?? -1;
 
+                        // Handle drag completion: move the dropped block and restore the config
+                        if (previewEditMouse != null && previewEditMouse.JustCompletedDrag)
+                        {
+                            int completedIdx = previewEditMouse.CompletedDragIndex;
+                            Point3d completedPos = previewEditMouse.CompletedDragPosition;
+                            Vector3d completedNormal = previewEditMouse.CompletedDragNormal;
+                            previewEditMouse.ClearJustCompletedDrag();
+
+                            if (completedIdx >= 0 && completedIdx < previewManager.Placements.Count && completedPos.IsValid)
+                            {
+                                var editState = previewManager.Placements.GetAt(completedIdx);
+                                if (!completedNormal.IsValid) completedNormal = GetSurfaceNormalAt(brep, completedPos);
+                                var newTransform = BlockTransformService.BuildPlacementTransformXY(
+                                    completedPos, completedNormal,
+                                    editState.RotationDegrees, editState.ScaleFactorX, editState.ScaleFactorY,
+                                    editState.ScaleFactorZ, editState.Elevation, editState.FlipNormal, null);
+
+                                previewManager.Placements.UpdateAt(completedIdx, newTransform, completedPos, completedNormal);
+                                var draggedBlockIds = previewManager.Placements.GetObjectIdsAt(completedIdx).ToList();
+                                UpdatePreviewObjectsAtIndex(doc, blockDefinition, pairInfo.BlockData,
+                                    draggedBlockIds, 0, newTransform);
+                                previewManager.Placements.ReplaceObjectIdsAt(completedIdx, draggedBlockIds);
+                                TryMoveTextDot(doc, editState.LabelDotId, (completedIdx + 1).ToString(), completedPos);
+                                doc.Views.Redraw();
+                            }
+
+                            if (previewManager.Session.Mode == PreviewEditMode.DragCompleted ||
+                                previewManager.Session.Mode == PreviewEditMode.Dragging)
+                            {
+                                var savedDrag = previewManager.Session.SavedConfig;
+                                if (savedDrag != null)
+                                {
+                                    config.RotationDegrees = savedDrag.RotationDegrees;
+                                    config.ScaleFactorX = savedDrag.ScaleFactorX;
+                                    config.ScaleFactorY = savedDrag.ScaleFactorY;
+                                    config.ScaleFactorZ = savedDrag.ScaleFactorZ;
+                                    config.ExtraElevation = savedDrag.Elevation;
+                                    config.FlipNormal = savedDrag.FlipNormal;
+                                }
+                                previewManager.Session.FinalizeEdit();
+                                config.NotifyChanged();
+                                doc.Views.Redraw();
+                            }
+
+                            continue;
+                        }
+
                         // Block placement while preview mouse is actively editing to prevent concurrent config state corruption
                         if (interactionState == MouseInteractionState.PendingInteraction ||
                             interactionState == MouseInteractionState.Dragging)
@@ -1173,6 +1220,8 @@ namespace ZalnoDor.Services
                         else if (previewEditMouse != null)
                         {
                             previewEditMouse.Disable();
+                            previewEditMouse.Dispose();
+                            previewEditMouse = null;
                         }
 
                         // Block placement whenever preview mouse is actively editing (pending interaction or drag)
@@ -1218,8 +1267,10 @@ namespace ZalnoDor.Services
                                     editState.ScaleFactorZ, editState.Elevation, editState.FlipNormal, null);
 
                                 previewManager.Placements.UpdateAt(completedIdx, newTransform, completedPos, completedNormal);
+                                var draggedIds = previewManager.Placements.GetObjectIdsAt(completedIdx).ToList();
                                 UpdatePreviewObjectsAtIndex(doc, blockDefinition, pairInfo.BlockData,
-                                    previewManager.Placements.ObjectIds.ToList(), completedIdx, newTransform);
+                                    draggedIds, 0, newTransform);
+                                previewManager.Placements.ReplaceObjectIdsAt(completedIdx, draggedIds);
                                 TryMoveTextDot(doc, editState.LabelDotId, (completedIdx + 1).ToString(), completedPos);
                                 doc.Views.Redraw();
                             }
@@ -2220,7 +2271,8 @@ namespace ZalnoDor.Services
                 var closestPoint = brep.ClosestPoint(point);
                 foreach (var face in brep.Faces)
                 {
-                    if (face.ClosestPoint(closestPoint, out double u, out double v))
+                    if (face.ClosestPoint(closestPoint, out double u, out double v)
+                        && face.PointAt(u, v).DistanceTo(closestPoint) < 0.001)
                     {
                         var normal = face.NormalAt(u, v);
                         if (normal.IsValid)
