@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using ZalnoDor.Contracts;
 using Rhino.Geometry;
 
@@ -202,7 +203,7 @@ namespace ZalnoDor.Services
             foreach (var p in parts)
             {
                 double val;
-                if (double.TryParse(p.Trim(), out val))
+                if (double.TryParse(p.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out val))
                     list.Add(val);
             }
             return list.ToArray();
