@@ -75,6 +75,10 @@ namespace ZalnoDor.Enhancements
 
             lock (_syncLock)
             {
+                if (_plugins.TryGetValue(plugin.Name, out var existing))
+                {
+                    _sortedPlugins.Remove(existing);
+                }
                 _plugins[plugin.Name] = plugin;
                 _sortedPlugins.Add(plugin);
                 _sortedPlugins.Sort((a, b) => b.Priority.CompareTo(a.Priority));
@@ -185,9 +189,12 @@ namespace ZalnoDor.Enhancements
         {
             lock (_syncLock)
             {
+                if (!_isInitialized) return;
+
                 for (int i = _sortedPlugins.Count - 1; i >= 0; i--)
                 {
                     var plugin = _sortedPlugins[i];
+                    if (!plugin.IsEnabled) continue;
                     try
                     {
                         plugin.Shutdown();
