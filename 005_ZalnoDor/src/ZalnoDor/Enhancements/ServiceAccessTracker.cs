@@ -139,8 +139,23 @@ namespace ZalnoDor.Enhancements
         {
             lock (_syncLock)
             {
-                return _stats.TryGetValue(serviceName, out var stats) ? stats : null;
+                return _stats.TryGetValue(serviceName, out var stats) ? Snapshot(stats) : null;
             }
+        }
+
+        private static ServiceUsageStats Snapshot(ServiceUsageStats source)
+        {
+            var copy = new ServiceUsageStats(source.ServiceName)
+            {
+                AccessCount = source.AccessCount,
+                TotalDurationMs = source.TotalDurationMs,
+                MinDurationMs = source.MinDurationMs,
+                MaxDurationMs = source.MaxDurationMs,
+                FirstAccess = source.FirstAccess,
+                LastAccess = source.LastAccess
+            };
+            copy.Callers.UnionWith(source.Callers);
+            return copy;
         }
 
         /// <summary>
@@ -150,7 +165,7 @@ namespace ZalnoDor.Enhancements
         {
             lock (_syncLock)
             {
-                return new List<ServiceUsageStats>(_stats.Values);
+                return _stats.Values.Select(Snapshot).ToList();
             }
         }
 
