@@ -1051,7 +1051,9 @@ namespace ZalnoDor.Interaction
         {
             if (geometry == null || geometry.Count == 0) return;
 
-            if (!_cachedTransformedGeometryByXform.TryGetValue(xform, out var cached))
+            bool transient = xform == _lastTransform || xform == _lastMirrorTransform;
+            List<GeometryBase> cached;
+            if (transient || !_cachedTransformedGeometryByXform.TryGetValue(xform, out cached))
             {
                 cached = new List<GeometryBase>(geometry.Count);
                 for (int i = 0; i < geometry.Count; i++)
@@ -1063,7 +1065,10 @@ namespace ZalnoDor.Interaction
                     dup.Transform(xform);
                     cached.Add(dup);
                 }
-                _cachedTransformedGeometryByXform[xform] = cached;
+                if (!transient)
+                {
+                    _cachedTransformedGeometryByXform[xform] = cached;
+                }
             }
 
             for (int i = 0; i < cached.Count; i++)
@@ -1076,6 +1081,14 @@ namespace ZalnoDor.Interaction
                 else if (g is Point p)
                 {
                     display.DrawPoint(p.Location, PointStyle.RoundControlPoint, 4, color);
+                }
+            }
+
+            if (transient)
+            {
+                for (int i = 0; i < cached.Count; i++)
+                {
+                    cached[i]?.Dispose();
                 }
             }
         }
@@ -1162,6 +1175,9 @@ namespace ZalnoDor.Interaction
             _blockDataOrientCurve = null;
             _blockDataBlockCurve = null;
             ClearTransformedGeometryCache();
+            ClearPlacedDistanceCurveCache();
+            _cachedCurrentDistanceCurve?.Dispose();
+            _cachedCurrentDistanceCurve = null;
             if (_hasLastTransform)
             {
                 UpdatePreviewFromLastTransform();
