@@ -213,8 +213,8 @@ namespace ZalnoDor.Services
             {
                 using var getInt = new Rhino.Input.Custom.GetInteger();
                 getInt.SetCommandPrompt($"Select file number (1-{fileList.Count})");
-                getInt.SetLowerLimit(1, strict: true);
-                getInt.SetUpperLimit(fileList.Count, strict: true);
+                getInt.SetLowerLimit(1, strict: false);
+                getInt.SetUpperLimit(fileList.Count, strict: false);
                 getInt.SetDefaultInteger(1);
                 
                 var result = getInt.Get();
