@@ -514,6 +514,12 @@ namespace ZalnoDor.Services
                 return true;
             }
 
+            if (lastId == Guid.Empty || doc.Objects.Find(lastId) == null)
+            {
+                placedInstances.RemoveAt(lastIdx);
+                placedCount = Math.Max(0, placedCount - 1);
+            }
+
             return false;
         }
 
