@@ -196,6 +196,10 @@ namespace GaltaRia.Tests
                 Assert.Equal(Vector3d.XAxis, pair.HelperAxis);
                 Assert.Equal(3.6, pair.PairSize.X, 9);
                 Assert.Equal(pair.BlockData, applied);
+
+                // Three blocks in a row in Multi mode: the middle one goes into one pair, not two.
+                Assert.Single(BlockPlacementUtilities.BuildPairDefinitionsFromLibrary(doc, new[] { Placed(1.62, 10), Placed(2.01, 14), Placed(1.61, 18) },
+                    ZalnoDor.Core.BlockSelectionMode.Multi, ZalnoDor.Core.SizeOption.Average, (d, definition, data) => { }));
             }
             finally
             {

@@ -127,8 +127,12 @@ namespace ZalnoDor.Services
             instanceInfos.Sort((a, b) => a.Center.X.CompareTo(b.Center.X));
 
             // Pair closest neighbors
+            var pairedIndices = new HashSet<int>();
             for (int i = 0; i < instanceInfos.Count; i++)
             {
+                if (pairedIndices.Contains(i))
+                    continue;
+
                 var info = instanceInfos[i];
 
                 // Find closest neighbor within threshold
@@ -137,7 +141,7 @@ namespace ZalnoDor.Services
 
                 for (int j = 0; j < instanceInfos.Count; j++)
                 {
-                    if (i == j || j <= i) // Avoid duplicates and self-pairing
+                    if (i == j || j <= i || pairedIndices.Contains(j)) // Avoid duplicates and self-pairing
                         continue;
 
                     var other = instanceInfos[j];
@@ -172,6 +176,8 @@ namespace ZalnoDor.Services
                     {
                         // Create pair tuple
                         pairTuples.Add(new BlockPairTuple(blockInfo1, blockInfo2));
+                        pairedIndices.Add(i);
+                        pairedIndices.Add(closestIdx);
                     }
                 }
             }
@@ -276,8 +282,12 @@ namespace ZalnoDor.Services
             sortWrappers.Sort((a, b) => a.Block.Position.X.CompareTo(b.Block.Position.X));
 
             // Pair closest neighbors
+            var pairedIndices = new HashSet<int>();
             for (int i = 0; i < sortWrappers.Count; i++)
             {
+                if (pairedIndices.Contains(i))
+                    continue;
+
                 var block = sortWrappers[i].Block;
 
                 // Find closest neighbor within threshold
@@ -286,7 +296,7 @@ namespace ZalnoDor.Services
 
                 for (int j = 0; j < sortWrappers.Count; j++)
                 {
-                    if (i == j || j <= i) // Avoid duplicates and self-pairing
+                    if (i == j || j <= i || pairedIndices.Contains(j)) // Avoid duplicates and self-pairing
                         continue;
 
                     var other = sortWrappers[j].Block;
@@ -312,6 +322,8 @@ namespace ZalnoDor.Services
                 {
                     var other = sortWrappers[closestIdx].Block;
                     pairs.Add(new BlockPairTuple(block, other));
+                    pairedIndices.Add(i);
+                    pairedIndices.Add(closestIdx);
                 }
             }
 
