@@ -118,7 +118,7 @@ namespace ZalnoDor.Services
                 case BlockSelectionMode.Pair:
                     return 2;
                 case BlockSelectionMode.Multi:
-                    return 4;
+                    return 3;
                 default:
                     return 1;
             }
