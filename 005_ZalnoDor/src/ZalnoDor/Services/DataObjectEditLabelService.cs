@@ -350,7 +350,9 @@ namespace ZalnoDor.Services
         {
             if (brep == null || !brep.IsValid) return Vector3d.ZAxis;
 
-            var closestPoint = brep.ClosestPoint(point);
+            if (brep.ClosestPoint(point, out Point3d closestPoint, out ComponentIndex ci, out double s, out double t, 0.0, out Vector3d faceNormal)
+                && ci.ComponentIndexType == ComponentIndexType.BrepFace && faceNormal.IsValid && !faceNormal.IsTiny())
+                return faceNormal;
 
             foreach (var face in brep.Faces)
             {
