@@ -228,7 +228,7 @@ namespace ZalnoDor.Services
                 catch { }
             }
 
-            private static void TryMoveTextDot(RhinoDoc doc, Guid dotId, string text, Point3d point)
+            private void TryMoveTextDot(RhinoDoc doc, Guid dotId, string text, Point3d point)
             {
                 if (doc == null || dotId == Guid.Empty) return;
 
@@ -241,11 +241,11 @@ namespace ZalnoDor.Services
                         TryDeleteObject(doc, dotId);
                         if (oldAttributes != null)
                         {
-                            doc.Objects.AddTextDot(replacement, oldAttributes);
+                            _labelDotId = doc.Objects.AddTextDot(replacement, oldAttributes);
                         }
                         else
                         {
-                            doc.Objects.AddTextDot(replacement);
+                            _labelDotId = doc.Objects.AddTextDot(replacement);
                         }
                     }
                 }
@@ -301,7 +301,7 @@ namespace ZalnoDor.Services
                 }
 
                 // Fallback: project from far along ray
-                var sample = ray.From + ray.Direction * 100;
+                var sample = ray.From + rayDir * 100;
                 return brep.ClosestPoint(sample);
             }
         }
