@@ -421,6 +421,46 @@ namespace ZalnoDor.Services
                     var viewport = e.View.ActiveViewport;
                     var mouse = e.ViewportPoint;
 
+                    // Pending interaction becomes a drag once the mouse moves beyond the drag threshold
+                    if (_state == MouseInteractionState.PendingInteraction && _activeIndex >= 0 && _activeIndex < editStates.Count)
+                    {
+                        var mdx = mouse.X - _mouseDownPoint.X;
+                        var mdy = mouse.Y - _mouseDownPoint.Y;
+                        if (mdx * mdx + mdy * mdy > _dragThresholdPixels * _dragThresholdPixels)
+                        {
+                            _state = MouseInteractionState.Dragging;
+                            _dragCurrentPosition = _dragStartPosition;
+                            _dragCurrentNormal = _dragStartNormal;
+                            StartedDragIndex = _activeIndex;
+                            _log?.Invoke($"Drag started on label {_activeIndex + 1}, state → Dragging");
+                            SafeAction.Execute(_onDragStarted, editStates[_activeIndex], "OnDragStarted");
+                        }
+                    }
+
+                    // While dragging, follow the mouse on the surface
+                    if (_state == MouseInteractionState.Dragging && _activeIndex >= 0 && _activeIndex < editStates.Count)
+                    {
+                        var dragState = editStates[_activeIndex];
+                        var ray = viewport.ClientToWorld(mouse);
+                        var anchor = _dragCurrentPosition.IsValid ? _dragCurrentPosition : _dragStartPosition;
+                        var anchorNormal = _dragCurrentNormal.IsValid ? _dragCurrentNormal : _dragStartNormal;
+                        var hit = FindClosestPointOnBrep(_surface, ray, anchor, anchorNormal, _constrainToFaceIndex, out var hitNormal);
+                        if (hit.HasValue)
+                        {
+                            _dragCurrentPosition = hit.Value;
+                            _dragCurrentNormal = hitNormal;
+                            try
+                            {
+                                _onDragged?.Invoke(dragState, hit.Value);
+                            }
+                            catch
+                            {
+                            }
+                            _doc.Views.Redraw();
+                        }
+                        return;
+                    }
+
                     int newHoverIndex = FindLabelAtPoint(editStates, viewport, mouse);
 
                     if (newHoverIndex != _currentHoverIndex)
