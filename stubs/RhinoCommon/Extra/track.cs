@@ -19,6 +19,9 @@ namespace Rhino
         internal DocumentOpenEventArgs(RhinoDoc document, string fileName) : base(document) => FileName = fileName;
 
         public string FileName { get; }
+
+        // True when the file was imported into an open document; the stand-in only opens files.
+        public bool Merge => false;
     }
 
     public partial class RhinoDoc

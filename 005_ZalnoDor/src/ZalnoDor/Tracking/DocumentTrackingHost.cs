@@ -200,6 +200,8 @@ namespace ZalnoDor.Tracking
         {
             lock (SyncRoot)
             {
+                if (e.Merge)
+                    return;
                 StartSession(e.Document, e.FileName, isNewDocument: false, isInitialCapture: false);
             }
         }
