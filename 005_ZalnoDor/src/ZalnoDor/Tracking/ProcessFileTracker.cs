@@ -468,7 +468,7 @@ namespace ZalnoDor.Tracking
                     if (!string.IsNullOrWhiteSpace(version))
                     {
                         var parts = version.Split('|');
-                        DateTime heartbeatUtc = parts.Length > 2 && DateTime.TryParse(parts[2], out var hb)
+                        DateTime heartbeatUtc = parts.Length > 2 && DateTime.TryParse(parts[2], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var hb)
                             ? hb
                             : DateTime.MinValue;
 
@@ -512,7 +512,7 @@ namespace ZalnoDor.Tracking
                         if (!string.IsNullOrWhiteSpace(existing))
                         {
                             var oldParts = existing.Split('|');
-                            if (oldParts.Length > 0 && DateTime.TryParse(oldParts[0], out var oldUtc))
+                            if (oldParts.Length > 0 && DateTime.TryParse(oldParts[0], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var oldUtc))
                             {
                                 registeredUtc = oldUtc;
                             }
@@ -1221,13 +1221,13 @@ namespace ZalnoDor.Tracking
             if (parts.Length < 1)
                 return false;
 
-            if (!DateTime.TryParse(parts[0], out registeredUtc))
+            if (!DateTime.TryParse(parts[0], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out registeredUtc))
                 registeredUtc = DateTime.MinValue;
 
             if (parts.Length > 1 && long.TryParse(parts[1], out var handleValue))
                 windowHandle = new IntPtr(handleValue);
 
-            if (parts.Length <= 2 || !DateTime.TryParse(parts[2], out heartbeatUtc))
+            if (parts.Length <= 2 || !DateTime.TryParse(parts[2], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out heartbeatUtc))
                 heartbeatUtc = registeredUtc; // Fall back to registered time
 
             return true;
@@ -1252,7 +1252,7 @@ namespace ZalnoDor.Tracking
             if (parts.Length < 2)
                 return false;
 
-            DateTime.TryParse(parts[0], out openedUtc);
+            DateTime.TryParse(parts[0], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out openedUtc);
             normalizedPath = parts[1];
 
             return !string.IsNullOrWhiteSpace(normalizedPath);
