@@ -35,6 +35,13 @@ namespace ZalnoDor.Enhancements
 
             lock (_syncLock)
             {
+                if (_commands.TryGetValue(name, out var existing) &&
+                    !string.IsNullOrEmpty(existing.Category) &&
+                    _commandsByCategory.TryGetValue(existing.Category, out var oldCommands))
+                {
+                    oldCommands.Remove(existing);
+                }
+
                 _commands[name] = metadata;
 
                 if (!string.IsNullOrEmpty(category))
