@@ -35,6 +35,12 @@ namespace ZalnoDor.Enhancements
 
             lock (_syncLock)
             {
+                if (_bindings.TryGetValue(binding.Name, out var existing)
+                    && _keyToName.TryGetValue(existing.Key, out var existingName)
+                    && existingName == binding.Name)
+                {
+                    _keyToName.Remove(existing.Key);
+                }
                 _bindings[binding.Name] = binding;
                 _keyToName[binding.Key] = binding.Name;
             }
@@ -49,7 +55,8 @@ namespace ZalnoDor.Enhancements
             {
                 if (_bindings.TryGetValue(name, out var binding))
                 {
-                    _keyToName.Remove(binding.Key);
+                    if (_keyToName.TryGetValue(binding.Key, out var mappedName) && mappedName == name)
+                        _keyToName.Remove(binding.Key);
                     _bindings.Remove(name);
                 }
             }
