@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Rhino.DocObjects;
 using ZalnoDor.Contracts;
 using Rhino;
@@ -101,7 +102,7 @@ namespace ZalnoDor.Services
             var values = new List<double>();
             foreach (var part in parts)
             {
-                if (double.TryParse(part.Trim(), out var value)) values.Add(value);
+                if (double.TryParse(part.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value)) values.Add(value);
             }
             return values.ToArray();
         }
