@@ -12,6 +12,9 @@ namespace Rhino.Input.Custom
     public partial class GetString : GetBaseClass
     {
         public GetResult Get() => Ask(token => { _string = token; return GetResult.String; }, GetResult.String);
+
+        // A string with spaces is typed in double quotes, as in Rhino's macros.
+        public GetResult GetLiteralString() => Get();
     }
 
     public partial class GetNumber : GetBaseClass

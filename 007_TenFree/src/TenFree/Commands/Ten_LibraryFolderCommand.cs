@@ -140,7 +140,7 @@ namespace TenFree.Commands
                     gs.SetDefaultString(settings.LibraryFolderPath);
                 }
 
-                var result = gs.Get();
+                var result = gs.GetLiteralString();
 
                 if (result == GetResult.Cancel)
                     return Result.Cancel;
@@ -388,7 +388,7 @@ namespace TenFree.Commands
             if (string.IsNullOrWhiteSpace(value))
                 return false;
 
-            var parts = value.Split(new[] { ',', ';', ' ' });
+            var parts = value.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length < 3)
                 return false;
 
