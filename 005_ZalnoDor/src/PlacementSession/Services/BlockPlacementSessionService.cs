@@ -555,7 +555,7 @@ namespace ZalnoDor.Services
                             getEditStates: () => previewManager.Placements.EditStates as List<DataObjectEditState> ?? previewManager.Placements.EditStates.ToList(),
                             onClicked: (DataObjectEditState state) =>
                             {
-                                // BUG-7 FIX: Guard against re-triggering while already in re-pick mode
+                                // Guard against re-triggering while already in re-pick mode
                                 if (previewManager.Session.Mode == PreviewEditMode.RePicking)
                                 {
                                     LibraryLog.Info("Already in re-pick mode, ignoring label click");
@@ -579,7 +579,7 @@ namespace ZalnoDor.Services
                                 config.FlipNormal = state.FlipNormal;
                                 config.NotifyChanged();
                                 
-                                // CR1 FIX: Clear old objects immediately so the re-pick block snaps at click position
+                                // Clear old objects immediately so the re-pick block snaps at click position
                                 // not at old position. We'll re-add new objects on re-pick completion.
                                 if (state.Index >= 0 && state.Index < previewManager.Placements.Count)
                                 {
@@ -589,7 +589,7 @@ namespace ZalnoDor.Services
                             onDragged: null,
                             onDragStarted: (DataObjectEditState state) =>
                             {
-                                // BUG-8 FIX: Guard against being in drag mode already
+                                // Guard against being in drag mode already
                                 if (previewManager.Session.Mode == PreviewEditMode.Dragging)
                                 {
                                     return;
@@ -627,7 +627,7 @@ namespace ZalnoDor.Services
                                 getEditStates: () => previewManager.Placements.EditStates as List<DataObjectEditState> ?? previewManager.Placements.EditStates.ToList(),
                                 onClicked: (DataObjectEditState state) =>
                                 {
-                                    // BUG-7 FIX: Guard against re-triggering while already in re-pick mode
+                                    // Guard against re-triggering while already in re-pick mode
                                     if (previewManager.Session.Mode == PreviewEditMode.RePicking)
                                     {
                                         return;
@@ -647,7 +647,7 @@ namespace ZalnoDor.Services
                                     config.FlipNormal = state.FlipNormal;
                                     config.NotifyChanged();
 
-                                    // CR1 FIX: Clear old objects immediately so the re-pick block snaps at click position
+                                    // Clear old objects immediately so the re-pick block snaps at click position
                                     // not at old position. We'll re-add new objects on re-pick completion.
                                     if (state.Index >= 0 && state.Index < previewManager.Placements.Count)
                                     {
@@ -660,13 +660,13 @@ namespace ZalnoDor.Services
                             previewEditMouse.Enable();
                         }
 
-                        // BUG-1 FIX: Block placement whenever preview mouse is actively editing (pending interaction or drag)
+                        // Block placement whenever preview mouse is actively editing (pending interaction or drag)
                         var interactionState = previewEditMouse?.State ?? MouseInteractionState.Idle;
                         int rePickIdx = previewEditMouse?.RePickIndex ?? -1;
                         bool pendingOrDrag = interactionState == MouseInteractionState.PendingInteraction
                                           || interactionState == MouseInteractionState.Dragging;
                         
-                        // BUG-13 FIX: If hovering over any suppressed item, set SuppressPlacement to safely halt the generic getter
+                        // If hovering over any suppressed item, set SuppressPlacement to safely halt the generic getter
                         bool isGlobalHover = rePickIdx < 0 && previewEditMouse != null && previewEditMouse.IsHovering;
                         config.SuppressPlacement = pendingOrDrag || isGlobalHover;
 
@@ -738,7 +738,7 @@ namespace ZalnoDor.Services
                             continue;
                         }
                         
-                        // CR9 FIX: Consume the JustEnteredRePick flag and fall through to placement
+                        // Consume the JustEnteredRePick flag and fall through to placement
                         // so the block moves to the click location.
                         if (previewEditMouse != null && previewEditMouse.JustEnteredRePick)
                         {
