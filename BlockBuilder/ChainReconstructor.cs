@@ -268,17 +268,17 @@ namespace BlockBuilder
         }
 
         /// <summary>
-        /// Mirrors geometry across plane defined by point + normal + up.
-        /// data[0..2] = plane origin, data[3..5] = normal, data[6..8] = up
+        /// Mirrors geometry across plane defined by point + x axis + y axis.
+        /// data[0..2] = plane origin, data[3..5] = x axis, data[6..8] = y axis
         /// </summary>
         private static GeometryBase ApplyMirror(GeometryBase input, double[] data)
         {
             if (data == null || data.Length < 9) return null;
 
             var origin = new Point3d(data[0], data[1], data[2]);
-            var normal = new Vector3d(data[3], data[4], data[5]);
-            var up = new Vector3d(data[6], data[7], data[8]);
-            var plane = new Plane(origin, normal, up);
+            var xAxis = new Vector3d(data[3], data[4], data[5]);
+            var yAxis = new Vector3d(data[6], data[7], data[8]);
+            var plane = new Plane(origin, xAxis, yAxis);
 
             var result = input.Duplicate();
             result.Transform(Transform.Mirror(plane));
