@@ -1838,10 +1838,10 @@ namespace BlockBuilder
             }
 
             // Try to attach to the selected instance
-            var success = AttachRecordsToInstance(doc, selectedInstance, allRecords);
-            var success2 = AttachRecordsToDefinition(doc, definition, allRecords);
+            var attachedToInstance = AttachRecordsToInstance(doc, selectedInstance, allRecords);
+            var attachedToDefinition = AttachRecordsToDefinition(doc, definition, allRecords);
 
-            if (!success || !success2)
+            if (!attachedToInstance || !attachedToDefinition)
             {
                 SetStatus("Attach failed. Check that items are selected and block is valid.");
                 RhinoApp.WriteLine("[BlockBuilder] Attach failed. Ensure:");
@@ -1919,10 +1919,10 @@ namespace BlockBuilder
                     return;
                 }
 
-                var success = RemoveRecordsFromInstance(doc, selectedInstance);
-                var success2 = RemoveRecordsFromDefinition(doc, definition);
+                var removedFromInstance = RemoveRecordsFromInstance(doc, selectedInstance);
+                var removedFromDefinition = RemoveRecordsFromDefinition(doc, definition);
 
-                if (!success || !success2)
+                if (!removedFromInstance || !removedFromDefinition)
                 {
                     SetStatus("UnAttach failed. The block may be locked or in use.");
                     RhinoApp.WriteLine("[BlockBuilder] UnAttach failed. The block definition may be:");
@@ -1986,16 +1986,16 @@ namespace BlockBuilder
             bool succeeded;
             if (remainingRecords.Count > 0)
             {
-                var succ1 = AttachRecordsToInstance(doc, selectedInstance, remainingRecords);
-                var succ2 = AttachRecordsToDefinition(doc, definition, remainingRecords);
-                succeeded = succ1 && succ2;
+                var attachedToInstance = AttachRecordsToInstance(doc, selectedInstance, remainingRecords);
+                var attachedToDefinition = AttachRecordsToDefinition(doc, definition, remainingRecords);
+                succeeded = attachedToInstance && attachedToDefinition;
             }
             else
             {
                 // No records remain, remove all
-                var succ1 = RemoveRecordsFromInstance(doc, selectedInstance);
-                var succ2 = RemoveRecordsFromDefinition(doc, definition);
-                succeeded = succ1 && succ2;
+                var removedFromInstance = RemoveRecordsFromInstance(doc, selectedInstance);
+                var removedFromDefinition = RemoveRecordsFromDefinition(doc, definition);
+                succeeded = removedFromInstance && removedFromDefinition;
             }
 
             if (!succeeded)
