@@ -5,7 +5,7 @@ using Rhino.Geometry;
 namespace BlockBuilder
 {
     /// <summary>
-    /// М-03: Reconstructs geometry from a GeometryChain.
+    /// Reconstructs geometry from a GeometryChain.
     /// Takes stored base curve + operation steps and applies them in sequence.
     /// </summary>
     public static class ChainReconstructor

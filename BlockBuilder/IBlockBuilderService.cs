@@ -6,7 +6,7 @@ using Rhino.Geometry;
 namespace BlockBuilder
 {
     /// <summary>
-    /// Interface for block builder services (BB-07-COMMANDS-03 extraction).
+    /// Interface for block builder services.
     /// </summary>
     public interface IBlockBuilderService
     {

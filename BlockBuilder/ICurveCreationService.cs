@@ -4,7 +4,7 @@ using Rhino.Geometry;
 namespace BlockBuilder
 {
     /// <summary>
-    /// Interface for curve creation services (BB-05-COMMANDS-01 extraction).
+    /// Interface for curve creation services.
     /// </summary>
     public interface ICurveCreationService
     {

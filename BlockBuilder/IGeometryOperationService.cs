@@ -4,7 +4,7 @@ using Rhino.Geometry;
 namespace BlockBuilder
 {
     /// <summary>
-    /// Interface for geometry operation services (BB-06-COMMANDS-02 extraction).
+    /// Interface for geometry operation services.
     /// </summary>
     public interface IGeometryOperationService
     {

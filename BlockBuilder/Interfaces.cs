@@ -38,7 +38,7 @@ namespace BlockBuilder
 }
 
 // ═══════════════════════════════════════════════════════════════════════════
-// BlockBuilder Interfaces — M-06
+// BlockBuilder Interfaces
 // ═══════════════════════════════════════════════════════════════════════════
 
 namespace BlockBuilder.Contracts

@@ -1,4 +1,4 @@
-// Serialization interfaces for BlockBuilder M-01
+// Serialization interfaces for BlockBuilder
 
 using System;
 using System.Collections.Generic;
