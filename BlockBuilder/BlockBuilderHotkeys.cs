@@ -36,7 +36,7 @@ namespace BlockBuilder
 
             // Block operations
             public static readonly Keys BuildBlock = Keys.B | Keys.Control;
-            public static readonly Keys ClearAll = Keys.RButton | Keys.MButton | Keys.Back | Keys.Space | Keys.Shift | Keys.Control;
+            public static readonly Keys ClearAll = Keys.Delete | Keys.Shift | Keys.Control;
 
             // Editing hotkeys
             public static readonly Keys Delete = Keys.Delete;
