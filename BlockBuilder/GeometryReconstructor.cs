@@ -238,9 +238,8 @@ namespace BlockBuilder
                         double angle = entry.StoredParams[0];
                         var axisPoint = new Point3d(entry.StoredParams[1], entry.StoredParams[2], entry.StoredParams[3]);
                         var axisDir = new Point3d(entry.StoredParams[4], entry.StoredParams[5], entry.StoredParams[6]) - axisPoint;
-                        var axisVector = new Vector3d(axisDir);
                         
-                        var rotation = Transform.Rotation(angle, axisVector, axisPoint);
+                        var rotation = Transform.Rotation(angle, axisDir, axisPoint);
                         parentBrep.Transform(rotation);
                         RhinoApp.WriteLine("[BlockBuilder] GetBrep: Reconstructed ArrayPolar surface");
                         return parentBrep;
@@ -287,13 +286,13 @@ namespace BlockBuilder
                         double firstAngle = entry.SecondParentParams[0];
                         var firstAxisPoint = new Point3d(entry.SecondParentParams[1], entry.SecondParentParams[2], entry.SecondParentParams[3]);
                         var firstAxisDir = new Point3d(entry.SecondParentParams[4], entry.SecondParentParams[5], entry.SecondParentParams[6]) - firstAxisPoint;
-                        var firstRotation = Transform.Rotation(firstAngle, new Vector3d(firstAxisDir), firstAxisPoint);
+                        var firstRotation = Transform.Rotation(firstAngle, firstAxisDir, firstAxisPoint);
                         parentBrep.Transform(firstRotation);
 
                         double secondAngle = entry.StoredParams[0];
                         var secondAxisPoint = new Point3d(entry.StoredParams[1], entry.StoredParams[2], entry.StoredParams[3]);
                         var secondAxisDir = new Point3d(entry.StoredParams[4], entry.StoredParams[5], entry.StoredParams[6]) - secondAxisPoint;
-                        var secondRotation = Transform.Rotation(secondAngle, new Vector3d(secondAxisDir), secondAxisPoint);
+                        var secondRotation = Transform.Rotation(secondAngle, secondAxisDir, secondAxisPoint);
                         parentBrep.Transform(secondRotation);
 
                         RhinoApp.WriteLine("[BlockBuilder] GetBrep: Reconstructed ArrayPolar_ArrayPolar surface");
