@@ -263,8 +263,7 @@ namespace BlockBuilder
             direction.Unitize();
             direction *= distance;
 
-            var brep = Surface.CreateExtrusion(curve, direction)?.ToBrep();
-            return brep;
+            return Surface.CreateExtrusion(curve, direction)?.ToBrep();
         }
 
         /// <summary>

@@ -76,8 +76,7 @@ namespace BlockBuilder
             if (!CanCreate(curve)) return null;
 
             Vector3d direction = parameters is Vector3d v ? v : Vector3d.ZAxis;
-            var brep = Surface.CreateExtrusion(curve, direction)?.ToBrep();
-            return brep;
+            return Surface.CreateExtrusion(curve, direction)?.ToBrep();
         }
     }
 

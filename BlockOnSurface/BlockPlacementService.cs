@@ -80,8 +80,7 @@ namespace BlockOnSurface
                 return Guid.Empty;
             }
 
-            var instanceId = doc.Objects.AddInstanceObject(definition.Index, transform);
-            return instanceId;
+            return doc.Objects.AddInstanceObject(definition.Index, transform);
         }
 
         /// <summary>
