@@ -54,9 +54,9 @@ namespace TenFree.Commands
             _blockFilePath = string.Empty;
             _sessionTimer = new Stopwatch();
             _suppressPlacementUntilTick = 0;
-            _initialScaleFactorX = 1.0;
-            _initialScaleFactorY = 1.0;
-            _initialScaleFactorZ = 1.0;
+            _initialScaleFactorX = ScaleResetDefaultValue;
+            _initialScaleFactorY = ScaleResetDefaultValue;
+            _initialScaleFactorZ = ScaleResetDefaultValue;
             _initialRotation = 0.0;
             _initialElevation = 0.0;
             _selectedBrepId = Guid.Empty;
