@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PlacementHotkeyRegistry = ZalnoDor.Enhancements.HotkeyRegistry;
+using ZalnoDor.Enhancements;
 
 namespace BlockOnSurface {
     /// <summary>
@@ -257,7 +257,7 @@ namespace BlockOnSurface {
             container.Unregister<PlacementStrategySelector>();
 
             // Clear hotkeys
-            PlacementHotkeyRegistry.Instance.Clear();
+            HotkeyRegistry.Instance.Clear();
 
             // Clear commands
             BlockOnSurfaceCommandRegistry.Instance.Clear();
