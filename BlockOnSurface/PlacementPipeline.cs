@@ -371,7 +371,7 @@ namespace BlockOnSurface
     /// <summary>
     /// A pipeline stage that determines mode based on selection.
     /// </summary>
-    public sealed class DetermineModStage : PlacementPipelineStageBase
+    public sealed class DetermineModeStage : PlacementPipelineStageBase
     {
         /// <summary>
         /// Gets the name of this stage.
