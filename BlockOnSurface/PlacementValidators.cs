@@ -241,14 +241,14 @@ namespace BlockOnSurface
                 return result;
             }
 
-            var objRef = input.Object();
-            if (objRef == null)
+            var selectedObject = input.Object();
+            if (selectedObject == null)
             {
                 result.AddError("Selection", "Selected object is null", "SELECTION_OBJ_NULL");
                 return result;
             }
 
-            if (objRef.IsDeleted)
+            if (selectedObject.IsDeleted)
             {
                 result.AddError("Selection", "Selected object has been deleted", "SELECTION_DELETED");
             }

@@ -359,18 +359,18 @@ namespace BlockOnSurface
                     for (int i = 0; i < gp.ObjectCount; i++)
                     {
                         var rhinoObject = gp.Object(i).Object();
-                        var instanceRef = rhinoObject as InstanceObject;
-                        if (instanceRef != null && seen.Add(instanceRef.Id))
+                        var instanceObject = rhinoObject as InstanceObject;
+                        if (instanceObject != null && seen.Add(instanceObject.Id))
                         {
-                            var definition = instanceRef.InstanceDefinition;
+                            var definition = instanceObject.InstanceDefinition;
                             if (definition != null)
                             {
-                                var location = instanceRef.InstanceXform * Point3d.Origin;
+                                var location = instanceObject.InstanceXform * Point3d.Origin;
                                 var boundingBox = GetDefinitionBoundingBox(definition);
                                 var sizeToken = BlockDataService.ExtractSizeToken(definition.Name);
 
                                 blockInfos.Add(new ZalnoDor.Core.BlockInstanceInfo(
-                                    instanceRef,
+                                    instanceObject,
                                     definition,
                                     location,
                                     boundingBox,
