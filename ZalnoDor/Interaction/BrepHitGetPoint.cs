@@ -626,13 +626,13 @@ namespace ZalnoDor.Interaction
             var betweenPoint = (placedBasePoint + currentBasePoint) / 2.0;
             var bisectorPlane = new Plane(betweenPoint, perpendicularToDirVector);
 
-            var curveIntersectionsAndPlane = GetOrCreatePlacedDistanceCurve(baseCurve, placedTransform);
+            var placedCurve = GetOrCreatePlacedDistanceCurve(baseCurve, placedTransform);
 
-            var cachedCurrentCurve = baseCurve.DuplicateCurve();
-            cachedCurrentCurve.Transform(currentTransform);
+            var currentCurve = baseCurve.DuplicateCurve();
+            currentCurve.Transform(currentTransform);
 
-            var intersectionWithPlaced = GetCurvePlaneIntersectionClosestTo(curveIntersectionsAndPlane, bisectorPlane, currentBasePoint);
-            var intersectionWithCurrent = GetCurvePlaneIntersectionClosestTo(cachedCurrentCurve, bisectorPlane, placedBasePoint);
+            var intersectionWithPlaced = GetCurvePlaneIntersectionClosestTo(placedCurve, bisectorPlane, currentBasePoint);
+            var intersectionWithCurrent = GetCurvePlaneIntersectionClosestTo(currentCurve, bisectorPlane, placedBasePoint);
 
             var placedIntersectionPoint = intersectionWithPlaced ?? placedBasePoint;
             var currentIntersectionPoint = intersectionWithCurrent ?? currentBasePoint;
@@ -1109,14 +1109,14 @@ namespace ZalnoDor.Interaction
             var raw = BlockDataService.TryGetBlockDataFromDefinition(definition);
             if (string.IsNullOrWhiteSpace(raw)) return;
 
-            var json = raw;
+            var recordText = raw;
             if (raw.StartsWith(BlockDataMarker, StringComparison.Ordinal))
             {
                 var encoded = raw.Substring(BlockDataMarker.Length);
                 try
                 {
                     var bytes = Convert.FromBase64String(encoded);
-                    json = System.Text.Encoding.UTF8.GetString(bytes);
+                    recordText = System.Text.Encoding.UTF8.GetString(bytes);
                 }
                 catch
                 {
@@ -1124,7 +1124,7 @@ namespace ZalnoDor.Interaction
                 }
             }
 
-            var records = BlockDataGeometryService.DeserializeBlockDataRecords(json);
+            var records = BlockDataGeometryService.DeserializeBlockDataRecords(recordText);
             if (records == null || records.Count == 0) return;
 
             _blockDataRecords = records;
