@@ -394,7 +394,7 @@ namespace ZalnoDor.Services
             int placedCount = 0;
             List<Guid> placedInstances = new List<Guid>();
 
-            string band = "Click to place/edit block, Enter to finish (A/D=Rotate, Q/E=Scale3D, 1/2=ScaleX, W/S=Elevation, F=Flip, V=Data, Z=Reset, C=45°, U=Undo, H=Help)";
+            string prompt = "Click to place/edit block, Enter to finish (A/D=Rotate, Q/E=Scale3D, 1/2=ScaleX, W/S=Elevation, F=Flip, V=Data, Z=Reset, C=45°, U=Undo, H=Help)";
 
             // Create preview manager for lightweight previews
             ZalnoDor.Services.Preview.PreviewEditManager previewManager = new ZalnoDor.Services.Preview.PreviewEditManager(doc);
@@ -598,10 +598,10 @@ namespace ZalnoDor.Services
                                 var currentConfig = ZalnoDor.Services.Preview.ConfigSnapshot.FromConfig(
                                     config.RotationDegrees, config.ScaleFactorX, config.ScaleFactorY,
                                     config.ScaleFactorZ, config.ExtraElevation, config.FlipNormal);
-                                var editState = ZalnoDor.Services.Preview.ConfigSnapshot.FromConfig(
+                                var editConfig = ZalnoDor.Services.Preview.ConfigSnapshot.FromConfig(
                                     state.RotationDegrees, state.ScaleFactorX, state.ScaleFactorY,
                                     state.ScaleFactorZ, state.Elevation, state.FlipNormal);
-                                previewManager.Session.StartDrag(state.Index, currentConfig, editState);
+                                previewManager.Session.StartDrag(state.Index, currentConfig, editConfig);
 
                                 // Apply clicked block's properties to config
                                 config.RotationDegrees = state.RotationDegrees;
@@ -673,7 +673,7 @@ namespace ZalnoDor.Services
                         // Tell the spatial check to ignore the single object being re-picked.
                         config.GetSpaceExcludeIndex = () => previewEditMouse?.RePickIndex ?? -1;
 
-                        if (!tryGetPlacement(doc, brep, () => blockDefinition, band, out Transform transform, out error, config, () => previewManager.Placements.Transforms.ToList()))
+                        if (!tryGetPlacement(doc, brep, () => blockDefinition, prompt, out Transform transform, out error, config, () => previewManager.Placements.Transforms.ToList()))
                         {
                             break;
                         }
@@ -1062,7 +1062,7 @@ namespace ZalnoDor.Services
             int placedCount = 0;
             var placedInstances = new List<Guid>();
 
-            string band = "Click to place block, Enter to finish (A/D=Rotate, Q/E=Scale3D, 1/2=ScaleX, W/S=Elevation, F=Flip, V=Data, Z=Reset, C=45°, U=Undo, H=Help)";
+            string prompt = "Click to place block, Enter to finish (A/D=Rotate, Q/E=Scale3D, 1/2=ScaleX, W/S=Elevation, F=Flip, V=Data, Z=Reset, C=45°, U=Undo, H=Help)";
 
             // Create preview manager for lightweight previews
             var previewManager = new ZalnoDor.Services.Preview.PreviewEditManager(doc);
@@ -1201,8 +1201,8 @@ namespace ZalnoDor.Services
                                         var currentConfig = ZalnoDor.Services.Preview.ConfigSnapshot.FromConfig(
                                             config.RotationDegrees, config.ScaleFactorX, config.ScaleFactorY,
                                             config.ScaleFactorZ, config.ExtraElevation, config.FlipNormal);
-                                        var editState = ZalnoDor.Services.Preview.ConfigSnapshot.FromEditState(state);
-                                        previewManager.Session.StartDrag(state.Index, currentConfig, editState);
+                                        var editConfig = ZalnoDor.Services.Preview.ConfigSnapshot.FromEditState(state);
+                                        previewManager.Session.StartDrag(state.Index, currentConfig, editConfig);
 
                                         // Apply dragged object's properties to config
                                         config.RotationDegrees = state.RotationDegrees;
@@ -1237,7 +1237,7 @@ namespace ZalnoDor.Services
                         // Tell the spatial check to ignore the single object being re-picked.
                         config.GetSpaceExcludeIndex = () => previewEditMouse?.RePickIndex ?? -1;
 
-                        if (!tryGetPlacement(doc, brep, () => blockDefinition, band, out Transform transform, out error, config, () => previewManager.Placements.Transforms.ToList()))
+                        if (!tryGetPlacement(doc, brep, () => blockDefinition, prompt, out Transform transform, out error, config, () => previewManager.Placements.Transforms.ToList()))
                         {
                             break;
                         }
@@ -1548,7 +1548,7 @@ namespace ZalnoDor.Services
             int placedCount = 0;
             var placedInstances = new List<Guid>();
 
-            string band = "Click to place block, Enter to finish (A/D=Rotate, Q/E=Scale, W/S=Elevation, F=Flip, V=Data, M=Mirror, Z=Reset, C=45°, U=Undo)";
+            string prompt = "Click to place block, Enter to finish (A/D=Rotate, Q/E=Scale, W/S=Elevation, F=Flip, V=Data, M=Mirror, Z=Reset, C=45°, U=Undo)";
 
             InstanceDefinition firstBlockDefinition = pairInfo.First;
             InstanceDefinition secondBlockDefinition = pairInfo.Second;
@@ -1590,7 +1590,7 @@ namespace ZalnoDor.Services
 
                     while (true)
                     {
-                        if (!tryGetPlacement(doc, brep, () => firstBlockDefinition, band, out Transform transform, out error, config, () => new List<Transform> { pairInfo.FirstTransform, pairInfo.SecondTransform }))
+                        if (!tryGetPlacement(doc, brep, () => firstBlockDefinition, prompt, out Transform transform, out error, config, () => new List<Transform> { pairInfo.FirstTransform, pairInfo.SecondTransform }))
                         {
                             break;
                         }
@@ -1816,7 +1816,7 @@ namespace ZalnoDor.Services
             var placedInstances = new List<Guid>();
 
             int pairCount = pairDefinitions.Count;
-            string band = pairCount > 1
+            string prompt = pairCount > 1
                 ? "Click to place, N=Next pair, P=Previous pair, Enter to finish (A/D=Rotate, Q/E=Scale, W/S=Elevation, F=Flip, M=Mirror, Z=Reset, C=45°, U=Undo)"
                 : "Click to place, Enter to finish (A/D=Rotate, Q/E=Scale, W/S=Elevation, F=Flip, M=Mirror, Z=Reset, C=45°, U=Undo)";
 
@@ -1897,7 +1897,7 @@ namespace ZalnoDor.Services
                                 doc,
                                 brep,
                                 () => loadedDefinitions[navigation.CurrentPairIndex],
-                                band,
+                                prompt,
                                 out Transform transform,
                                 out error,
                                 config,
