@@ -147,7 +147,7 @@ namespace ZalnoDor.Tracking
                     var existing = key.GetValue(_currentPid.ToString()) as string;
                     var registeredUtc = DateTime.UtcNow;
                     IntPtr windowHandle;
-                    string? version;
+                    string? processEntry;
                     DateTime heartbeatUtc;
                     
                     if (string.IsNullOrWhiteSpace(existing))
@@ -171,9 +171,9 @@ namespace ZalnoDor.Tracking
                         windowHandle = currentWindowHandle;
                     }
                     
-                    version = $"{registeredUtc:O}|{windowHandle.ToInt64()}|{DateTime.UtcNow:O}";
+                    processEntry = $"{registeredUtc:O}|{windowHandle.ToInt64()}|{DateTime.UtcNow:O}";
                     
-                    key.SetValue(_currentPid.ToString(), version, RegistryValueKind.String);
+                    key.SetValue(_currentPid.ToString(), processEntry, RegistryValueKind.String);
                 }
             }, maxRetries: 3, retryDelayMs: 50);
 
@@ -195,9 +195,9 @@ namespace ZalnoDor.Tracking
                 {
                     var registeredUtc = DateTime.UtcNow;
                     var windowHandle = Process.GetCurrentProcess().MainWindowHandle;
-                    var version = $"{registeredUtc:O}|{windowHandle.ToInt64()}|{registeredUtc:O}";
+                    var processEntry = $"{registeredUtc:O}|{windowHandle.ToInt64()}|{registeredUtc:O}";
 
-                    key.SetValue(_currentPid.ToString(), version, RegistryValueKind.String);
+                    key.SetValue(_currentPid.ToString(), processEntry, RegistryValueKind.String);
                     DocumentTrackingLog.Info($"Registered process PID {_currentPid} with window handle {windowHandle}");
                 }
             }, maxRetries: 3, retryDelayMs: 50))
@@ -259,13 +259,13 @@ namespace ZalnoDor.Tracking
                     if (!int.TryParse(valueName, out var pid))
                         continue;
 
-                    var version = processKey.GetValue(valueName) as string;
-                    if (string.IsNullOrWhiteSpace(version))
+                    var processEntry = processKey.GetValue(valueName) as string;
+                    if (string.IsNullOrWhiteSpace(processEntry))
                         continue;
                     
-                    if (!TryParseProcessRegistryValue(version, out var registeredUtc, out var windowHandle, out var heartbeatUtc))
+                    if (!TryParseProcessRegistryValue(processEntry, out var registeredUtc, out var windowHandle, out var heartbeatUtc))
                     {
-                        DocumentTrackingLog.Verbose($"Malformed process registry value for PID {pid}: '{version}'");
+                        DocumentTrackingLog.Verbose($"Malformed process registry value for PID {pid}: '{processEntry}'");
                         continue;
                     }
 
@@ -464,10 +464,10 @@ namespace ZalnoDor.Tracking
                     }
 
                     // Check heartbeat
-                    var version = processKey.GetValue(valueName) as string;
-                    if (!string.IsNullOrWhiteSpace(version))
+                    var processEntry = processKey.GetValue(valueName) as string;
+                    if (!string.IsNullOrWhiteSpace(processEntry))
                     {
-                        var parts = version.Split('|');
+                        var parts = processEntry.Split('|');
                         DateTime heartbeatUtc = parts.Length > 2 && DateTime.TryParse(parts[2], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var hb)
                             ? hb
                             : DateTime.MinValue;
@@ -518,8 +518,8 @@ namespace ZalnoDor.Tracking
                             }
                         }
 
-                        var version = $"{registeredUtc:O}|{currentWindowHandle.ToInt64()}";
-                        processKey.SetValue(_currentPid.ToString(), version, RegistryValueKind.String);
+                        var processEntry = $"{registeredUtc:O}|{currentWindowHandle.ToInt64()}";
+                        processKey.SetValue(_currentPid.ToString(), processEntry, RegistryValueKind.String);
                         DocumentTrackingLog.Info($"Updated window handle for PID {_currentPid}: {currentWindowHandle}");
                     }
                 }
@@ -1048,10 +1048,10 @@ namespace ZalnoDor.Tracking
                 if (processKey == null)
                     return IntPtr.Zero;
 
-                var version = processKey.GetValue(processId.ToString()) as string;
-                if (!string.IsNullOrWhiteSpace(version))
+                var processEntry = processKey.GetValue(processId.ToString()) as string;
+                if (!string.IsNullOrWhiteSpace(processEntry))
                 {
-                    var parts = version.Split('|');
+                    var parts = processEntry.Split('|');
                     if (parts.Length > 1 && long.TryParse(parts[1], out var handleValue))
                     {
                         return new IntPtr(handleValue);
