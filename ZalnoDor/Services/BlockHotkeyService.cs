@@ -121,12 +121,12 @@ namespace ZalnoDor.Services
                 case Keys.E:
                     config.ScaleFactor = Math.Max(0.1, config.ScaleFactor - config.ScaleStep);
                     handled = true;
-                    bool atMinEW = config.ScaleFactor <= 0.1;
-                    var colorEW = atMinEW ? Color.FromArgb(230, 255, 200, 150) : scaleColor;
+                    bool atMinScale = config.ScaleFactor <= 0.1;
+                    var toastColor = atMinScale ? Color.FromArgb(230, 255, 200, 150) : scaleColor;
                     PreviewToastService.Show(
-                        atMinEW ? $"⚠ Scale: {config.ScaleFactor:0.##} (min)" : $"Scale: {config.ScaleFactor:0.##}",
+                        atMinScale ? $"⚠ Scale: {config.ScaleFactor:0.##} (min)" : $"Scale: {config.ScaleFactor:0.##}",
                         1.5,
-                        colorEW);
+                        toastColor);
                     break;
 
                 case Keys.W:

@@ -303,9 +303,9 @@ namespace ZalnoDor.Services
                     double dist = block.Position.DistanceTo(other.Position);
 
                     // Proximity threshold: scale-aware
-                    double blockSize = GetHalfSize(block.BoundingBox);
-                    double otherSize = GetHalfSize(other.BoundingBox);
-                    double threshold = (blockSize + otherSize) * 1.35;
+                    double blockHalfSize = GetHalfSize(block.BoundingBox);
+                    double otherHalfSize = GetHalfSize(other.BoundingBox);
+                    double threshold = (blockHalfSize + otherHalfSize) * 1.35;
 
                     if (dist > threshold)
                         continue;

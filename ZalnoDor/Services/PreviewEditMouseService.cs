@@ -602,10 +602,10 @@ namespace ZalnoDor.Services
                 var clientPoint = viewport.WorldToClient(worldPoint);
                 var dx = clientPoint.X - mouse.X;
                 var dy = clientPoint.Y - mouse.Y;
-                var distance = dx * dx + dy * dy;
+                var distanceSquared = dx * dx + dy * dy;
                 var thresholdSquared = thresholdPixels * thresholdPixels;
 
-                return distance <= thresholdSquared;
+                return distanceSquared <= thresholdSquared;
             }
 
             private static void TryMoveTextDot(RhinoDoc doc, Guid dotId, string text, Point3d point)
