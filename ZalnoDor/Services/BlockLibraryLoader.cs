@@ -12,7 +12,7 @@ namespace ZalnoDor.Services
 {
     /// <summary>
     /// Stateless service for loading block definitions from external library files.
-    /// CA-02 compliance: Provides block library loading as an injectable service.
+    /// Provides block library loading as an injectable service.
     /// </summary>
     public sealed class BlockLibraryLoader : IBlockLibraryLoader
     {
@@ -274,7 +274,7 @@ namespace ZalnoDor.Services
 
         /// <summary>
         /// Gets the bounding box of an InstanceDefinition by examining its geometry.
-        /// CA-02 compliance: Delegates to BlockPlacementUtilities service.
+        /// Delegates to BlockPlacementUtilities service.
         /// </summary>
         public static BoundingBox GetDefinitionBoundingBox(InstanceDefinition definition)
         {

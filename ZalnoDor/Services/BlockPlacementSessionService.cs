@@ -865,7 +865,7 @@ namespace ZalnoDor.Services
                 }
 
                 // Create instances from previews
-                // Delete label dots and preview objects (C1: delete BEFORE Dispose)
+                // Delete label dots and preview objects (delete before Dispose)
                 try
                 {
                     foreach (var state in previewManager.Placements.EditStates)

@@ -26,7 +26,7 @@ namespace ZalnoDor.Services
 
         private readonly object _syncLock = new object();
 
-        // Persisted setting keys (Rhino PersistentSettings) – new consolidated keys (LSEL-001-003)
+        // Persisted setting keys (Rhino PersistentSettings) – new consolidated keys
         private const string SettingsKeyLibraryFolder = "GaltaRia.LibraryFolderPath";
         private const string SettingsKeyPreviewColor = "GaltaRia.OrientPreviewColor";
 

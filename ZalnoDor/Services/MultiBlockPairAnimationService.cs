@@ -8,7 +8,7 @@ using Rhino.Geometry;
 namespace ZalnoDor.Services
 {
     /// <summary>
-    /// T6.3: Provides geometry-aware camera animation for multi-block pair navigation.
+    /// Provides geometry-aware camera animation for multi-block pair navigation.
     /// Calculates and animates to the mid-point between the two block placement points,
     /// positioning the camera to view both blocks from the surface normal.
     /// Thread-safe singleton implementation.

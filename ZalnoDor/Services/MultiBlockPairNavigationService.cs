@@ -41,7 +41,7 @@ namespace ZalnoDor.Services
     }
 
     /// <summary>
-    /// T2.1: Navigation state machine service for multi-block pairs.
+    /// Navigation state machine service for multi-block pairs.
     /// Manages pair index, wrap-around, hotkeys, and camera coordination.
     /// </summary>
     public sealed class MultiBlockPairNavigationService : IMultiBlockPairNavigationService, IDisposable
@@ -147,7 +147,7 @@ namespace ZalnoDor.Services
             int oldIndex = _currentIndex;
             _currentIndex = newIndex;
 
-            // T3.3: Publish PairNavigationChangedEvent
+            // Publish PairNavigationChangedEvent
             EventHub.Instance.Publish(new PairNavigationChangedEvent(
                 oldIndex, _currentIndex, _targets.Count, CurrentTarget.SizeToken));
 
