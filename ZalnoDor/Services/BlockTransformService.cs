@@ -145,18 +145,18 @@ namespace ZalnoDor.Services
             if (helperXAxis.HasValue && helperXAxis.Value.IsValid && !helperXAxis.Value.IsTiny())
             {
                 var helperX = helperXAxis.Value;
-                var helperZ = Vector3d.CrossProduct(surfaceNormal, helperX);
+                var yAxis = Vector3d.CrossProduct(surfaceNormal, helperX);
 
-                if (helperZ.IsTiny())
+                if (yAxis.IsTiny())
                 {
                     placementPlane = BuildWorldAlignedPlane(surfaceOrigin, surfaceNormal);
                 }
                 else
                 {
-                    helperZ.Unitize();
-                    var fixedY = Vector3d.CrossProduct(helperZ, surfaceNormal);
-                    fixedY.Unitize();
-                    placementPlane = new Plane(surfaceOrigin, fixedY, helperZ);
+                    yAxis.Unitize();
+                    var xAxis = Vector3d.CrossProduct(yAxis, surfaceNormal);
+                    xAxis.Unitize();
+                    placementPlane = new Plane(surfaceOrigin, xAxis, yAxis);
                 }
             }
             else
@@ -201,18 +201,18 @@ namespace ZalnoDor.Services
             var worldX = Vector3d.XAxis;
             var worldY = Vector3d.YAxis;
 
-            var placementXAxis = Vector3d.CrossProduct(normal, worldX);
-            if (placementXAxis.IsTiny())
-                placementXAxis = Vector3d.CrossProduct(normal, worldY);
+            var placementYAxis = Vector3d.CrossProduct(normal, worldX);
+            if (placementYAxis.IsTiny())
+                placementYAxis = Vector3d.CrossProduct(normal, worldY);
 
-            if (placementXAxis.IsTiny())
+            if (placementYAxis.IsTiny())
                 return new Plane(origin, normal);
 
-            placementXAxis.Unitize();
-            var placementYAxis = Vector3d.CrossProduct(placementXAxis, normal);
             placementYAxis.Unitize();
+            var placementXAxis = Vector3d.CrossProduct(placementYAxis, normal);
+            placementXAxis.Unitize();
 
-            return new Plane(origin, placementYAxis, placementXAxis);
+            return new Plane(origin, placementXAxis, placementYAxis);
         }
 
         public static Transform CreateMirrorTransformStatic(Plane mirrorPlane, Transform sourceTransform)
