@@ -745,15 +745,15 @@ namespace ZalnoDor.Interaction
             var plane = new Plane(midPoint, perp);
 
             var cachedPlacedCurve = GetOrCreatePlacedDistanceCurve(baseCurve, lastValidPlacedTransform);
-            var intersectionWithCurrent = GetCurvePlaneIntersectionClosestTo(cachedPlacedCurve, plane, currentBasePoint);
-            var intersectionWithPlaced = GetCurvePlaneIntersectionClosestTo(cachedCurrentCurve, plane, lastPlacedBasePoint);
+            var intersectionWithPlaced = GetCurvePlaneIntersectionClosestTo(cachedPlacedCurve, plane, currentBasePoint);
+            var intersectionWithCurrent = GetCurvePlaneIntersectionClosestTo(cachedCurrentCurve, plane, lastPlacedBasePoint);
 
-            var currentIntersectionPoint = intersectionWithCurrent ?? lastPlacedBasePoint;
-            var placedIntersectionPoint = intersectionWithPlaced ?? currentBasePoint;
+            var placedIntersectionPoint = intersectionWithPlaced ?? lastPlacedBasePoint;
+            var currentIntersectionPoint = intersectionWithCurrent ?? currentBasePoint;
 
             var centerDistance = lastPlacedBasePoint.DistanceTo(currentBasePoint);
-            var placedRadiusAtIntersection = lastPlacedBasePoint.DistanceTo(currentIntersectionPoint);
-            var currentRadiusAtIntersection = currentBasePoint.DistanceTo(placedIntersectionPoint);
+            var placedRadiusAtIntersection = lastPlacedBasePoint.DistanceTo(placedIntersectionPoint);
+            var currentRadiusAtIntersection = currentBasePoint.DistanceTo(currentIntersectionPoint);
             var signedDistance = centerDistance - (placedRadiusAtIntersection + currentRadiusAtIntersection);
 
             double distanceRange = _config.Space.HasValue
@@ -763,12 +763,12 @@ namespace ZalnoDor.Interaction
 
             if (Math.Abs(signedDistance) < distanceRange)
             {
-                var labelPoint = (currentIntersectionPoint + placedIntersectionPoint) / 2.0;
+                var labelPoint = (placedIntersectionPoint + currentIntersectionPoint) / 2.0;
                 bool isOverlapping = signedDistance < minSafeSpace;
 
                 display.DrawDottedLine(
-                    currentIntersectionPoint,
                     placedIntersectionPoint,
+                    currentIntersectionPoint,
                     isOverlapping ? WarningLineColor : DistanceLineColor);
 
                 var labelText = isOverlapping
@@ -820,26 +820,26 @@ namespace ZalnoDor.Interaction
                 var plane = new Plane(midPoint, perp);
 
                 var cachedPlacedCurve = GetOrCreatePlacedDistanceCurve(baseCurve, placedTransform);
-                var intersectionWithCurrent = GetCurvePlaneIntersectionClosestTo(cachedPlacedCurve, plane, currentBasePoint);
-                var intersectionWithPlaced = GetCurvePlaneIntersectionClosestTo(cachedCurrentCurve, plane, placedBasePoint);
+                var intersectionWithPlaced = GetCurvePlaneIntersectionClosestTo(cachedPlacedCurve, plane, currentBasePoint);
+                var intersectionWithCurrent = GetCurvePlaneIntersectionClosestTo(cachedCurrentCurve, plane, placedBasePoint);
 
-                var currentIntersectionPoint = intersectionWithCurrent ?? placedBasePoint;
-                var placedIntersectionPoint = intersectionWithPlaced ?? currentBasePoint;
+                var placedIntersectionPoint = intersectionWithPlaced ?? placedBasePoint;
+                var currentIntersectionPoint = intersectionWithCurrent ?? currentBasePoint;
 
                 var centerDistance = placedBasePoint.DistanceTo(currentBasePoint);
-                var placedRadiusAtIntersection = placedBasePoint.DistanceTo(currentIntersectionPoint);
-                var currentRadiusAtIntersection = currentBasePoint.DistanceTo(placedIntersectionPoint);
+                var placedRadiusAtIntersection = placedBasePoint.DistanceTo(placedIntersectionPoint);
+                var currentRadiusAtIntersection = currentBasePoint.DistanceTo(currentIntersectionPoint);
                 var signedDistance = centerDistance - (placedRadiusAtIntersection + currentRadiusAtIntersection);
 
                 if (Math.Abs(signedDistance) >= distanceRange)
                     continue;
 
-                var labelPoint = (currentIntersectionPoint + placedIntersectionPoint) / 2.0;
+                var labelPoint = (placedIntersectionPoint + currentIntersectionPoint) / 2.0;
                 bool isOverlapping = signedDistance < minSafeSpace;
 
                 display.DrawDottedLine(
-                    currentIntersectionPoint,
                     placedIntersectionPoint,
+                    currentIntersectionPoint,
                     isOverlapping ? WarningLineColor : DistanceLineColor);
 
                 var labelText = isOverlapping
