@@ -552,7 +552,7 @@ namespace ZalnoDor.Services
                         previewEditMouse = new PreviewEditMouseService(
                             doc,
                             brep,
-                            getEditStates: () => previewManager.Placements.EditStates as List<DataObjectEditState> ?? previewManager.Placements.EditStates.ToList(),
+                            getEditStates: () => previewManager.Placements.EditStates,
                             onClicked: (DataObjectEditState state) =>
                             {
                                 // Guard against re-triggering while already in re-pick mode
@@ -624,7 +624,7 @@ namespace ZalnoDor.Services
                             previewEditMouse = new PreviewEditMouseService(
                                 doc,
                                 brep,
-                                getEditStates: () => previewManager.Placements.EditStates as List<DataObjectEditState> ?? previewManager.Placements.EditStates.ToList(),
+                                getEditStates: () => previewManager.Placements.EditStates,
                                 onClicked: (DataObjectEditState state) =>
                                 {
                                     // Guard against re-triggering while already in re-pick mode
@@ -1155,7 +1155,7 @@ namespace ZalnoDor.Services
                                 previewEditMouse = new PreviewEditMouseService(
                                     doc,
                                     brep,
-                                    getEditStates: () => previewManager.Placements.EditStates as List<DataObjectEditState> ?? previewManager.Placements.EditStates.ToList(),
+                                    getEditStates: () => previewManager.Placements.EditStates,
                                     onClicked: (DataObjectEditState state) =>
                                     {
                                         // Guard against re-triggering while already in re-pick mode
