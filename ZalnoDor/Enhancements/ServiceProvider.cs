@@ -118,8 +118,7 @@ namespace ZalnoDor.Enhancements
                 // Check type mapping
                 if (_typeMap.TryGetValue(typeof(TService), out var implType))
                 {
-                    var newInstance = Activator.CreateInstance(implType);
-                    return (TService)newInstance;
+                    return (TService)Activator.CreateInstance(implType);
                 }
             }
 

@@ -16,11 +16,7 @@ namespace ZalnoDor.Services
     /// </summary>
     public sealed class LibrarySettings : ZalnoDor.Contracts.ILibrarySettings
     {
-        private static readonly Lazy<LibrarySettings> s_instance = new Lazy<LibrarySettings>(() =>
-        {
-            var inst = new LibrarySettings();
-            return inst;
-        });
+        private static readonly Lazy<LibrarySettings> s_instance = new Lazy<LibrarySettings>(() => new LibrarySettings());
 
         public static LibrarySettings Instance => s_instance.Value;
 
