@@ -425,11 +425,11 @@ namespace BlockBuilder
                         return new PolylineCurve(new Polyline(pts));
                     break;
                 default:
-                    // "Curve" or unknown: NURBS curve through control points
+                    // "Curve" or unknown: the stored NURBS curve, or one through the control points
                     if (pts.Count >= 2)
                     {
                         int degree = parms != null && parms.Length > 0 ? (int)parms[0] : 3;
-                        return Curve.CreateControlPointCurve(pts, Math.Min(degree, pts.Count - 1));
+                        return ZalnoDor.Services.BlockDataGeometryService.TryCreateStoredNurbsCurve(pts, parms) ?? Curve.CreateControlPointCurve(pts, Math.Min(degree, pts.Count - 1));
                     }
                     break;
             }

@@ -2,6 +2,7 @@ using BlockBuilder.Contracts;
 using Rhino;
 using Rhino.Geometry;
 using System;
+using System.Linq;
 
 namespace BlockBuilder
 {
@@ -189,6 +190,7 @@ namespace BlockBuilder
             {
                 entry.StoredType = "Curve";
                 var points = new System.Collections.Generic.List<double>();
+                var weights = new System.Collections.Generic.List<double>();
                 for (int i = 0; i < nurbsCurve.Points.Count; i++)
                 {
                     var cp = nurbsCurve.Points[i];
@@ -196,9 +198,11 @@ namespace BlockBuilder
                     points.Add(pt.X);
                     points.Add(pt.Y);
                     points.Add(pt.Z);
+                    weights.Add(cp.Weight);
                 }
                 entry.StoredPoints = points.ToArray();
-                entry.StoredParams = new double[] { nurbsCurve.Degree, nurbsCurve.IsClosed ? 1 : 0 };
+                // Degree and closure, then the weights and knots that keep a rational or non-uniform curve's shape
+                entry.StoredParams = new double[] { nurbsCurve.Degree, nurbsCurve.IsClosed ? 1 : 0 }.Concat(weights).Concat(nurbsCurve.Knots).ToArray();
                 return;
             }
 
@@ -208,6 +212,7 @@ namespace BlockBuilder
             {
                 entry.StoredType = "Curve";
                 var points = new System.Collections.Generic.List<double>();
+                var weights = new System.Collections.Generic.List<double>();
                 for (int i = 0; i < converted.Points.Count; i++)
                 {
                     var cp = converted.Points[i];
@@ -215,9 +220,10 @@ namespace BlockBuilder
                     points.Add(pt.X);
                     points.Add(pt.Y);
                     points.Add(pt.Z);
+                    weights.Add(cp.Weight);
                 }
                 entry.StoredPoints = points.ToArray();
-                entry.StoredParams = new double[] { converted.Degree, converted.IsClosed ? 1 : 0 };
+                entry.StoredParams = new double[] { converted.Degree, converted.IsClosed ? 1 : 0 }.Concat(weights).Concat(converted.Knots).ToArray();
             }
         }
 

@@ -92,6 +92,18 @@ namespace ZalnoDor.Services
             return RecordToPointCore(rec);
         }
 
+        /// <summary>
+        /// The stored NURBS curve when its params hold the weights and knots after degree and closure; else null.
+        /// </summary>
+        public static Curve TryCreateStoredNurbsCurve(List<Point3d> pts, double[] parms)
+        {
+            if (parms == null || parms.Length < 1 || parms.Length != 2 * pts.Count + (int)parms[0] + 1) return null;
+            var nurbs = new NurbsCurve(3, true, (int)parms[0] + 1, pts.Count);
+            for (int i = 0; i < pts.Count; i++) nurbs.Points.SetPoint(i, pts[i], parms[2 + i]);
+            for (int i = 0; i < nurbs.Knots.Count; i++) nurbs.Knots[i] = parms[2 + pts.Count + i];
+            return nurbs;
+        }
+
         public static List<Point3d> ParseBlockDataPoints(double[] coords)
         {
             return ParseBlockDataPointsCore(coords);
@@ -249,7 +261,7 @@ namespace ZalnoDor.Services
                     if (pts.Count >= 2)
                     {
                         int degree = rec.Params.Length >= 1 ? (int)rec.Params[0] : 3;
-                        return Curve.CreateControlPointCurve(pts, Math.Min(degree, pts.Count - 1));
+                        return TryCreateStoredNurbsCurve(pts, rec.Params) ?? Curve.CreateControlPointCurve(pts, Math.Min(degree, pts.Count - 1));
                     }
                     break;
             }

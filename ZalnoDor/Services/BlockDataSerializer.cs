@@ -151,7 +151,7 @@ namespace ZalnoDor.Services
                     if (points.Count >= 2)
                     {
                         int degree = rec.Params.Length > 0 ? (int)rec.Params[0] : 3;
-                        return Curve.CreateControlPointCurve(points, Math.Min(degree, points.Count - 1));
+                        return BlockDataGeometryService.TryCreateStoredNurbsCurve(points, rec.Params) ?? Curve.CreateControlPointCurve(points, Math.Min(degree, points.Count - 1));
                     }
                     break;
             }

@@ -54,6 +54,15 @@ namespace GaltaRia.Tests
                 CultureInfo.CurrentCulture = culture;
             }
 
+            var joined = new PolyCurve();   // a circle and a line: rational once converted, with a triple knot at the joint
+            joined.Append(new ArcCurve(new Circle(Plane.WorldXY, 2)));
+            joined.Append(new LineCurve(new Point3d(2, 0, 0), new Point3d(4, 0, 0)));
+            var curveEntry = new BuilderEntry(BuilderEntryType.Curve, "Joined", "src", Point3d.Unset, System.Guid.Empty);
+            GeometryStorage.StoreCurveGeometry(curveEntry, joined);
+            BlockSerializer.TrySaveToBlock(doc, "D", new[] { curveEntry });
+            var curveRecord = BlockSerializer.LoadFromDefinition(doc, doc.InstanceDefinitions.Find("D", true), out _).Single();
+            Assert.Equal(joined.GetLength(), GeometryReconstructor.ReconstructCurve(curveRecord.Type, curveRecord.Points, curveRecord.Params).GetLength(), 3);
+
             instance.Attributes.SetUserString("_bb_data", BlockSerializer.SerializeRecordsForAttach(new[] { new GeometryRecord { Type = "Point", Name = "P" } }));
             Assert.Equal("P", BlockSerializer.TryLoadFromInstance(doc, instance).Value.Single().Name);
 

@@ -18,7 +18,12 @@ namespace Rhino.Geometry
             _degree = degree; _points = points; _knots = knots;
         }
 
+        // pointCount unit-weight points at the origin and zero knots, to be set through Points and Knots.
+        public NurbsCurve(int dimension, bool rational, int order, int pointCount)
+            : this(order - 1, Enumerable.Repeat(new ControlPoint(Point3d.Origin, 1), pointCount).ToList(), new double[pointCount + order]) { }
+
         public NurbsCurvePointList Points => new NurbsCurvePointList(_points);
+        public NurbsCurveKnotList Knots => new NurbsCurveKnotList(_knots);
         internal List<ControlPoint> ControlPoints => _points;
         public override int Degree => _degree;
         internal override double T0 => _knots[_degree];
@@ -110,5 +115,26 @@ namespace Rhino.Geometry.Collections
         internal NurbsCurvePointList(List<ControlPoint> points) { _points = points; }
         public int Count => _points.Count;
         public ControlPoint this[int index] => _points[index];
+        public bool SetPoint(int index, Point3d point, double weight) { _points[index] = new ControlPoint(point, weight); return true; }
+    }
+
+    // Rhino's knot list leaves out the first and last knot of the full vector; both follow their neighbour.
+    public partial class NurbsCurveKnotList : IEnumerable<double>
+    {
+        readonly double[] _knots;
+        internal NurbsCurveKnotList(double[] knots) { _knots = knots; }
+        public int Count => _knots.Length - 2;
+        public double this[int index]
+        {
+            get => _knots[index + 1];
+            set
+            {
+                _knots[index + 1] = value;
+                if (index == 0) _knots[0] = value;
+                if (index == Count - 1) _knots[_knots.Length - 1] = value;
+            }
+        }
+        public IEnumerator<double> GetEnumerator() => _knots.Skip(1).Take(Count).GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -176,6 +176,6 @@ namespace Rhino.Geometry
     {
         internal ControlPoint(Point3d location, double weight) { Location = location; Weight = weight; }
         public Point3d Location { get; }
-        internal double Weight { get; }
+        public double Weight { get; }
     }
 }
