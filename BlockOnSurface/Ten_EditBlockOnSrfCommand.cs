@@ -182,7 +182,7 @@ namespace BlockOnSurface
             // Step 3: Run editing placement loop (multi-instance aware)
             var placedCount = RunEditingSession(doc, brep, brepObject, pairInfo, blockDefinition,
                 existingTransforms, existingInstanceIds, initialScaleX, initialScaleY, initialScaleZ,
-                initialRotation, initialElevation, _copyMode);
+                initialRotation, initialElevation, _copyMode, initialFlip);
 
             LibraryLog.Info($"=== Edit Session Complete: {placedCount} block(s) total ===");
 
@@ -287,7 +287,8 @@ namespace BlockOnSurface
             double initialScaleZ,
             double initialRotation,
             double initialElevation,
-            bool copyMode)
+            bool copyMode,
+            bool initialFlip)
         {
             ApplyPreviewIsolation(doc);
             try
@@ -309,7 +310,8 @@ namespace BlockOnSurface
                     initialScaleZ,
                     initialRotation,
                     initialElevation,
-                    copyMode);
+                    copyMode,
+                    initialFlip);
             }
             finally
             {

@@ -380,7 +380,8 @@ namespace ZalnoDor.Services
             double initialScaleZ = 1.0,
             double initialRotation = 0.0,
             double initialElevation = 0.0,
-            bool copyMode = false)
+            bool copyMode = false,
+            bool initialFlip = false)
         {
             if (doc == null) throw new ArgumentNullException(nameof(doc));
             if (brep == null) throw new ArgumentNullException(nameof(brep));
@@ -415,7 +416,7 @@ namespace ZalnoDor.Services
                 ScaleStep = 0.05,
                 ExtraElevation = initialElevation,
                 ElevationStep = 0.05,
-                FlipNormal = false,
+                FlipNormal = initialFlip,
                 HelperXAxisWorld = Vector3d.Unset,
                 OriginalBlockDimensions = defBoxSize,
                 ShowBlockDataPreview = true,

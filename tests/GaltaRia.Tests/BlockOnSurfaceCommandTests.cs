@@ -114,6 +114,13 @@ namespace GaltaRia.Tests
                 Assert.Null(f.Doc.Objects.Find(original));
                 Assert.Equal(new Point3d(12, 12, 6), moved.InstanceXform * Point3d.Origin);
                 Assert.Equal(0, (moved.InstanceXform * Vector3d.ZAxis - PlacementFixture.Normal).Length, 6);
+
+                // An instance placed flipped: a block added in its edit session stands flipped too.
+                BlockAttributeService.SavePlacementOptions(f.Doc, moved.Id, 1, 1, 1, 0, 0, true);
+                f.Doc.Views.ActiveView.ActiveViewport.ZoomBoundingBox(f.Doc.Objects.Find(f.SurfaceId).Geometry.GetBoundingBox(true));   // 3,15 lies off the label
+                Typed($"{moved.Id}\nEnter\n{f.SurfaceId}\n3,15\nEnter\n", () => new Ten_EditBlockOnSrfCommand().Execute(f.Doc, default));
+                var added = f.Instances.Single(i => (i.InstanceXform * Point3d.Origin).DistanceTo(new Point3d(3, 15, 7.5)) < 0.05);   // the click is taken at a pixel
+                Assert.Equal(0, (added.InstanceXform * Vector3d.ZAxis + PlacementFixture.Normal).Length, 6);
             }
         }
 
