@@ -701,10 +701,11 @@ namespace ZalnoDor.Services
                                     editState.ScaleFactorZ, editState.Elevation, editState.FlipNormal, null);
 
                                 previewManager.Placements.UpdateAt(completedIdx, newTransform, completedPos, completedNormal);
-                                var draggedBlockIds = previewManager.Placements.GetObjectIdsAt(completedIdx).ToList();
-                                UpdatePreviewObjectsAtIndex(doc, blockDefinition, pairInfo.BlockData,
-                                    draggedBlockIds, 0, newTransform);
-                                previewManager.Placements.ReplaceObjectIdsAt(completedIdx, draggedBlockIds);
+                                // Rebuild the dropped block's previews as they were made (data or block, with or without the Block curve)
+                                previewManager.Placements.DeleteObjectsAt(completedIdx);
+                                bool dragShowData = config.ShowBlockDataPreview;
+                                previewManager.Placements.ReplaceObjectIdsAt(completedIdx,
+                                    CreatePreviewObjects(doc, blockDefinition, pairInfo.BlockData, newTransform, ref dragShowData, config.ShowBlockDataBlockCurve));
                                 TryMoveTextDot(doc, editState.LabelDotId, (completedIdx + 1).ToString(), completedPos);
                                 doc.Views.Redraw();
                             }
@@ -1268,10 +1269,11 @@ namespace ZalnoDor.Services
                                     editState.ScaleFactorZ, editState.Elevation, editState.FlipNormal, null);
 
                                 previewManager.Placements.UpdateAt(completedIdx, newTransform, completedPos, completedNormal);
-                                var draggedIds = previewManager.Placements.GetObjectIdsAt(completedIdx).ToList();
-                                UpdatePreviewObjectsAtIndex(doc, blockDefinition, pairInfo.BlockData,
-                                    draggedIds, 0, newTransform);
-                                previewManager.Placements.ReplaceObjectIdsAt(completedIdx, draggedIds);
+                                // Rebuild the dropped block's previews as they were made (data or block, with or without the Block curve)
+                                previewManager.Placements.DeleteObjectsAt(completedIdx);
+                                bool dragShowData = config.ShowBlockDataPreview;
+                                previewManager.Placements.ReplaceObjectIdsAt(completedIdx,
+                                    CreatePreviewObjects(doc, blockDefinition, pairInfo.BlockData, newTransform, ref dragShowData, config.ShowBlockDataBlockCurve));
                                 TryMoveTextDot(doc, editState.LabelDotId, (completedIdx + 1).ToString(), completedPos);
                                 doc.Views.Redraw();
                             }
