@@ -282,7 +282,7 @@ namespace BlockOnSurface
     {
         private readonly IPlacementStrategy _baseStrategy;
 
-        public override string Name => "Mirror";
+        public override string Name => "Mirror" + _baseStrategy?.Name;
         public override string Description => "Mirror placement across defined plane";
         public override PlacementMode Mode => _baseStrategy?.Mode ?? PlacementMode.Single;
         public override bool UsesHelperAxis => _baseStrategy?.UsesHelperAxis ?? false;
@@ -322,7 +322,7 @@ namespace BlockOnSurface
         private readonly IPlacementStrategy _baseStrategy;
         private readonly double _snapDistance;
 
-        public override string Name => "EdgeSnap";
+        public override string Name => "EdgeSnap" + _baseStrategy?.Name;
         public override string Description => "Placement with edge snapping";
         public override PlacementMode Mode => _baseStrategy?.Mode ?? PlacementMode.Single;
         public override bool UsesHelperAxis => _baseStrategy?.UsesHelperAxis ?? false;

@@ -204,6 +204,10 @@ namespace GaltaRia.Tests
             Assert.Equal(new Point3d(10, 5, 0), plane.Origin);
             Assert.Equal(0, Math.Abs(plane.ZAxis * Vector3d.XAxis) - 1, 9);
             Assert.Equal(new Point3d(15, 5, 0), PlacementTransformService.Instance.ComputeMirrorTransform(plane, Transform.Identity) * new Point3d(5, 5, 0));
+
+            var mirrors = PlacementStrategies.CreateWithMirror();   // one mirror wrapper for each mode, each found by its name
+            Assert.Equal(new[] { PlacementMode.Single, PlacementMode.Pair, PlacementMode.Multi }, mirrors.GetAll().Select(s => s.Mode).ToArray());
+            Assert.Equal(PlacementMode.Pair, mirrors.GetStrategy("MirrorPair").Mode);
         }
 
         [Fact]
