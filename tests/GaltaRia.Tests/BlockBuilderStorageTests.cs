@@ -54,7 +54,7 @@ namespace GaltaRia.Tests
                 CultureInfo.CurrentCulture = culture;
             }
 
-            var joined = new PolyCurve();   // a circle and a line: rational once converted, with a triple knot at the joint
+            var joined = new PolyCurve();   // a circle and a line: rational once converted, with a double knot at the joint
             joined.Append(new ArcCurve(new Circle(Plane.WorldXY, 2)));
             joined.Append(new LineCurve(new Point3d(2, 0, 0), new Point3d(4, 0, 0)));
             var curveEntry = new BuilderEntry(BuilderEntryType.Curve, "Joined", "src", Point3d.Unset, System.Guid.Empty);
